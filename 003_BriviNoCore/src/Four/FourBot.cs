@@ -125,6 +125,10 @@ namespace BriviNo.Core.Four
             return score;
         }
 
+        // Another live piece of my side covers the square.
+        private static bool Defended(FourGame g, int sq, int me) =>
+            g.CheapestAttacker(sq, q => g.Alive[q] && g.Friendly(me, q), stopAtFirst: true) != null;
+
         private static int MinAttacker(FourGame g, int sq, int me) =>
             g.CheapestAttacker(sq, q => g.IsEnemy(me, q)) ?? 0;
 

@@ -234,6 +234,9 @@ public sealed partial class FourGame
         return best;
     }
 
+    /// <summary>A live piece of a living enemy of <paramref name="p"/> attacks <paramref name="sq"/>.</summary>
+    public bool Attacked(int sq, int p) => CheapestAttacker(sq, q => IsEnemy(p, q), stopAtFirst: true) != null;
+
     public int? KingSquare(int p)
     {
         // Returns the first live king of p in board order, or null once that king was captured or

@@ -46,6 +46,9 @@ namespace BriviNo.Core.Learning
             return true;
         }
 
+        // The side to move can force mate within n of its own moves.
+        private static bool CanForceMate(Position p, int n) => n >= 1 && FirstForcingMove(p, n) != null;
+
         // One ply shortcut: only mates themselves count.
         private static bool CanForceMateFast(Position p, int n)
         {

@@ -22,6 +22,13 @@ public enum ChessVariant { Standard, Chess960, KingOfTheHill, ThreeCheck }
 
 public enum GameResult { Ongoing, WhiteWins, BlackWins, Draw }
 
+/// <summary>How a game ended; the names travel as text (GameEndDto.Termination).</summary>
+public enum Termination
+{
+    None, Checkmate, Stalemate, InsufficientMaterial, ThreefoldRepetition, FiftyMoveRule, Resignation, Agreement,
+    Aborted, Abandoned, Timeout, TimeoutVsInsufficientMaterial, KingOfTheHill, ThreeChecks,
+}
+
 /// <summary>
 /// Flags combine, so a capture that promotes is Capture | Promotion, value 17.
 /// </summary>

@@ -27,7 +27,7 @@ public static class Notation {
             if (m.From == from && m.To == to && m.Promotion == promo) return m;
         // Castling may arrive as the king's destination or as king-takes-rook; normalize.
         foreach (var m in legal)
-            if (m.IsCastle && m.From == from && (m.CastleSquares().King == to || m.CastleSquares().Rook == to)) return m;
+            if (m.IsCastle && m.From == from && (m.CastleSquares().KingTo == to || m.CastleSquares().RookFrom == to)) return m;
         throw new InvalidOperationException($"Illegal move '{uci}' in position {pos.ToFen()}.");
     }
 

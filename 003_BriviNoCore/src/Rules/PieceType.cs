@@ -4,6 +4,12 @@
  */
 namespace BriviNo.Core.Rules;
 
+/// <summary>None is 0, so a default Piece is Empty; arrays are indexed by the other values.</summary>
+public enum PieceType : byte { None, Pawn, Knight, Bishop, Rook, Queen, King }
+
+/// <summary>White is 0: clocks and check counters index by it.</summary>
+public enum PieceColor : byte { White, Black }
+
 public static class PieceColorExtensions
 {
     public static PieceColor Opponent(this PieceColor c) => c == PieceColor.White ? PieceColor.Black : PieceColor.White;
