@@ -128,7 +128,8 @@ public sealed class UciEngine : IAsyncDisposable
             // When ct fires, the engine is told to stop; disposing the registration at method end
             // detaches this.
             using var reg = ct.Register(() => SendAsync("stop"));
-            await foreach (var line in _lines.Reader.ReadAllAsync(ct))
+            // Not cancelled by ct: a stopped search's bestmove is read here, never by the next search.
+            await foreach (var line in _lines.Reader.ReadAllAsync())
             {
                 // Info lines without a pv, such as currmove reports, are skipped; each parsed one
                 // overwrites the previous, so the result carries the latest report.
@@ -143,6 +144,7 @@ public sealed class UciEngine : IAsyncDisposable
                     // For "bestmove e2e4 ponder e7e5", parts[1] is e2e4 and ponder is e7e5; a bare
                     // bestmove gives a null ponder.
                     string? ponder = parts.Length >= 4 && parts[2] == "ponder" ? parts[3] : null;
+                    ct.ThrowIfCancellationRequested();
                     return new EngineResult(parts[1], ponder, score, lastDepth, pv);
                 }
             }

@@ -25,8 +25,8 @@ public static partial class ChatFilter
 
     public static (string Cleaned, int Masked) Clean(string text)
     {
+        text = Emails().Replace(text, "[email removed]"); // before links: "me@host.org" ends in a link-like domain
         text = Links().Replace(text, "[link removed]");
-        text = Emails().Replace(text, "[email removed]");
         text = Phones().Replace(text, "[number removed]");
 
         int masked = 0;
