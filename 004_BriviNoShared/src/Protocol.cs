@@ -14,7 +14,7 @@ namespace BriviNo.Shared;
 
 public sealed record ChallengeDto(string Code, string FromId, string FromName, int FromRating, string ToName,
                                   string TimeControl, bool Rated, string RealmId, string Color, DateTimeOffset ExpiresAt);
-public sealed record ReportDto(string PlayerName, string Reason, string Details, Guid? GameId, Guid? MessageId);
+public sealed record ReportDto(string PlayerName, string Reason, string? Details, Guid? GameId, Guid? MessageId = null);
 public sealed record ConnectionNoticeDto(Guid GameId, string PlayerId, bool Connected, int SecondsToReturn);
 
 public sealed class PlayerExtras

@@ -152,7 +152,7 @@ public partial class App : Node
         _fpsClock = 0; _fpsFrames = 0;
 
         // Only measured while the window is focused and not throttled.
-        if (!DisplayServer.WindowIsFocused() || Engine.MaxFps > 0) { _calm = 0; return; }
+        if (!DisplayServer.WindowIsFocused() || Godot.Engine.MaxFps > 0) { _calm = 0; return; }
 
         double refresh = DisplayServer.ScreenGetRefreshRate();
         // The target is capped at 60: a 144 Hz screen gives 60 × 0.92 = 55.2 fps, a 50 Hz screen
@@ -195,8 +195,8 @@ public partial class App : Node
     public override void _Notification(int what)
     {
         // Out of focus — settle the game instead of burning the GPU beside it.
-        if (what == MainLoop.NotificationApplicationFocusOut) Engine.MaxFps = 20;
-        else if (what == MainLoop.NotificationApplicationFocusIn) Engine.MaxFps = 0;
+        if (what == MainLoop.NotificationApplicationFocusOut) Godot.Engine.MaxFps = 20;
+        else if (what == MainLoop.NotificationApplicationFocusIn) Godot.Engine.MaxFps = 0;
     }
 
     /// <summary>Run code on the main thread during the next _Process.</summary>

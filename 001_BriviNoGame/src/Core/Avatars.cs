@@ -30,7 +30,7 @@ public static class Avatars
     /// request until Finish.
     /// </summary>
     static readonly Dictionary<string, List<Action<Texture2D>>> Waiting = new();
-    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(12) };
+    static readonly System.Net.Http.HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(12) };
 
     /// <summary>Calls done with the circle texture, or null when there is no usable image.</summary>
     public static void Get(string url, Action<Texture2D> done)

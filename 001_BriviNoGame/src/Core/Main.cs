@@ -186,7 +186,7 @@ public partial class Main : Node
                 var seats = arg.Contains("watch")
                     ? new[] { false, false, false, false }
                     : new[] { true, false, false, false };
-                StartFour(new FourSetup(mode, seats, FourBotLevel.Classic,
+                StartFour(new FourSetup(mode, seats, FourBotLevel.Normal,
                     App.I.Settings.ThemeId, arg.Contains("clash"), new[] { "You", "Blue", "Yellow", "Green" }));
             }
             if (arg == "--screen=modes") ModesDialog.Show(_uiRoot, this);
@@ -307,8 +307,8 @@ public partial class Main : Node
             // The first click aims 0.7 units above the square, where the piece stands, so picking
             // lands on the piece. The second click aims at the bare target square.
             var lift = square == "e2" ? new Vector3(0, 0.7f, 0) : Vector3.Zero;
-            var at = World.Camera.UnprojectPosition(BoardBuilder.SquarePos(Sq.Parse(square)) + lift);
-            GD.Print($"AUTOTEST click {square} at {at} (picked {(World.PickSquare(at) is {} n ? Sq.Name(n) : "none")}) interactive={World.Interactive} animating={World.Animating}");
+            var at = World.Camera.UnprojectPosition(BoardBuilder.SquarePos(Square.Parse(square)) + lift);
+            GD.Print($"AUTOTEST click {square} at {at} (picked {(World.PickSquare(at) is {} n ? Square.Name(n) : "none")}) interactive={World.Interactive} animating={World.Animating}");
             // A press and a release are sent, because one button-down alone is not a full click.
             foreach (var down in new[] { true, false })
             {
@@ -354,7 +354,7 @@ public partial class Main : Node
             {
                 // The from-square is clicked 0.6 units up, at the piece, and the to-square at
                 // board height.
-                var at = World.Camera.UnprojectPosition(BoardBuilder.SquarePos(Sq.Parse(square)) + new Vector3(0, square == from ? 0.6f : 0, 0));
+                var at = World.Camera.UnprojectPosition(BoardBuilder.SquarePos(Square.Parse(square)) + new Vector3(0, square == from ? 0.6f : 0, 0));
                 foreach (var down in new[] { true, false })
                     Input.ParseInputEvent(new InputEventMouseButton
                     {
@@ -888,7 +888,7 @@ public partial class Main : Node
         if (cam == "four")
         {
             StartFour(new FourSetup(FourMode.FreeForAll, new[] { false, false, false, false },
-                FourBotLevel.Classic, App.I.Settings.ThemeId, false, new[] { "Red", "Blue", "Yellow", "Green" }));
+                FourBotLevel.Normal, App.I.Settings.ThemeId, false, new[] { "Red", "Blue", "Yellow", "Green" }));
         }
         else
         {
@@ -1022,7 +1022,7 @@ public partial class Main : Node
         // rush. Its completion chains to the next puzzle.
         var p = run.Next();
         var lesson = new LessonSession(new Level(
-            p.Id, p.Title, p.Hint, p.Fen, LevelKind.Title, "", SpecialGoal.None, p.MateIn), null, false)
+            p.Id, p.Title, p.Hint, p.Fen, LevelKind.Mate, "", SpecialGoal.None, p.MateIn), null, false)
         { Rush = true };
         var screen = new RushScreen(lesson, run);
         World.Camera.Mode = CameraMode.Game;
@@ -1042,7 +1042,7 @@ public partial class Main : Node
         {
             bool best = run.Score > App.I.Settings.Extras.RushBest;
             if (best) { App.I.Settings.Extras.RushBest = run.Score; App.I.SaveSettings(); }
-            Rewards.Count("rush", run.Score, dailyish: true);
+            Rewards.Count("rush", run.Score, setMax: true);
             if (run.Score > 0) Rewards.Earn(run.Score * 3);
             App.I.Sound.Play(best ? Sfx.Star : Sfx.Ding);
             Ui.Notice(_uiRoot, Lang.T("Puzzle Rush"), Lang.F("You solved {0} puzzles.", run.Score)

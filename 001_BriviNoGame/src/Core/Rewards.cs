@@ -230,7 +230,7 @@ public static class Rewards
     }
 
     /// <summary>Add coins (and optionally show a toast).</summary>
-    public static void Earn(int coins, string? toast)
+    public static void Earn(int coins, string? toast = null)
     {
         // Adds to the running total earned; this method never changes the spent total.
         X.CoinsEarned += coins;

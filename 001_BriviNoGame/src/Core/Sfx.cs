@@ -12,5 +12,5 @@ public enum Sfx
     Move, Capture, Check, Castle, GameEnd, LowTime, Click, Notify, OpponentMove,
     OpponentCapture, Pickup, Promote, Illegal, GameStart, Win, Lose, Draw, Hover,
     MatchFound, Chat, ThemeSwitch, Select, Star, Caught, Solved, Wrong, Page,
-    Swell, Reveal, Applause, Defeat
+    Swell, Reveal, Applause, Defeat, Ding
 }

@@ -97,6 +97,7 @@ public partial class SoundFx : Node
         _streams[Sfx.Solved]        = Make(1.8f,  t => Arp(t, new[] { 783.99f, 987.77f, 1174.66f, 1567.98f }, .09f) * .35f + Shimmer(t - .3f) * .12f + Bell(t - .4f, 1567.98f) * .15f);
         _streams[Sfx.Wrong]         = Make(0.4f,  t => (Mathf.Sin(t * 6.2831855f * 330) * (t < .15f ? 1 : 0) + Mathf.Sin(t * 6.2831855f * 247) * (t >= .15f ? 1 : 0)) * Mathf.Exp(-t * 6) * .25f);
         _streams[Sfx.Page]          = Make(0.30f, t => Whoosh(t, .25f, .12f));
+        _streams[Sfx.Ding]          = Make(0.8f,  t => Bell(t, 1046.5f) * .35f + Bell(t, 2093f) * .1f);
         _streams[Sfx.Swell]         = Make(4.2f,  t => Pad(t, new[] { 73.42f, 110f, 146.83f, 220f, 293.66f }, 4f) * .32f * Mathf.Min(1, (t / 3.2f)) + Whoosh(t, 4f, .06f) * Mathf.Min(1, (t / 3.5f)) + Shimmer(t - 2.4f) * .08f);
         _streams[Sfx.Reveal]        = Make(3.4f,  t => Bell(t, 587.33f) * .35f + Bell(t, 880) * .25f + Bell(t - .05f, 1174.66f) * .2f + Arp(t - .15f, new[] { 1174.66f, 1479.98f, 1760f, 2349.32f }, .08f) * .22f + Pad(t, new[] { 146.83f, 220f, 293.66f, 369.99f }, 3.2f) * .3f + Shimmer(t) * .12f);
         // Applause and defeat are built by their own routines rather than a single wave function.

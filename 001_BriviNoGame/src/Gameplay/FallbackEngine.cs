@@ -35,17 +35,17 @@ public static class FallbackEngine
     {
         // Black pieces read the tables with the rank flipped, so both colours use the same tables
         // from their own side of the board.
-        int idx = p.Color == PieceColor.White ? sq : (7 - Sq.Rank(sq)) * 8 + Sq.File(sq);
+        int idx = p.Color == PieceColor.White ? sq : (7 - Square.Rank(sq)) * 8 + Square.File(sq);
         // Gives a ring score of 3 on the four central squares down to 0 on the edge. For example,
         // file 0 and rank 0 give max(7,7)/2 = 3, so centre is 0.
-        int centre = 3 - Math.Max(Math.Abs(Sq.File(idx) * 2 - 7), Math.Abs(Sq.Rank(idx) * 2 - 7)) / 2;
+        int centre = 3 - Math.Max(Math.Abs(Square.File(idx) * 2 - 7), Math.Abs(Square.Rank(idx) * 2 - 7)) / 2;
         return p.Type switch
         {
             PieceType.Pawn => PawnPst[idx],
             PieceType.Knight => KnightPst[idx],
             PieceType.Bishop => centre * 5,
             PieceType.Queen => centre * 2,
-            PieceType.King => Sq.Rank(idx) == 0 && (Sq.File(idx) is 1 or 2 or 6) ? 20 : -centre * 5,
+            PieceType.King => Square.Rank(idx) == 0 && (Square.File(idx) is 1 or 2 or 6) ? 20 : -centre * 5,
             _ => 0,
         };
     }

@@ -127,7 +127,7 @@ public partial class FourSession : Node
 			Game.Resign(seat);
 			if (seat == Match.YourSeat) App.I.Sound.Play(Sfx.Defeat);
 			_board.ShowGame(Game);
-			while (_events < Game.Events.Count) Announce?.Invoke(Say(Game.Events[_events++].Text));
+			while (_events < Game.Events.Count) Announce?.Invoke(Say(Game.Events[_events++].Desc));
 			Mark();
 			Changed?.Invoke();
 			if (Game.IsOver) { Finish(); return; }
@@ -281,7 +281,7 @@ public partial class FourSession : Node
 			for (int p = 0; p < 4; p++)
 				if (aliveBefore[p] && !Game.Alive[p] && Setup.Human[p] && Seats == 1)
 					App.I.Sound.Play(Sfx.Defeat);
-			while (_events < Game.Events.Count) Announce?.Invoke(Say(Game.Events[_events++].Text));
+			while (_events < Game.Events.Count) Announce?.Invoke(Say(Game.Events[_events++].Desc));
 			Mark();
 			Changed?.Invoke();
 			if (Match != null)
@@ -337,7 +337,7 @@ public partial class FourSession : Node
 		// to one run.
 		if (_finished) return;
 		_finished = true;
-		var outcome = Game.Events.Count > 0 ? Say(Game.Events[^1].Text) : Lang.T("Game over");
+		var outcome = Game.Events.Count > 0 ? Say(Game.Events[^1].Desc) : Lang.T("Game over");
 		// In Teams a win is any human seat whose team equals Winner; in free-for-all the winning
 		// seat itself must be human.
 		bool youWon = Setup.Mode == FourMode.Teams
@@ -347,7 +347,7 @@ public partial class FourSession : Node
 		if (Setup.Mode == FourMode.FreeForAll)
 			outcome += "  ·  " + string.Join("  ", Enumerable.Range(0, 4)
 				.Select(p => $"{Lang.T(Setup.Names[p])} {Game.Points[p]}"));
-		App.I.Sound.Play(youWon ? Sfx.Victory : Seats == 1 ? Sfx.Defeat : Sfx.GameEnd);
+		App.I.Sound.Play(youWon ? Sfx.Win : Seats == 1 ? Sfx.Defeat : Sfx.GameEnd);
 		// Rewards need more than four moves, so a game ended in its first round gives none.
 		if (Game.Moves.Count > 4) Rewards.FourFinished(youWon);
 		Ended?.Invoke(outcome, youWon);
@@ -422,7 +422,7 @@ public partial class FourSession : Node
 		Game.Resign(seat);
 		App.I.Sound.Play(Sfx.Defeat);
 		_board.ShowGame(Game);
-		while (_events < Game.Events.Count) Announce?.Invoke(Say(Game.Events[_events++].Text));
+		while (_events < Game.Events.Count) Announce?.Invoke(Say(Game.Events[_events++].Desc));
 		_selected = null;
 		_targets = new();
 		Mark();

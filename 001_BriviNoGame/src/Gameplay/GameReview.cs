@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 namespace BriviNo.Game.Gameplay;
+using Core = BriviNo.Core; // not BriviNo.Game.Core
 
 public sealed record ReviewedMove(int Ply, Core.Rules.PieceColor Side, string San,
     double EvalBefore, double EvalAfter, string BestSan, double WinLoss, MoveClass Class)
@@ -91,7 +92,7 @@ public static class GameReview
             {
                 // The engine rebuilds position i from the start plus the first i moves rather than
                 // from pos itself.
-                var r = await engine.SearchAsync(startForSearch, uciMoves.Take(i), ms: msPerPosition, ct: ct);
+                var r = await engine.SearchAsync(startForSearch, uciMoves.Take(i), moveTimeMs: msPerPosition, ct: ct);
                 // Engine scores are for the side to move, so Black's are negated: Black to move at
                 // +50 becomes -50 for White.
                 cp[i] = Cp(r.Score) * (pos.SideToMove == Core.Rules.PieceColor.White ? 1 : -1);

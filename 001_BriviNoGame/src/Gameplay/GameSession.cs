@@ -109,7 +109,7 @@ public abstract partial class GameSession : Node
             // Castling can also be entered by clicking the king's castling square.
             if (legal.Count == 0)
                 legal = Game.LegalMoves().Where(m => m.IsCastle && m.From == from &&
-                    (m.CastleSquares().King == sq) && sq != from).ToList();
+                    (m.CastleSquares().KingTo == sq) && sq != from).ToList();
             if (legal.Count > 0)
             {
                 // The selection is cleared before the picker opens, so the next click starts
@@ -146,8 +146,8 @@ public abstract partial class GameSession : Node
             // entering castling are shown.
             World.Highlight(sq, App.I.Settings.ShowLegalMoves
                 ? Game.LegalMoves().Where(m => m.From == sq)
-                    .SelectMany<Move, (int, bool)>(m => m.IsCastle && m.CastleSquares().King != m.To && m.CastleSquares().King != sq
-                        ? new[] { (m.To, false), (m.CastleSquares().King, false) }
+                    .SelectMany<Move, (int, bool)>(m => m.IsCastle && m.CastleSquares().KingTo != m.To && m.CastleSquares().KingTo != sq
+                        ? new[] { (m.To, false), (m.CastleSquares().KingTo, false) }
                         : new[] { (m.To, m.IsCapture) }) : Array.Empty<(int, bool)>());
         }
         else
@@ -193,13 +193,13 @@ public abstract partial class GameSession : Node
         {
             Termination.Checkmate => "by checkmate",
             Termination.Resignation => "by resignation",
-            Termination.TimeExpired => "on time",
+            Termination.Timeout => "on time",
             Termination.Stalemate => "by stalemate",
             Termination.ThreefoldRepetition => "by threefold repetition",
             Termination.FiftyMoveRule => "by the 50-move rule",
             Termination.InsufficientMaterial => "by insufficient material",
-            Termination.MutualAgreement => "by agreement",
-            Termination.TimeExpiredInsufficient => "— time out, but no mating material",
+            Termination.Agreement => "by agreement",
+            Termination.TimeoutVsInsufficientMaterial => "— time out, but no mating material",
             Termination.Abandoned => "— the opponent left the game",
             Termination.Aborted => "— game aborted",
             Termination.KingOfTheHill => "— the king reached the hill",
@@ -216,7 +216,7 @@ public abstract partial class GameSession : Node
     /// </summary>
     public virtual GameResult FinalResult => Game.Result;
     /// <summary>True if the local player won, false if they lost, null for a draw or a game they weren't in.</summary>
-    public bool? LocalWon => Spectating ? null : FinalResult is GameResult.Draw or GameResult.Unfinished ? null
+    public bool? LocalWon => Spectating ? null : FinalResult is GameResult.Draw or GameResult.Ongoing ? null
         : LocalSide.HasValue && this is not LocalGameSession { Mode: LocalMode.PassAndPlay }
         ? (FinalResult == GameResult.WhiteWins) == (LocalSide.Value == PieceColor.White) : true;
 

@@ -7,7 +7,6 @@ using BriviNo.Game.Characters;
 using BriviNo.Game.UI;
 using BriviNo.Game.World.Rooms;
 using BriviNo.Game.World.Rooms.Halls;
-using BriviNo.Game.Multiplayer;
 
 namespace BriviNo.Game.Gameplay;
 

@@ -83,7 +83,7 @@ public partial class LessonSession : Node, IBoardDirector
         StarsTotal = _stars.Count;
         _mateLeft = level.N;
         // Par is computed once here, because the star list is not yet touched by play.
-        Par = level.Kind == LevelKind.StarWalk ? Academy.StarPar(level) : 0;
+        Par = level.Kind == LevelKind.Stars ? Academy.StarPar(level) : 0;
     }
 
     public void Attach(RealmsWorld world)
@@ -96,7 +96,7 @@ public partial class LessonSession : Node, IBoardDirector
         _world.Camera.FlipForBlack = Player == PieceColor.Black;
         // Pawn-War lessons name the computer side; otherwise the label is the daily puzzle, then
         // the course title, then a fixed fallback.
-        _world.SetOpponent(Level.Kind == LevelKind.Invasion
+        _world.SetOpponent(Level.Kind == LevelKind.PawnWars
             ? "Pawn General"
             : IsDaily ? "Daily Puzzle" : Course?.Title ?? "Chess University");
         // Quiet restart, so only the game-start sound plays and not the page sound as well.
@@ -192,7 +192,7 @@ public partial class LessonSession : Node, IBoardDirector
         if (_selected != null)
         {
             App.I.Sound.Play(Sfx.Illegal);
-            if (Level.Kind == LevelKind.StarWalk && Pos[_selected.Value].Type == PieceType.Knight)
+            if (Level.Kind == LevelKind.Stars && Pos[_selected.Value].Type == PieceType.Knight)
                 Say?.Invoke("Knights jump in an L shape: two squares, then one to the side.", false);
         }
         _selected = null;
@@ -215,7 +215,7 @@ public partial class LessonSession : Node, IBoardDirector
                     return;
                 }
                 break;
-            case LevelKind.RulesLab:
+            case LevelKind.Special:
                 // The check runs on the position before the move, which is needed to recognise
                 // castling, en passant or promotion.
                 if (!Academy.MatchesSpecial(Level.Special, m, before))
@@ -226,7 +226,7 @@ public partial class LessonSession : Node, IBoardDirector
                     return;
                 }
                 break;
-            case LevelKind.Checkmate:
+            case LevelKind.Mate:
             {
                 // Input stays blocked while the solver decides whether this move still forces mate
                 // within the remaining count.
@@ -261,10 +261,10 @@ public partial class LessonSession : Node, IBoardDirector
 
     private string SpecialNudge() => Level.Special switch
     {
-        Goal.KingSideCastle => "Try castling: click the king, then the square two steps to the right.",
-        Goal.QueenSideCastle => "Try castling to the left: click the king, then the square two steps to the left.",
+        Goal.CastleShort => "Try castling: click the king, then the square two steps to the right.",
+        Goal.CastleLong => "Try castling to the left: click the king, then the square two steps to the left.",
         Goal.EnPassant => "Capture the black pawn en passant: move diagonally to the square right behind it.",
-        Goal.PromotePawn => "March the pawn all the way to the last row!",
+        Goal.Promote => "March the pawn all the way to the last row!",
         _ => "Not this time — read the tip and try again."
     };
 
@@ -301,12 +301,12 @@ public partial class LessonSession : Node, IBoardDirector
     {
         switch (Level.Kind)
         {
-            case LevelKind.StarWalk:
+            case LevelKind.Stars:
                 // Landing on a guarded square fails at once, even when it holds the last star.
                 if (Academy.Caught(Pos, m.To))
                 {
                     App.I.Sound.Play(Sfx.Caught);
-                    Fail($"Caught! A black piece guards {Sq.Name(m.To)}. Try a safer path.");
+                    Fail($"Caught! A black piece guards {Square.Name(m.To)}. Try a safer path.");
                     return;
                 }
                 if (_stars.Remove(m.To))
@@ -333,16 +333,16 @@ public partial class LessonSession : Node, IBoardDirector
                 if (Academy.Captures(Pos).Count == 0)
                 { App.I.Sound.Play(Sfx.Caught); Fail("Nothing left to capture from here — the order matters. Try again!"); return; }
                 break;
-            case LevelKind.RulesLab:
+            case LevelKind.Special:
                 // A Rules-lab move reaches here only after MatchesSpecial accepted it, so one move
                 // finishes the lesson.
                 Complete();
                 break;
-            case LevelKind.Checkmate:
+            case LevelKind.Mate:
                 // Checkmate moves are followed by AfterMateMove instead, so this case has no work
                 // to do.
                 break;
-            case LevelKind.Invasion:
+            case LevelKind.PawnWars:
                 PieceColor? winner = PawnWars.Winner(Pos, m, Player);
                 if (winner is { } w) { EndWar(w); return; }
                 ComputerPawnMove();
@@ -473,10 +473,10 @@ public partial class LessonSession : Node, IBoardDirector
         Busy = true;
         _ = Task.Run<Move?>(() => lv.Kind switch
         {
-            LevelKind.StarWalk => StarHint(p, stars),
+            LevelKind.Stars => StarHint(p, stars),
             LevelKind.Banquet => Academy.BanquetSolution(p),
-            LevelKind.RulesLab => MoveGenerator.Legal(p).Cast<Move?>().FirstOrDefault(m => Academy.MatchesSpecial(lv.Special, m!.Value, p)),
-            LevelKind.Checkmate => MateSolver.FirstForcingMove(p, left),
+            LevelKind.Special => MoveGenerator.Legal(p).Cast<Move?>().FirstOrDefault(m => Academy.MatchesSpecial(lv.Special, m!.Value, p)),
+            LevelKind.Mate => MateSolver.FirstForcingMove(p, left),
             _ => PawnWars.Choose(p, 4),
         }).ContinueWith(t => App.Post(() =>
         {

@@ -110,7 +110,7 @@ public partial class LocalGameSession : GameSession
             _engine = await UciEngine.StartAsync(EnginePath());
             // Training always configures maximum strength whatever difficulty was chosen, and uses
             // half the processor count with a minimum of one thread.
-            await _engine.ConfigureAsync(_mode == LocalMode.Training ? EngineDifficulty.Maximum : _difficulty, Math.Max(1, Environment.ProcessorCount / 2), 128);
+            await _engine.ConfigureAsync(_mode == LocalMode.Training ? EngineDifficulty.Maximum : _difficulty, Math.Max(1, System.Environment.ProcessorCount / 2), 128);
             await _engine.NewGameAsync();
             _engine.Info += info => App.Post(() =>
             {
@@ -132,7 +132,7 @@ public partial class LocalGameSession : GameSession
         App.Post(MaybeEngineMove);
     }
 
-    private bool EngineToMove => _mode is LocalMode.Engine or LocalMode.Training && Game.Position.SideToMove != LocalSide;
+    private bool EngineToMove => _mode is LocalMode.VsComputer or LocalMode.Training && Game.Position.SideToMove != LocalSide;
 
     private void MaybeEngineMove()
     {
@@ -154,7 +154,7 @@ public partial class LocalGameSession : GameSession
             {
                 // The standard initial position is sent as the UCI keyword "startpos"; any other
                 // start is sent as a FEN.
-                var result = await _engine.SearchAsync(fen == "rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1" ? "startpos" : fen, moves, movetimeMs: _difficulty.MoveTimeMs);
+                var result = await _engine.SearchAsync(fen == "rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1" ? "startpos" : fen, moves, moveTimeMs: _difficulty.MoveTimeMs);
                 uci = result.BestMove;
             }
             else
@@ -220,7 +220,7 @@ public partial class LocalGameSession : GameSession
         {
             // A hint is a 900 ms Stockfish search, or a depth-3 fallback search, from the same
             // snapshot used for engine moves.
-            string uci = _engine != null ? (await _engine.SearchAsync(fen == "rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1" ? "startpos" : fen, moves, movetimeMs: 900)).BestMove : FallbackEngine.BestMove(pos, 3).ToUci();
+            string uci = _engine != null ? (await _engine.SearchAsync(fen == "rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1" ? "startpos" : fen, moves, moveTimeMs: 900)).BestMove : FallbackEngine.BestMove(pos, 3).ToUci();
             App.Post(() =>
             {
                 // The suggestion is shown only if it still parses as a move in the current

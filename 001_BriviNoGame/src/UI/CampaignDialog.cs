@@ -5,7 +5,7 @@
  * main.StartCampaign, or shows the upgrade prompt when the player's plan does not cover the realm.
  */
 using BriviNo.Game.Core;
-using BriviNo.Game.Gameplay.Modes;
+using static BriviNo.Game.Gameplay.Modes;
 using BriviNo.Shared;
 using Godot;
 
@@ -27,7 +27,7 @@ public static class CampaignDialog
         col.AddChild(Ui.Text(Lang.F("Beat each realm's boss to open the next. {0} of 17 realms conquered.", progress.Count), 15, Ui.Muted,
             false));
         VBoxContainer list = Ui.Col(6);
-        foreach (Chapter ch in Campaign.Ladder)
+        foreach (Chapter ch in Campaign)
         {
             bool done = progress.Contains(ch.Number);
             // A chapter opens once the one before it is beaten, and a beaten chapter stays open.

@@ -451,7 +451,7 @@ public partial class GameScreen : Control
     {
         // Reports focus loss only for a player, not a spectator, in an unfinished rated online
         // game while it is that player's turn.
-        if (what is NotificationApplicationFocusOut or NotificationWMWindowFocusOut
+        if (what is (int)NotificationApplicationFocusOut or (int)NotificationWMWindowFocusOut
             && _s is OnlineGameSession og && !_s.Spectating && og.Match is { Rated: true }
             && !_s.Game.IsOver && _s.Game.Position.SideToMove == _s.LocalSide)
             App.I.Client.WindowLeftAsync(og.GameId);             // fire-and-forget, best effort

@@ -98,7 +98,7 @@ public partial class LessonScreen : Control
         // Shown only in Explore levels whose FEN piece-placement field (the part before the first
         // space) holds a lowercase letter, which in FEN means a black piece, so there is something
         // to be in danger from.
-        _dangerBtn.Visible = L.Kind == LevelKind.Explore && L.Fen.Split(' ')[0].Any(char.IsLower);
+        _dangerBtn.Visible = L.Kind == LevelKind.Stars && L.Fen.Split(' ')[0].Any(char.IsLower);
         row.AddChild(_dangerBtn);
         // Looks up the "Main" node under the tree root on each click and toggles the camera's
         // FlipForBlack flag.
@@ -153,9 +153,9 @@ public partial class LessonScreen : Control
     /// </summary>
     string Goal() => _s.Level.Kind switch
     {
-        LevelKind.Explore => $"Goal: collect all {_s.StarsTotal} stars",
-        LevelKind.Capture => $"Goal: capture every black piece — every move must capture",
-        LevelKind.Avoid => "Goal: play the secret move",
+        LevelKind.Stars => $"Goal: collect all {_s.StarsTotal} stars",
+        LevelKind.Banquet => $"Goal: capture every black piece — every move must capture",
+        LevelKind.Special => "Goal: play the secret move",
         LevelKind.Mate => $"Goal: {(_s.Player == PieceColor.White ? "White" : "Black")} to move — checkmate in {_s.Level.N}",
         _ => "Goal: get a pawn to the other side first",
     };
@@ -164,10 +164,10 @@ public partial class LessonScreen : Control
     /// </summary>
     string Opening() => _s.Level.Kind switch
     {
-        LevelKind.Explore => "Click your piece, then click where it should go!",
-        LevelKind.Capture => "Bon appétit! Every move must be a capture.",
+        LevelKind.Stars => "Click your piece, then click where it should go!",
+        LevelKind.Banquet => "Bon appétit! Every move must be a capture.",
         LevelKind.Mate => "Find the checkmate!",
-        LevelKind.Race => "You play White. Push your pawns — good luck!",
+        LevelKind.PawnWars => "You play White. Push your pawns — good luck!",
         _ => "Read the tip, then make your move!",
     };
 
@@ -178,9 +178,9 @@ public partial class LessonScreen : Control
         // mistakes plus one once done, so 2 mistakes and then a solve reads "Tries 3".
         _status.Text = _s.Level.Kind switch
         {
-            LevelKind.Explore => $"★ {_s.StarsTotal - _s.StarsLeft} / {_s.StarsTotal} stars   ·   moves {_s.MovesUsed}{(_s.Par > 0 ? $"  (best: {_s.Par})" : "")}",
-            LevelKind.Capture => $"Moves {_s.MovesUsed}   ·   mistakes {_s.Mistakes}",
-            LevelKind.Race => (_s.Busy && !_s.Done) ? "The computer is thinking…" : $"Moves {_s.MovesUsed}",
+            LevelKind.Stars => $"★ {_s.StarsTotal - _s.StarsLeft} / {_s.StarsTotal} stars   ·   moves {_s.MovesUsed}{(_s.Par > 0 ? $"  (best: {_s.Par})" : "")}",
+            LevelKind.Banquet => $"Moves {_s.MovesUsed}   ·   mistakes {_s.Mistakes}",
+            LevelKind.PawnWars => (_s.Busy && !_s.Done) ? "The computer is thinking…" : $"Moves {_s.MovesUsed}",
             _ => (_s.Busy && !_s.Done) ? "Thinking…" : $"Tries {_s.Mistakes + (_s.Done ? 1 : 0)}",
         };
         _dangerBtn.Text = _s.DangerShown ? "◉ Hide danger" : "◉ Show danger";
@@ -211,7 +211,7 @@ public partial class LessonScreen : Control
         // The streak pluralises on exactly 1. Explore levels under three stars suggest beating
         // Par, and other levels ask for no mistakes or hints.
         _resultText.Text = _s.IsDaily ? $"Daily puzzle solved!  ✦ Streak: {s.DailyStreak} day{(s.DailyStreak == 1 ? "" : "s")}. Come back tomorrow for a new one." :
-            _s.Level.Kind == LevelKind.Explore && stars < 3 ? $"You used {_s.MovesUsed} moves. Can you do it in {_s.Par} for three stars?" :
+            _s.Level.Kind == LevelKind.Stars && stars < 3 ? $"You used {_s.MovesUsed} moves. Can you do it in {_s.Par} for three stars?" :
             stars < 3 ? "Solve it without mistakes or hints for three stars." : "Perfect — three stars!";
         _nextBtn.Visible = NextLevel() != null;
         _result.Visible = true; Ui.Reveal(_result, 0f);

@@ -13,6 +13,9 @@ namespace BriviNo.Game.UI;
 
 public static class QuestsDialog
 {
+    // Runs f on the value and hands the value back, to set a control up inline.
+    private static T Also<T>(this T self, Action<T> f) { f(self); return self; }
+
     public static void Show(Node parent)
     {
         var popup = new PopupPanel();

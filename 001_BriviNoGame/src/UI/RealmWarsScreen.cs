@@ -11,7 +11,7 @@ using Godot;
 namespace BriviNo.Game.UI;
 
 /// <summary>Season 5 Realm Wars — the server's realm standings, the monthly campaign.</summary>
-public static class RealmWarsScreen
+public static partial class RealmWarsScreen
 {
     public static async void Show(Node parent)
     {

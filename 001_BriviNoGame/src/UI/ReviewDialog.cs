@@ -100,7 +100,7 @@ public static class ReviewDialog
                 // bar still exists.
                 var result = await GameReview.AnalyzeAsync(path, startFen, uciMoves, p =>
                     App.Post(() => { if (GodotObject.IsInstanceValid(bar)) bar.Value = p; }),
-                    cancel: cts.Token);
+                    ct: cts.Token);
 
                 App.Post(() =>
                 {

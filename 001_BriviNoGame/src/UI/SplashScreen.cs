@@ -297,7 +297,7 @@ public partial class SplashScreen : Control
     /// Built lazily and shared by every emitter of every instance: a 32 px radial fade from opaque
     /// white at the centre through 0.55 alpha at a quarter radius to clear at the edge.
     /// </summary>
-    private static Texture2D Dot()
+    internal static Texture2D Dot()
     {
         if (_dot != null) return _dot;
         var g = new Gradient();
@@ -309,7 +309,7 @@ public partial class SplashScreen : Control
           FillFrom = new Vector2(0.5f, 0.5f), FillTo = new Vector2(1, 0.5f), Width = 32, Height = 32 };
     }
 
-    private static Gradient Ramp(Color a, Color b)
+    internal static Gradient Ramp(Color a, Color b)
     {
         var g = new Gradient();
         // Both ends are transparent, so a particle fades in to a by 10% of its life, shifts to b

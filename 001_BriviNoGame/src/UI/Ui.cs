@@ -157,9 +157,9 @@ public static class Ui
 
     /// <summary>
     /// Shared factory for every flat box here. Vertical margins are 0.7 of pad, so pad 10 gives 10
-    /// px left/right and 7 px top/bottom.
+    /// px left/right and 7 px top/bottom. A transparent border (the default) takes no width.
     /// </summary>
-    public static StyleBoxFlat Box(Color bg, Color border, int radius, int borderWidth, int pad = 10,
+    public static StyleBoxFlat Box(Color bg, Color border = default, int radius = 4, int borderWidth = 1, int pad = 10,
                                    int glow = 0, int shadow = 0)
     {
         var box = new StyleBoxFlat
@@ -173,7 +173,7 @@ public static class Ui
             ContentMarginBottom = pad * 0.7f,
         };
         box.SetCornerRadiusAll(radius);
-        box.SetBorderWidthAll(borderWidth);
+        box.SetBorderWidthAll(border.A > 0 ? borderWidth : 0);
         // Glow takes precedence over shadow: with both set, only the glow is applied. A glow is
         // the border colour at 35% alpha with no offset; a shadow is black at 45%, pushed 8 px
         // down.
@@ -191,13 +191,18 @@ public static class Ui
         return box;
     }
 
-    /// <summary>A padded, rounded card — PanelContainer sizes itself to its content.</summary>
-    public static PanelContainer Panel(int pad = 18, bool deep = false, bool animatedEdge = true)
+    /// <summary>A padded, rounded card — PanelContainer sizes itself to its content. A transient card
+    /// floats over the game with a drop shadow, a translucent one lets the scene show through, a
+    /// gold one has a full gold edge.</summary>
+    public static PanelContainer Panel(int pad = 18, bool deep = false, bool animatedEdge = true,
+                                       bool transient = false, bool translucent = false, bool gold = false)
     {
         // Border alpha is 0.3 here, not the 0.35 of the theme's PanelContainer box, because this
         // override replaces the theme box.
         var p = new PanelContainer();
-        var box = Box(deep ? GlassDeep : Glass, GoldDim with { A = 0.3f }, 18, 1, pad);
+        var fill = deep ? GlassDeep : Glass;
+        if (translucent) fill.A *= 0.6f;
+        var box = Box(fill, gold ? Gold : GoldDim with { A = 0.3f }, 18, 1, pad, shadow: transient ? 30 : 0);
         // Expand margins are zeroed so the drawn card matches the control's rect exactly.
         box.ExpandMarginTop = box.ExpandMarginBottom = box.ExpandMarginRight = box.ExpandMarginLeft = 0;
         p.AddThemeStyleboxOverride("panel", box);
@@ -206,7 +211,7 @@ public static class Ui
         {
             // The themed border that moves along the edge.
             var mat = new ShaderMaterial { Shader = BorderShader };
-            mat.SetShaderParameter("fill", deep ? GlassDeep : Glass);
+            mat.SetShaderParameter("fill", fill);
             mat.SetShaderParameter("color", Gold);
             // Each animated panel gets its own speed between 0.04 and 0.08, picked at random when
             // it is built.
@@ -273,9 +278,10 @@ public static class Ui
         return holder;
     }
 
-    public static Label Title(string text, int size, bool gold = true)
+    public static Label Title(string text, int size, bool gold = true, bool wrap = false)
     {
         var l = new Label { Text = text };
+        if (wrap) l.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         l.AddThemeFontOverride("font", TitleFont);
         l.AddThemeFontSizeOverride("font_size", size);
         // Gold treatment from the gold_text shader, each Label with its own material instance.
@@ -291,9 +297,10 @@ public static class Ui
     /// Text is shown as given and is not passed through Lang.T; only Caps translates. Without bold
     /// it keeps the theme's body font.
     /// </summary>
-    public static Label Text(string text, int size = 17, Color? color = null, bool bold = false)
+    public static Label Text(string text, int size = 17, Color? color = null, bool bold = false, bool center = false)
     {
         var l = new Label { Text = text };
+        if (center) l.HorizontalAlignment = HorizontalAlignment.Center;
         if (bold) l.AddThemeFontOverride("font", BodyBold);
         l.AddThemeFontSizeOverride("font_size", size);
         if (color is { } c) l.AddThemeColorOverride("font_color", c);
@@ -309,8 +316,14 @@ public static class Ui
         return l;
     }
 
-    public static Button Button(string text, System.Action onClick, bool primary = false, int fontSize = 17, int minWidth = 0)
+    /// <summary>Callers also name the font size `small`, the minimum width `width` or `minW`, and the
+    /// primary look `accent` or `warm`.</summary>
+    public static Button Button(string text, System.Action onClick, bool primary = false, int fontSize = 17, int minWidth = 0,
+                                int small = 0, int width = 0, int minW = 0, bool accent = false, bool warm = false)
     {
+        if (small > 0) fontSize = small;
+        minWidth = Mathf.Max(minWidth, Mathf.Max(width, minW));
+        primary |= accent || warm;
         // Height is always at least 46 px; minWidth 0 lets the button shrink to its text.
         var b = new Button { Text = text, CustomMinimumSize = new Vector2(minWidth, 46),
                              FocusMode = Control.FocusModeEnum.None, MouseDefaultCursorShape = Control.CursorShape.PointingHand };

@@ -103,7 +103,7 @@ public partial class UniversityScreen : Godot.Control
             17, solvedToday ? Ui.Good : Ui.Gold, false));
         // The puzzle is wrapped as a Mate level built from its id, FEN and mate-in count, and it
         // is raised with a null course and the daily flag set.
-        var dailyLvl = new Level(puz.Id, puz.Title, puz.Hint, puz.Fen, LevelKind.Mate, PuzzleMoves: puz.MateIn);
+        var dailyLvl = new Level(puz.Id, puz.Title, puz.Hint, puz.Fen, LevelKind.Mate, N: puz.MateIn);
         dc.AddChild(Ui.Button(solvedToday ? "Solve it again" : "►  Solve today's puzzle",
             () => StartLevel?.Invoke(dailyLvl, null, true), !solvedToday));
         dp.AddChild(dc);

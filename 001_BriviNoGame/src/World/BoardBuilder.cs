@@ -87,11 +87,11 @@ public sealed class BoardBuilder
     public const float Lift = 0.364f;
 
     /// <summary>
-    /// Centres the grid on the origin, 0.005 above the slab top: if Sq.File and Sq.Rank both give
+    /// Centres the grid on the origin, 0.005 above the slab top: if Square.File and Square.Rank both give
     /// 0, the point is (-3.5, 0.365, 3.5); both giving 7 yields (3.5, 0.365, -3.5).
     /// </summary>
     public static Vector3 SquarePos(int sq) =>
-        new(Sq.File(sq) - 3.5f, Top + 0.005f, 3.5f - Sq.Rank(sq));
+        new(Square.File(sq) - 3.5f, Top + 0.005f, 3.5f - Square.Rank(sq));
 
     /// <summary>Slot k in the tray of the side <paramref name="capturer"/>.</summary>
     public static Vector3 TraySlot(PieceColor capturer, int k)
@@ -240,7 +240,7 @@ public sealed class BoardBuilder
                     int f = Mathf.RoundToInt(o.X + 3.5f), r = Mathf.RoundToInt(3.5f - o.Z);
                     if (f is >= 0 and <= 7 && r is >= 0 and <= 7
                         && Mathf.Abs(o.X + 3.5f - f) <= 0.2f && Mathf.Abs(3.5f - o.Z - r) <= 0.2f)
-                        plates[Sq.Make(f, r)] = (m, i, player.MeanInstanceY(m, i));
+                        plates[Square.Make(f, r)] = (m, i, player.MeanInstanceY(m, i));
                 }
             // Returns how far the plate under p has moved from its mean Y, only for points within
             // 4 of the centre on X and Z and within 0.12 of the board top; other points, empty
@@ -248,7 +248,7 @@ public sealed class BoardBuilder
             // within files and ranks 0 to 7.
             Ride = (Vector3 p) =>
                 Mathf.Abs(p.X) <= 4f && Mathf.Abs(p.Z) <= 4f && Mathf.Abs(p.Y - BoardBuilder.Top) <= 0.12f
-                    ? (plates[Sq.Make(Mathf.Clamp(Mathf.RoundToInt(p.X + 3.5f), 0, 7),
+                    ? (plates[Square.Make(Mathf.Clamp(Mathf.RoundToInt(p.X + 3.5f), 0, 7),
                                       Mathf.Clamp(Mathf.RoundToInt(3.5f - p.Z), 0, 7))] is var pl
                        && pl != null && GodotObject.IsInstanceValid(pl.Value.node)
                            ? pl.Value.node.Multimesh.GetInstanceTransform(pl.Value.idx).Origin.Y - pl.Value.mean
@@ -283,9 +283,9 @@ public sealed class BoardBuilder
             var tile = new MeshInstance3D
             {
                 Mesh = plane,
-                MaterialOverride = Sq.IsLight(i) ? sqL : sqD,
+                MaterialOverride = Square.IsLight(i) ? sqL : sqD,
                 Position = SquarePos(i) - new Vector3(0, 0.001f, 0),
-                Name = Sq.Name(i),
+                Name = Square.Name(i),
             };
             Root.AddChild(tile);
         }

@@ -660,9 +660,9 @@ public static class PieceFactory
 
     /// <summary>
     /// Rotation set by CreateInner stays on the returned root, while Body holds the visuals and can
-    /// be moved on its own.
+    /// be moved on its own. Without a shadow no mesh of the piece casts one (a ghost piece).
     /// </summary>
-    public static PieceNode Create(PieceType t, PieceColor side, ThemeDef th, PieceMaterials mats, bool living = true)
+    public static PieceNode Create(PieceType t, PieceColor side, ThemeDef th, PieceMaterials mats, bool living = true, bool hasShadow = true)
     {
         // All visuals are moved under a "Body" child node.
         var node = CreateInner(t, side, th, mats, living);
@@ -675,6 +675,9 @@ public static class PieceFactory
         }
         node.AddChild(body);
         node.Body = body;
+        if (!hasShadow)
+            foreach (var g in body.FindChildren("*", "", true, false).OfType<GeometryInstance3D>())
+                g.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
         return node;
     }
 

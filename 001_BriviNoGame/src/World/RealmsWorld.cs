@@ -542,9 +542,9 @@ public partial class RealmsWorld : Node3D
                 App.I.Sound.Play(Sfx.Promote);
             if (!Silent)
                 App.I.Sound.Play(after.InCheck() ? Sfx.Check
-                    : captured != null ? (yours ? Sfx.CaptureOwn : Sfx.Capture)
+                    : captured != null ? (yours ? Sfx.OpponentCapture : Sfx.Capture)
                     : m.IsCastle ? Sfx.Castle
-                    : yours ? Sfx.MoveOwn : Sfx.Move);
+                    : yours ? Sfx.OpponentMove : Sfx.Move);
 
             // Animating stays set for 0.12 s after the landing, then done runs; a superseded move
             // skips both.
@@ -581,8 +581,8 @@ public partial class RealmsWorld : Node3D
         if (done != null) tween.TweenCallback(Callable.From(done));
     }
 
-    /// <summary>Toggle the selection ring.</summary>
-    public void Highlight(int? selected, IEnumerable<(int target, bool capture)> legal)
+    /// <summary>Toggle the selection ring; no targets clears the legal marks.</summary>
+    public void Highlight(int? selected, params IEnumerable<(int target, bool capture)> legal)
     {
         Board.ShowSelection(selected);
         Board.ShowLegal(legal);
@@ -686,7 +686,7 @@ public partial class RealmsWorld : Node3D
                 Vector3 hit = origin + dir * t;
                 int f = Mathf.RoundToInt(hit.X + 3.5f);
                 int r = Mathf.RoundToInt(3.5f - hit.Z);
-                if (Sq.OnBoard(f, r)) return Sq.Make(f, r);
+                if (Square.OnBoard(f, r)) return Square.Make(f, r);
             }
         }
         return best;

@@ -65,7 +65,7 @@ public partial class RealmsWorld : Node3D
                 // the engine's too, and a fork is exactly the kind of thing it
                 // plays - which would grade us on its own knights.
                 if (LocalSide == byColor)
-                    Rewards.Count("fork", 1, realm: false);
+                    Rewards.Count("fork", 1, setMax: false);
             }
         }
 
@@ -77,10 +77,10 @@ public partial class RealmsWorld : Node3D
     /// </summary>
     private static IEnumerable<int> KnightTargets(int sq)
     {
-        int f = Sq.File(sq), r = Sq.Rank(sq);
+        int f = Square.File(sq), r = Square.Rank(sq);
         foreach (var (df, dr) in new[] { (1, 2), (2, 1), (-1, 2), (-2, 1), (1, -2), (2, -1), (-1, -2), (-2, -1) })
         {
-            if (Sq.OnBoard(f + df, r + dr)) yield return Sq.Make(f + df, r + dr);
+            if (Square.OnBoard(f + df, r + dr)) yield return Square.Make(f + df, r + dr);
         }
     }
 
@@ -93,7 +93,7 @@ public partial class RealmsWorld : Node3D
         // between are checked, so a rook on a1 reaching a4 looks at a2 and a3. A target equal to
         // the source is rejected.
         Piece src = pos[from];
-        int f = Sq.File(from), r = Sq.Rank(from), tf = Sq.File(target), tr = Sq.Rank(target);
+        int f = Square.File(from), r = Square.Rank(from), tf = Square.File(target), tr = Square.Rank(target);
         int df = tf - f, dr = tr - r;
 
         if (src.Type == PieceType.Pawn)
@@ -111,7 +111,7 @@ public partial class RealmsWorld : Node3D
 
         int sf = Math.Sign(df), sr = Math.Sign(dr);
         for (int x = f + sf, y = r + sr; x != tf || y != tr; x += sf, y += sr)
-            if (!pos[Sq.Make(x, y)].IsEmpty) return false;
+            if (!pos[Square.Make(x, y)].IsEmpty) return false;
         return true;
     }
 

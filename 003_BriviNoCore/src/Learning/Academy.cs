@@ -206,6 +206,20 @@ public static class Academy
     public static List<Move> Captures(Position p) =>
         MoveGenerator.Legal(p).Where(m => m.IsCapture).ToList();
 
+    /// <summary>
+    /// Banquet hint: the first capture of a capture-only sequence that clears every black piece,
+    /// the turn handed back to the player after each capture as in play; null when none exists.
+    /// </summary>
+    public static Move? BanquetSolution(Position p)
+    {
+        foreach (var m in Captures(p))
+        {
+            var next = PlayerToMove(p.Play(m), p.SideToMove);
+            if (BanquetCleared(next) || BanquetSolution(next) != null) return m;
+        }
+        return null;
+    }
+
     public static bool BanquetCleared(Position p)
     {
         // Any black piece on any of the 64 squares means the banquet is not finished. White pieces

@@ -1102,7 +1102,7 @@ public sealed class LivingData
 		// Every instance of this package shares these materials, so only the first call in a
 		// process frame applies its time `t`; later calls from other instances in the same frame
 		// return here.
-		var frame = Engine.GetProcessFrames();
+		var frame = Godot.Engine.GetProcessFrames();
 		if (frame == _matFrame || MatTracks.Count == 0)
 		{
 			return;

@@ -9,9 +9,6 @@
  */
 using System.Collections.Generic;
 using Godot;
-using BriviNo.Game.Sound;
-using BriviNo.Game.Render;
-using BriviNo.Game.Support;
 
 namespace BriviNo.Game.World.Rooms.Halls;
 
