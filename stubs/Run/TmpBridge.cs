@@ -1,0 +1,1 @@
+namespace Godot.Bridge { internal static class RunTmpPlaceholder { } }
