@@ -102,15 +102,16 @@ sealed class TextScreen(SceneTree tree)
         {
             string? text = n switch
             {
-                OptionButton o => $"[{o.Text} ▾]",
+                OptionButton o => $"[{Caption(o)} ▾]",
                 BaseButton b when b is Button btn => ButtonText(btn),
                 LineEdit le => $"<{(le.Secret && le.Text.Length > 0 ? new string('•', le.Text.Length) : le.Text)}> #{++field}"
                     + (le.Text.Length == 0 && le.PlaceholderText.Length > 0 ? $" ({le.PlaceholderText})" : "")
                     + (le.Editable ? "" : " (read-only)"),
-                Label l => Clean(l.Text),
+                Label l => Clean(l.Atr(l.Text)),
                 RichTextLabel r => Clean(r.GetParsedText()),
                 TextEdit t => Clean(t.Text.Length > 0 ? t.Text : t.PlaceholderText),
-                Window w when n != tree.Root => "(window)",
+                PopupMenu pm => string.Join("\n", Gui.MenuItems(pm).Select(i => $"[{i}]")),
+                Window when n != tree.Root => "== window ==",
                 _ => null,
             };
             if (n is CanvasLayer cl && cl.GetChildCount() > 0) lines.Add((depth, $"== layer {cl.Layer} =="));
@@ -127,9 +128,13 @@ sealed class TextScreen(SceneTree tree)
         Console.WriteLine(sb.ToString());
     }
 
-    static string ButtonText(Button b)
+    /// <summary>What a button shows: its text, or for an icon-only button its tooltip.</summary>
+    static string Caption(Button b) => b.Atr(b.Text.Length > 0 ? b.Text : b.TooltipText).Replace("\r", "").Replace("\n", " / ");
+
+    static string? ButtonText(Button b)
     {
-        var s = $"[{b.Text}]";
+        if (Caption(b).Length == 0) return null;   // a decorative icon
+        var s = $"[{Caption(b)}]";
         if (b.ToggleMode) s += b.ButtonPressed ? " (on)" : " (off)";
         if (b.Disabled) s += " (disabled)";
         return s;
@@ -141,8 +146,10 @@ sealed class TextScreen(SceneTree tree)
     {
         if (text.Length == 0) { Say("click needs some text of the button"); return; }
         var reach = Reachable().Select(x => x.Node).ToList();
-        var button = reach.OfType<Button>().FirstOrDefault(b => !b.Disabled && b.Text.Contains(text, StringComparison.OrdinalIgnoreCase));
-        if (button is not null) { Gui.Click(button); Say($"clicked [{button.Text}]"); return; }
+        // A button whose whole caption is TEXT wins over one that only contains it ("Begin" vs "Beginner").
+        var button = reach.OfType<Button>().FirstOrDefault(b => !b.Disabled && Caption(b).Trim().Equals(text, StringComparison.OrdinalIgnoreCase))
+            ?? reach.OfType<Button>().FirstOrDefault(b => !b.Disabled && Caption(b).Contains(text, StringComparison.OrdinalIgnoreCase));
+        if (button is not null) { Gui.Click(button); Say($"clicked [{Caption(button)}]"); return; }
         // Links in rich text and popup-menu items are clicked the same way.
         foreach (var r in reach.OfType<RichTextLabel>())
             foreach (var (meta, shown) in Gui.Links(r))
@@ -153,8 +160,8 @@ sealed class TextScreen(SceneTree tree)
             for (int i = 0; i < items.Count; i++)
                 if (items[i].Contains(text, StringComparison.OrdinalIgnoreCase)) { Gui.ClickMenuItem(m, i); Say($"clicked item {items[i]}"); return; }
         }
-        var disabled = reach.OfType<Button>().FirstOrDefault(b => b.Text.Contains(text, StringComparison.OrdinalIgnoreCase));
-        Say(disabled is not null ? $"[{disabled.Text}] is disabled" : $"no button \"{text}\" on screen");
+        var disabled = reach.OfType<Button>().FirstOrDefault(b => Caption(b).Contains(text, StringComparison.OrdinalIgnoreCase));
+        Say(disabled is not null ? $"[{Caption(disabled)}] is disabled" : $"no button \"{text}\" on screen");
     }
 
     /// <summary>A left click on a board square: its centre projected through the current camera, as Main's autotest does.</summary>
@@ -168,14 +175,15 @@ sealed class TextScreen(SceneTree tree)
         if (camera is null) { Say("no camera"); return; }
         // Aim at the square, or higher up at the piece standing on it, as a player's eye would.
         Vector2 at = camera.UnprojectPosition(BoardBuilder.SquarePos(sq));
+        bool onIt = false;
         foreach (var lift in new[] { 0f, 0.35f, 0.7f, 1.0f })
         {
             var p = camera.UnprojectPosition(BoardBuilder.SquarePos(sq) + new Vector3(0, lift, 0));
-            if (main?.World is { } world && world.PickSquare(p) == sq) { at = p; break; }
+            if (main?.World is { } world && world.PickSquare(p) == sq) { at = p; onIt = true; break; }
         }
         foreach (var down in new[] { true, false })
             Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = down, Position = at, GlobalPosition = at });
-        Say($"clicked square {name} at {at}");
+        Say($"clicked square {name} at {at}" + (onIt ? "" : " (the board does not show it there)"));
     }
 
     static void PressKey(string name)

@@ -1,4 +1,4 @@
-// Stand-in for the Godot engine: Image (pixels held in memory as RGBA8; drawing, resizing, regions and PNG
+// Stand-in for the Godot engine: Image (pixels held in memory as RGBA8; drawing, resizing, regions, PNG and JPEG
 // writing done for real; no decoders, so loading from encoded bytes leaves the image empty) and ImageTexture
 // (holds a copy of the image it was made from).
 using System.Buffers.Binary;
@@ -207,8 +207,18 @@ public partial class Image : Resource
         return png.ToArray();
     }
 
-    /// <summary>No JPEG encoder in the stand-in.</summary>
-    public Error SaveJpg(string path, float quality = 0.75f) => Error.Unavailable;
+    /// <summary>Writes a baseline JPEG of the held pixels (alpha dropped), encoded by the Sdcb.SimdCodecs.Jpeg package.</summary>
+    public Error SaveJpg(string path, float quality = 0.75f)
+    {
+        if (IsEmpty()) return Error.InvalidData;
+        try
+        {
+            var options = new Sdcb.SimdCodecs.Jpeg.JpegEncodeOptions { Quality = Math.Clamp((int)MathF.Round(quality * 100), 1, 100) };
+            File.WriteAllBytes(ProjectSettings.GlobalizePath(path), Sdcb.SimdCodecs.Jpeg.JpegEncoder.Encode(_rgba, _width, _height, 4, options));
+            return Error.Ok;
+        }
+        catch (Exception) { return Error.FileCantWrite; }
+    }
 
     static void Chunk(Stream s, string type, byte[] data)
     {

@@ -20,6 +20,7 @@ public enum Key : long
     Up = 4194320,
     Right = 4194321,
     Down = 4194322,
+    F11 = 4194342,
     Space = 32,
 }
 

@@ -32,6 +32,18 @@ public partial class Node : GodotObject
 
     public AutoTranslateModeEnum AutoTranslateMode { get; set; }
 
+    /// <summary>Whether text this node shows is translated when drawn: Inherit follows the parent; the root translates.</summary>
+    public bool CanAutoTranslate() => AutoTranslateMode switch
+    {
+        AutoTranslateModeEnum.Always => true,
+        AutoTranslateModeEnum.Disabled => false,
+        _ => _parent?.CanAutoTranslate() ?? true,
+    };
+
+    /// <summary>The message in the current locale when this node auto-translates, else as given.</summary>
+    public string Atr(string message, StringName? context = null) =>
+        CanAutoTranslate() ? TranslationServer.Translate(message, context).ToString() : message;
+
     public StringName Name
     {
         get => _name;
@@ -128,7 +140,6 @@ public partial class Node : GodotObject
         return _tree!;
     }
     public bool IsInsideTree() => _tree is not null;
-    internal bool IsQueuedForDeletion() => _queuedForDeletion;
 
     public Viewport GetViewport()
     {
@@ -253,7 +264,7 @@ public partial class Node : GodotObject
     {
         _tree = tree;
         OnEnteredTree();
-        _EnterTree();
+        StandIn.Loop.Guard(_EnterTree);
         foreach (var c in _children.ToArray())
             if (c._tree is null && c._parent == this) c.PropagateEnterTree(tree);
     }
@@ -264,22 +275,22 @@ public partial class Node : GodotObject
             if (c._parent == this && c._tree is not null) c.PropagateReady();
         if (_readyDone || _tree is null) return;
         _readyDone = true;
-        _Ready();
+        StandIn.Loop.Guard(_Ready);
     }
 
     void PropagateExitTree()
     {
         for (var i = _children.Count - 1; i >= 0; i--)
             if (i < _children.Count && _children[i]._tree is not null) _children[i].PropagateExitTree();
-        _ExitTree();
-        TreeExiting?.Invoke();
+        StandIn.Loop.Guard(_ExitTree);
+        StandIn.Loop.Guard(() => TreeExiting?.Invoke());
     }
 
     void PropagateExited()
     {
         _tree = null;
         foreach (var c in _children.ToArray()) c.PropagateExited();
-        TreeExited?.Invoke();
+        StandIn.Loop.Guard(() => TreeExited?.Invoke());
     }
 
     internal virtual void OnEnteredTree() { }

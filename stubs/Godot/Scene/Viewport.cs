@@ -17,8 +17,8 @@ public partial class Viewport : Node
     public float Scaling3DScale { get; set; } = 1f;
     public ScreenSpaceAAEnum ScreenSpaceAA { get; set; }
 
-    internal Control? FocusOwner { get; private set; }
-    internal void SetFocus(Control c) => FocusOwner = c;
+    Control? _focus;
+    internal void SetFocus(Control c) => _focus = c;
 
     internal virtual Vector2I ViewportSize => new(1280, 720);
 
@@ -96,7 +96,6 @@ public partial class Window : Viewport
     internal virtual void OnVisibilityChanged(bool visible) { }
 
     public void Hide() => Visible = false;
-    public void Show() => Visible = true;
 
     public void MoveToCenter()
     {

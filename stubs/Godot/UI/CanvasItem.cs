@@ -14,16 +14,12 @@ public partial class CanvasItem : Node
 
     public Material? Material { get; set; }
     public Color Modulate { get; set; } = new(1, 1, 1, 1);
-    public Color SelfModulate { get; set; } = new(1, 1, 1, 1);
 
     public bool Visible
     {
         get => _visible;
         set { if (_visible != value) { _visible = value; OnVisibilityChanged(); } }
     }
-
-    public void Show() => Visible = true;
-    public void Hide() => Visible = false;
 
     internal virtual void OnVisibilityChanged() { if (_visible) RedrawQueued = true; }
 

@@ -21,10 +21,12 @@ public partial class Control : CanvasItem
     Vector2 _customMinimumSize;
     bool _fullRect;
 
+#pragma warning disable CS0067 // raised by GUI hit-testing, which this stand-in has not (no layout)
     public event Action<InputEvent>? GuiInput;
-    public event Action? MinimumSizeChanged;
     public event Action? MouseEntered;
     public event Action? MouseExited;
+#pragma warning restore CS0067
+    public event Action? MinimumSizeChanged;
     public event Action? Resized;
 
     public float AnchorBottom { get; set; }
@@ -83,7 +85,6 @@ public partial class Control : CanvasItem
     }
 
     public void GrabFocus() => GetViewport()?.SetFocus(this);
-    public bool HasFocus() => GetViewport()?.FocusOwner == this;
 
     public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false) => ApplyPreset(preset);
     public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0) => ApplyPreset(preset);

@@ -1,1 +1,0 @@
-namespace Godot.Bridge { internal static class RunTmpPlaceholder { } }
