@@ -3,6 +3,7 @@
 // `click`, `fill`, `enter`, `square` and `key` act the way a user's mouse or keyboard would.
 using System.Globalization;
 using System.Text;
+using BriviNo.Core.Four;
 using BriviNo.Core.Rules;
 using BriviNo.Game.Core;
 using BriviNo.Game.World;
@@ -13,7 +14,7 @@ namespace BriviNo.Run;
 
 sealed class TextScreen(SceneTree tree)
 {
-    const string Help = "commands: screen | click TEXT | fill N TEXT | enter N | square e2 | key Escape|Enter|Home | wait S | quit";
+    const string Help = "commands: screen | click TEXT | fill N TEXT | enter N | square e2 | key Escape|Enter|Home|F11 | wait S | quit";
 
     /// <summary>Runs one command line; returns how many seconds later commands must wait.</summary>
     public double Run(string line)
@@ -64,7 +65,8 @@ sealed class TextScreen(SceneTree tree)
             if (n is CanvasItem { Visible: false } or CanvasLayer { Visible: false }) continue;
             if (n is Window w && n != tree.Root && !w.Visible) continue;
             yield return (n, d);
-            for (int i = n.GetChildCount() - 1; i >= 0; i--) stack.Push((n.GetChild(i), d + 1));
+            // Internal children too: a dialog's own text and OK/Cancel buttons are internal, as in Godot.
+            for (int i = n.GetChildCount(true) - 1; i >= 0; i--) stack.Push((n.GetChild(i, true), d + 1));
         }
     }
 
@@ -111,6 +113,7 @@ sealed class TextScreen(SceneTree tree)
                 RichTextLabel r => Clean(r.GetParsedText()),
                 TextEdit t => Clean(t.Text.Length > 0 ? t.Text : t.PlaceholderText),
                 PopupMenu pm => string.Join("\n", Gui.MenuItems(pm).Select(i => $"[{i}]")),
+                TabContainer tc => string.Join("  ", Tabs(tc).Select((t, i) => $"[{t}]" + (i == tc.CurrentTab ? " (on)" : " (off)"))),
                 Window when n != tree.Root => "== window ==",
                 _ => null,
             };
@@ -131,6 +134,9 @@ sealed class TextScreen(SceneTree tree)
     /// <summary>What a button shows: its text, or for an icon-only button its tooltip.</summary>
     static string Caption(Button b) => b.Atr(b.Text.Length > 0 ? b.Text : b.TooltipText).Replace("\r", "").Replace("\n", " / ");
 
+    /// <summary>The titles a tab container's bar shows: its children's names.</summary>
+    static List<string> Tabs(TabContainer tc) => tc.GetChildren().OfType<Control>().Select(c => c.Name.ToString()).ToList();
+
     static string? ButtonText(Button b)
     {
         if (Caption(b).Length == 0) return null;   // a decorative icon
@@ -150,6 +156,10 @@ sealed class TextScreen(SceneTree tree)
         var button = reach.OfType<Button>().FirstOrDefault(b => !b.Disabled && Caption(b).Trim().Equals(text, StringComparison.OrdinalIgnoreCase))
             ?? reach.OfType<Button>().FirstOrDefault(b => !b.Disabled && Caption(b).Contains(text, StringComparison.OrdinalIgnoreCase));
         if (button is not null) { Gui.Click(button); Say($"clicked [{Caption(button)}]"); return; }
+        // A tab's title in a tab container's bar selects it.
+        foreach (var tc in reach.OfType<TabContainer>())
+            if (Tabs(tc).FindIndex(t => t.Contains(text, StringComparison.OrdinalIgnoreCase)) is var i and >= 0)
+            { tc.CurrentTab = i; Say($"clicked tab {Tabs(tc)[i]}"); return; }
         // Links in rich text and popup-menu items are clicked the same way.
         foreach (var r in reach.OfType<RichTextLabel>())
             foreach (var (meta, shown) in Gui.Links(r))
@@ -160,26 +170,38 @@ sealed class TextScreen(SceneTree tree)
             for (int i = 0; i < items.Count; i++)
                 if (items[i].Contains(text, StringComparison.OrdinalIgnoreCase)) { Gui.ClickMenuItem(m, i); Say($"clicked item {items[i]}"); return; }
         }
+        // Else a control that takes the mouse itself (a room card): the first whose labels show TEXT.
+        if (reach.OfType<Control>().FirstOrDefault(c => c is not BaseButton && Gui.TakesClicks(c) && reach.OfType<Label>()
+                .Any(l => IsInside(l, c) && l.Atr(l.Text).Contains(text, StringComparison.OrdinalIgnoreCase))) is { } card)
+        { Gui.ClickControl(card); Say($"clicked the card showing {text}"); return; }
         var disabled = reach.OfType<Button>().FirstOrDefault(b => Caption(b).Contains(text, StringComparison.OrdinalIgnoreCase));
         Say(disabled is not null ? $"[{Caption(disabled)}] is disabled" : $"no button \"{text}\" on screen");
     }
 
-    /// <summary>A left click on a board square: its centre projected through the current camera, as Main's autotest does.</summary>
+    /// <summary>A left click on a board square: its centre projected through the current camera, as Main's autotest does.
+    /// While the four-player board is shown, its squares are named as FourGame.Name names them (files a–n, ranks 1–14: d1 … k14, a4 … n11).</summary>
     void ClickSquare(string name)
     {
-        int sq;
-        try { sq = Square.Parse(name.Trim().ToLowerInvariant()); }
-        catch (Exception) { Say($"not a square: {name}"); return; }
-        var main = tree.Root.GetNodeOrNull<Main>("Main");
+        name = name.Trim().ToLowerInvariant();
+        var world = tree.Root.GetNodeOrNull<Main>("Main")?.World;
         var camera = tree.Root.GetCamera3D();
         if (camera is null) { Say("no camera"); return; }
+        var four = world?.Four is { } f && GodotObject.IsInstanceValid(f) ? f : null;
+        int sq;
+        try
+        {
+            sq = four is null ? Square.Parse(name) : Enumerable.Range(0, FourGame.BoardSize * FourGame.BoardSize)
+                .First(s => FourGame.Valid(FourGame.X(s), FourGame.Y(s)) && FourGame.Name(s) == name);
+        }
+        catch (Exception) { Say($"not a square: {name}"); return; }
+        var centre = four is null ? BoardBuilder.SquarePos(sq) : FourPlayerBoard.Cell(FourGame.X(sq), FourGame.Y(sq));
         // Aim at the square, or higher up at the piece standing on it, as a player's eye would.
-        Vector2 at = camera.UnprojectPosition(BoardBuilder.SquarePos(sq));
+        Vector2 at = camera.UnprojectPosition(centre);
         bool onIt = false;
         foreach (var lift in new[] { 0f, 0.35f, 0.7f, 1.0f })
         {
-            var p = camera.UnprojectPosition(BoardBuilder.SquarePos(sq) + new Vector3(0, lift, 0));
-            if (main?.World is { } world && world.PickSquare(p) == sq) { at = p; onIt = true; break; }
+            var p = camera.UnprojectPosition(centre + new Vector3(0, lift, 0));
+            if ((four is null ? world?.PickSquare(p) : four.Pick(camera, p)) == sq) { at = p; onIt = true; break; }
         }
         foreach (var down in new[] { true, false })
             Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = down, Position = at, GlobalPosition = at });

@@ -96,7 +96,14 @@ public sealed partial class RealmsHub
     partial void Disconnected(bool last)
     {
         if (!last) return;
-        lock (Store.Gate) { Store.Queue.Remove(Me); Store.FourWaiting.Remove(Me); }
+        lock (Store.Gate)
+        {
+            Store.Queue.Remove(Me); Store.FourWaiting.Remove(Me);
+            // SignalR drops the connection from its groups; the members go too, and a spectator's game hears the new count.
+            foreach (var (group, set) in Store.Members)
+                if (set.Remove(Me) && Store.Live.Values.FirstOrDefault(g => g.Group == group) is { } g && g.ColorOf(Me) is null)
+                    Store.Outbox.Add(new Push(null, group, "SpectatorCount", g.Id, Store.Spectators(g)));
+        }
         Notice(false);
     }
 

@@ -7,6 +7,8 @@ using Xunit;
 
 namespace BriviNo.Tests;
 
+// Game runs share the machine's cores: one at a time, so none of them starves on a small CI machine.
+[Collection("game runs")]
 public class RunTests
 {
     static string RepoRoot()
@@ -17,7 +19,12 @@ public class RunTests
     }
 
     /// <summary>Runs the game with ARGS, sends the commands, and returns everything it printed once it quits.</summary>
-    static async Task<string> RunGame(string commands, params string[] args)
+    internal static Task<string> RunGame(string commands, params string[] args) => RunGameIn(null, null, commands, args);
+
+    /// <summary>The same with user:// in USER (kept for the caller to read; a fresh temp folder, deleted, when null)
+    /// and the game server at SERVER (a closed loopback port when null). Named apart from RunGame, so that
+    /// RunGame("", "--a", "--b") still means the commands and two arguments.</summary>
+    internal static async Task<string> RunGameIn(string? user, string? server, string commands, params string[] args)
     {
         var root = RepoRoot();
 #if DEBUG
@@ -28,13 +35,16 @@ public class RunTests
         var dll = Path.Combine(root, "stubs", "Run", "bin", config, "net10.0", "BriviNo.Run.dll");
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
-        var server = $"--server=http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
+        var serverArg = "--server=" + (server ?? $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}");
         l.Stop();
         var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = root, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { dll, "--", server }.Concat(args)) psi.ArgumentList.Add(a);
-        var user = Directory.CreateTempSubdirectory("brivino-run-").FullName;
+        foreach (var a in new[] { dll, "--", serverArg }.Concat(args)) psi.ArgumentList.Add(a);
+        bool own = user is null;
+        user ??= Directory.CreateTempSubdirectory("brivino-run-").FullName;
         psi.Environment["BRIVINO_USER_DIR"] = user;
         psi.Environment["LC_ALL"] = psi.Environment["LANG"] = "en_US.UTF-8";
+        // The code's own website (update check, avatars) is sent to a closed port on this machine, never out.
+        psi.Environment["HTTPS_PROXY"] = "http://127.0.0.1:9"; psi.Environment["NO_PROXY"] = "127.0.0.1";
         using var p = Process.Start(psi)!;
         var output = p.StandardOutput.ReadToEndAsync();
         var errors = p.StandardError.ReadToEndAsync();
@@ -43,7 +53,7 @@ public class RunTests
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(90));
         try { await p.WaitForExitAsync(cts.Token); }
         catch (OperationCanceledException) { p.Kill(true); }
-        Directory.Delete(user, true);
+        if (own) Directory.Delete(user, true);
         return await output + await errors;
     }
 

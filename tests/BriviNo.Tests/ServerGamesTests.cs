@@ -78,6 +78,21 @@ public sealed class ServerGamesTests(ServerFixture s) : IClassFixture<ServerFixt
     }
 
     [Fact]
+    public async Task ASpectatorWhoDisconnectsIsNoLongerCounted()
+    {
+        await using var gil = await s.Dev("gil");
+        await using var hob = await s.Dev("hob");
+        var m = await Challenge(gil, "gil", hob, "hob");
+        await gil.InvokeAsync<GameStateDto>("WatchGame", m.GameId);
+        var (watcher, count) = (await s.Dev("ida"), gil.Next<Guid, int>("SpectatorCount"));
+        await watcher.InvokeAsync<GameStateDto>("WatchGame", m.GameId);
+        Assert.Equal((m.GameId, 1), await count);
+        count = gil.Next<Guid, int>("SpectatorCount");
+        await watcher.DisposeAsync();
+        Assert.Equal((m.GameId, 0), await count);
+    }
+
+    [Fact]
     public async Task MoveOutOfTurnOrIllegalIsRefused()
     {
         await using var eve = await s.Dev("eve");

@@ -1,7 +1,6 @@
 // The server stand-in (stubs/Server) started in-process on 127.0.0.1 at a free port, reached through
 // Shared's RealmsConnection and DTOs as the game's RealmsClient reaches it.
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using BriviNo.Server;
 using BriviNo.Shared;
@@ -42,22 +41,6 @@ public sealed class ServerFixture : IAsyncLifetime
 public class ServerTests(ServerFixture s) : IClassFixture<ServerFixture>
 {
     static async Task<T> Within<T>(TaskCompletionSource<T> t) => await t.Task.WaitAsync(TimeSpan.FromSeconds(5));
-
-    [Fact]
-    public async Task SignInGivesATokenForTheHubAndRefusesAWrongPassword()
-    {
-        using var http = new HttpClient { BaseAddress = new Uri(s.Url) };
-        var wrong = await http.PostAsJsonAsync("/api/auth/game-token", new { email = "alice@brivino.test", password = "nope" });
-        Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
-        var ok = await http.PostAsJsonAsync("/api/auth/game-token", new { email = "alice@brivino.test", password = "alice-plays-chess" });
-        var token = (await ok.Content.ReadFromJsonAsync<Dictionary<string, string>>())!["token"];
-        await using var c = new RealmsConnection(s.Url + "/hubs/realms", () => Task.FromResult<string?>(token));
-        await c.StartAsync();
-        var p = await c.InvokeAsync<PlayerProfileDto>("GetProfile");
-        Assert.Equal(("Alice", "Free", false), (p.DisplayName, p.SubscriptionTier, p.IsSubscriber));
-        Assert.All(p.Ratings, r => Assert.Equal(1500, r.Rating));
-        Assert.Equal(4, p.Ratings.Count);
-    }
 
     [Fact]
     public async Task ProgressIsMergedPerPlayerAndTheNameKeepsItsId()

@@ -176,8 +176,9 @@ public abstract partial class GameSession : Node
         Moved?.Invoke(played);
         RaiseChanged();
         // Finish comes after Moved and Changed, so listeners see the final move before the
-        // game-ended handling.
-        if (Game.IsOver) Finish(DescribeResult());
+        // game-ended handling. An online game is refereed by the server: its GameEnded, with the
+        // rating change, finishes it.
+        if (Game.IsOver && this is not OnlineGameSession) Finish(DescribeResult());
         return played;
     }
 

@@ -84,6 +84,8 @@ public partial class LegendReplay : Node, IBoardDirector
         _world.ShowPosition(Game.Position,
             Game.Moves.Where(m => !m.Captured.IsEmpty && m.Moved.Color == PieceColor.White).Select(m => m.Captured),
             Game.Moves.Where(m => !m.Captured.IsEmpty && m.Moved.Color == PieceColor.Black).Select(m => m.Captured));
+        // ShowPosition drops a move still animating, and its callback with it, so the step ends here.
+        _stepping = false;
     }
 
     public void TogglePlay()

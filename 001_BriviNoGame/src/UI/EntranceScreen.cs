@@ -38,6 +38,7 @@ public partial class EntranceScreen : Control
     /// </summary>
     private readonly List<Button> _swatches = new();
     private Label _status, _signedIn;
+    private Button _quests;
     /// <summary>
     /// Row holding the `who` text column, with the avatar inserted in front of it at index 0 when
     /// someone is signed in.
@@ -129,7 +130,7 @@ public partial class EntranceScreen : Control
         list.AddChild(Ui.Button("♛  Four Realms — 4-player chess  ✦ new", () => OpenFour?.Invoke(), false, 17, 0));
         list.AddChild(Ui.Row(10,
             Ui.Button("✦  More ways to play", () => OpenModes?.Invoke(), false, 17, 210),
-            Ui.Button($"◈  Quests & shop · {Rewards.Coins}", () => OpenQuests?.Invoke(), false, 17, 210)));
+            _quests = Ui.Button($"◈  Quests & shop · {Rewards.Coins}", () => OpenQuests?.Invoke(), false, 17, 210)));
         list.AddChild(Ui.Divider());
         list.AddChild(Ui.Button("♗  Chess University — learn & daily puzzle", () => OpenUniversity?.Invoke(), false, 17, 0));
         list.AddChild(Ui.Button("♔  Hall of Legends — greatest games", () => OpenLegends?.Invoke(), false, 17, 0));
@@ -167,6 +168,7 @@ public partial class EntranceScreen : Control
         AddChild(account);
         Ui.Reveal(account, 0.8f);
         app.Client.StatusChanged += OnStatus;
+        Rewards.Changed += OnCoins;
         // Called once directly so the panel shows the current state before the first status change
         // arrives.
         OnStatus(app.Client.Status);
@@ -423,7 +425,9 @@ public partial class EntranceScreen : Control
         return tex;
     }
 
-    public override void _ExitTree() => App.I.Client.StatusChanged -= OnStatus;
+    public override void _ExitTree() { App.I.Client.StatusChanged -= OnStatus; Rewards.Changed -= OnCoins; }
+
+    private void OnCoins() => _quests.Text = $"◈  Quests & shop · {Rewards.Coins}";
 
     /// <summary>
     /// Updates the status line and sign-in text on every call; the signed-in line is empty when

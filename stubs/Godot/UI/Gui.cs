@@ -26,4 +26,20 @@ public static class Gui
 
     /// <summary>Clicking menu item <paramref name="index"/>: the menu hides, then IndexPressed(index).</summary>
     public static void ClickMenuItem(PopupMenu menu, int index) => Loop.Guard(() => menu.PressItem(index));
+
+    /// <summary>Whether the control's gui_input signal has a listener (a card the game made clickable).</summary>
+    public static bool TakesClicks(Control control) => GuiInputOf(control) is not null;
+
+    /// <summary>A left click on the control: a press and a release at its centre, delivered to its gui_input as
+    /// Godot does for the control under the mouse.</summary>
+    public static void ClickControl(Control control)
+    {
+        foreach (var down in new[] { true, false })
+            Loop.Guard(() => GuiInputOf(control)?.Invoke(new InputEventMouseButton
+                { ButtonIndex = MouseButton.Left, Pressed = down, Position = control.Size / 2, GlobalPosition = control.GetGlobalRect().GetCenter() }));
+    }
+
+    // The engine raises the signal; here that is the event's own delegate (no member is added to Control).
+    static Action<InputEvent>? GuiInputOf(Control control) => (Action<InputEvent>?)typeof(Control)
+        .GetField(nameof(Control.GuiInput), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(control);
 }
