@@ -71,10 +71,8 @@ public partial class Shader : Resource
 
 public partial class ShaderMaterial : Material
 {
-    private readonly Dictionary<string, Variant> _params = new();
     public Shader? Shader { get; set; }
-    public void SetShaderParameter(StringName param, Variant value) => _params[param.ToString()] = value;
-    public Variant GetShaderParameter(StringName param) => _params.TryGetValue(param.ToString(), out var v) ? v : default;
+    public void SetShaderParameter(StringName param, Variant value) { }
 }
 
 public partial class CanvasItemMaterial : Material

@@ -62,14 +62,10 @@ public partial class SystemFont : Font
 
 public partial class Theme : Resource
 {
-    private readonly Dictionary<(string, string), Color> _colors = new();
-    private readonly Dictionary<(string, string), StyleBox> _styles = new();
     public Font? DefaultFont { get; set; }
     public int DefaultFontSize { get; set; } = -1;
-    public void SetColor(StringName name, StringName themeType, Color color) => _colors[(name.ToString(), themeType.ToString())] = color;
-    public void SetStylebox(StringName name, StringName themeType, StyleBox texture) => _styles[(name.ToString(), themeType.ToString())] = texture;
-    public Color GetColor(StringName name, StringName themeType) => _colors.TryGetValue((name.ToString(), themeType.ToString()), out var c) ? c : new Color(0, 0, 0, 0);
-    public StyleBox? GetStylebox(StringName name, StringName themeType) => _styles.TryGetValue((name.ToString(), themeType.ToString()), out var s) ? s : null;
+    public void SetColor(StringName name, StringName themeType, Color color) { }
+    public void SetStylebox(StringName name, StringName themeType, StyleBox texture) { }
 }
 
 // TextServer and its enums (AutowrapMode, OverrunBehavior, FontAntialiasing) are in UI/Text.cs.

@@ -1,17 +1,14 @@
 // Stand-in for the Godot engine: the visual 3D nodes (geometry, meshes, labels, lights, probes,
-// fog, particles, environment) and Skeleton3D. Plain holders with no renderer; Skeleton3D keeps
-// its bones so lookups and poses work.
+// fog, particles, environment) and Skeleton3D. Plain holders with no renderer.
 namespace Godot;
 
 public partial class GeometryInstance3D : VisualInstance3D
 {
     public enum ShadowCastingSetting : long { Off = 0, On = 1, DoubleSided = 2, ShadowsOnly = 3 }
-    private readonly Dictionary<string, Variant> _instanceParams = new();
     public ShadowCastingSetting CastShadow { get; set; } = ShadowCastingSetting.On;
     public float ExtraCullMargin { get; set; }
     public Material? MaterialOverride { get; set; }
-    public void SetInstanceShaderParameter(StringName name, Variant value) => _instanceParams[name.ToString()] = value;
-    public Variant GetInstanceShaderParameter(StringName name) => _instanceParams.TryGetValue(name.ToString(), out var v) ? v : default;
+    public void SetInstanceShaderParameter(StringName name, Variant value) { }
 }
 
 public partial class MeshInstance3D : GeometryInstance3D
@@ -130,65 +127,16 @@ public partial class GpuParticles3D : GeometryInstance3D
     public Aabb VisibilityAabb { get; set; } = new Aabb(new Vector3(-4, -4, -4), new Vector3(8, 8, 8));
 }
 
-/// <summary>Bones kept in lists: names, parents, rests and poses (position, rotation, scale).</summary>
+/// <summary>A skeleton comes only from an imported model, which no scene here loads: it holds no bones.</summary>
 public partial class Skeleton3D : Node3D
 {
-    private sealed class Bone
-    {
-        public string Name = "";
-        public int Parent = -1;
-        public Transform3D Rest = Transform3D.Identity;
-        public Vector3 PosePosition;
-        public Quaternion PoseRotation = Quaternion.Identity;
-        public Vector3 PoseScale = new(1, 1, 1);
-    }
-    private readonly List<Bone> _bones = new();
-
-    public int AddBone(string name) { _bones.Add(new Bone { Name = name }); return _bones.Count - 1; }
-    public int FindBone(string name) => _bones.FindIndex(b => b.Name == name);
-    public int GetBoneCount() => _bones.Count;
-
-    public void SetBoneParent(int boneIdx, int parentIdx)
-    {
-        if (Valid(boneIdx) && parentIdx != boneIdx && (parentIdx == -1 || Valid(parentIdx))) _bones[boneIdx].Parent = parentIdx;
-    }
-
-    public Transform3D GetBoneRest(int boneIdx) => Valid(boneIdx) ? _bones[boneIdx].Rest : Transform3D.Identity;
-    public void SetBoneRest(int boneIdx, Transform3D rest) { if (Valid(boneIdx)) _bones[boneIdx].Rest = rest; }
-
-    public Transform3D GetBoneGlobalRest(int boneIdx)
-    {
-        var t = Transform3D.Identity;
-        for (int b = boneIdx, guard = 0; Valid(b) && guard <= _bones.Count; b = _bones[b].Parent, guard++) t = _bones[b].Rest * t;
-        return t;
-    }
-
-    public void SetBonePoseRotation(int boneIdx, Quaternion rotation) { if (Valid(boneIdx)) _bones[boneIdx].PoseRotation = rotation; }
-
-    public Transform3D GetBonePose(int boneIdx)
-    {
-        if (!Valid(boneIdx)) return Transform3D.Identity;
-        var b = _bones[boneIdx];
-        return new Transform3D(new Basis(b.PoseRotation.Normalized()) * Basis.FromScale(b.PoseScale), b.PosePosition);
-    }
-
-    public Transform3D GetBoneGlobalPose(int boneIdx)
-    {
-        var t = Transform3D.Identity;
-        for (int b = boneIdx, guard = 0; Valid(b) && guard <= _bones.Count; b = _bones[b].Parent, guard++) t = GetBonePose(b) * t;
-        return t;
-    }
-
-    /// <summary>Every pose goes back to its bone's rest.</summary>
-    public void ResetBonePoses()
-    {
-        foreach (var b in _bones)
-        {
-            b.PosePosition = b.Rest.Origin;
-            b.PoseScale = b.Rest.Basis.Scale;
-            b.PoseRotation = b.Rest.Basis.GetRotationQuaternion();
-        }
-    }
-
-    private bool Valid(int i) => i >= 0 && i < _bones.Count;
+    public int FindBone(string name) => -1;
+    public int GetBoneCount() => 0;
+    public void SetBoneParent(int boneIdx, int parentIdx) { }
+    public Transform3D GetBoneRest(int boneIdx) => Transform3D.Identity;
+    public void SetBoneRest(int boneIdx, Transform3D rest) { }
+    public Transform3D GetBoneGlobalRest(int boneIdx) => Transform3D.Identity;
+    public void SetBonePoseRotation(int boneIdx, Quaternion rotation) { }
+    public Transform3D GetBoneGlobalPose(int boneIdx) => Transform3D.Identity;
+    public void ResetBonePoses() { }
 }
