@@ -16,6 +16,10 @@ public sealed partial class RealmsHub
         lock (Store.Gate)
         {
             if (Store.Playing.Contains(Me)) throw Fail("Finish your current game first.");
+            // The free plan's limit on rated games a day stays in force.
+            if (req.Rated && !PlanRules.IsPaid(Tier) && Store.Finished.Count(f => f.Rated
+                    && f.EndedAt.UtcDateTime.Date == DateTime.UtcNow.Date && Store.ScoreOf(f, Me) is not null) >= PlanRules.FreeRatedGamesPerDay)
+                throw Fail("Free accounts play 10 rated games a day — you've played them all today. Play a casual game, or become a Champion for unlimited rated games.");
             Store.Queue.Enqueue(new MatchTicket(Me, Store.Rating(Me, tc.Category).Rating, tc, req.Rated, DateTimeOffset.UtcNow));
             Store.QueueRealm[Me] = req.PreferredRealmId;
             return new QueueStatusDto(true, MatchmakingPool.WindowFor(TimeSpan.Zero), 0, Store.Queue.Count);

@@ -1,7 +1,11 @@
 using Xunit;
+using BriviNo.Server;
 using BriviNo.Shared;
 using BriviNo.Shared.Client;
+using BriviNo.Shared.Storage;
 using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.DependencyInjection;
+using RatingPool = BriviNo.Core.Rating.RatingCategory;
 
 namespace BriviNo.Tests;
 
@@ -90,6 +94,25 @@ public sealed class ServerGamesTests(ServerFixture s) : IClassFixture<ServerFixt
         count = gil.Next<Guid, int>("SpectatorCount");
         await watcher.DisposeAsync();
         Assert.Equal((m.GameId, 0), await count);
+    }
+
+    [Fact]
+    public async Task AFreePlayerWithTenRatedGamesTodayMayOnlyQueueCasual()
+    {
+        await using var c = await s.Dev("lee");
+        await using var o = await s.Dev("mo");
+        var lee = (await c.InvokeAsync<PlayerProfileDto>("GetProfile")).PlayerId;
+        var mo = (await o.InvokeAsync<PlayerProfileDto>("GetProfile")).PlayerId;
+        var store = s.App.Services.GetRequiredService<Store>();
+        var now = DateTimeOffset.UtcNow;
+        var change = new StoredRatingChange(lee, RatingPool.Bullet, 1500, 1500, 40, 0.5, 0.5, false);
+        for (int i = 0; i < PlanRules.FreeRatedGamesPerDay; i++)
+            store.Finish(new FinishedGame(Guid.NewGuid(), null, lee, mo, "goldleaf", "1+0", RatingPool.Bullet, true, "1/2-1/2",
+                "Agreement", "1/2-1/2", [], 0, now, now, change, change with { PlayerId = mo }, 0, 0, 0));
+        var ex = await Assert.ThrowsAsync<HubException>(() => c.InvokeAsync<QueueStatusDto>("QueueForMatch", new MatchRequestDto("1+0", true)));
+        Assert.StartsWith("Free accounts play 10 rated games a day", ex.Message);
+        Assert.True((await c.InvokeAsync<QueueStatusDto>("QueueForMatch", new MatchRequestDto("1+0", false))).Searching);
+        await c.InvokeAsync("CancelQueue");
     }
 
     [Fact]
