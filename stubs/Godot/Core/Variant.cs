@@ -46,7 +46,6 @@ public partial struct Variant
         Rect2 r => r,
         Rect2I ri => ri,
         Vector3 v3 => v3,
-        Vector3I v3i => v3i,
         Transform2D t2 => t2,
         Vector4 v4 => v4,
         Quaternion q => q,
@@ -85,7 +84,6 @@ public partial struct Variant
     public static implicit operator Variant(Rect2 from) => new(from, Type.Rect2);
     public static implicit operator Variant(Rect2I from) => new(from, Type.Rect2I);
     public static implicit operator Variant(Vector3 from) => new(from, Type.Vector3);
-    public static implicit operator Variant(Vector3I from) => new(from, Type.Vector3I);
     public static implicit operator Variant(Transform2D from) => new(from, Type.Transform2D);
     public static implicit operator Variant(Vector4 from) => new(from, Type.Vector4);
     public static implicit operator Variant(Quaternion from) => new(from, Type.Quaternion);
@@ -129,7 +127,7 @@ public partial struct Variant
     public readonly float AsSingle() => (float)AsDouble();
     public readonly Vector2 AsVector2() => _obj switch { Vector2 v => v, Vector2I v => v, _ => default };
     public readonly Vector2I AsVector2I() => _obj switch { Vector2I v => v, Vector2 v => (Vector2I)v, _ => default };
-    public readonly Vector3 AsVector3() => _obj switch { Vector3 v => v, Vector3I v => v, _ => default };
+    public readonly Vector3 AsVector3() => _obj switch { Vector3 v => v, _ => default };
     public readonly Vector4 AsVector4() => _obj is Vector4 v ? v : default;
     public readonly Quaternion AsQuaternion() => _obj switch { Quaternion q => q, Basis b => b.GetQuaternion(), _ => default };
     public readonly Basis AsBasis() => _obj switch { Basis b => b, Quaternion q => new Basis(q), _ => default };

@@ -1,4 +1,4 @@
-// Stand-in for the Godot engine: Vector3, Vector3I and Vector4 (computed for real; right-handed, -Z forward,
+// Stand-in for the Godot engine: Vector3 and Vector4 (computed for real; right-handed, -Z forward,
 // Godot-style ToString "(1, 2, 3)").
 namespace Godot;
 
@@ -62,29 +62,6 @@ public struct Vector3 : IEquatable<Vector3>
     public override readonly bool Equals(object? obj) => obj is Vector3 v && Equals(v);
     public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z);
     public override readonly string ToString() => $"({Fmt.F(X)}, {Fmt.F(Y)}, {Fmt.F(Z)})";
-}
-
-public struct Vector3I : IEquatable<Vector3I>
-{
-    public int X;
-    public int Y;
-    public int Z;
-
-    public Vector3I(int x, int y, int z) { X = x; Y = y; Z = z; }
-
-    public static Vector3I Zero => new(0, 0, 0);
-
-    public static Vector3I operator +(Vector3I a, Vector3I b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-    public static Vector3I operator -(Vector3I a, Vector3I b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static bool operator ==(Vector3I a, Vector3I b) => a.Equals(b);
-    public static bool operator !=(Vector3I a, Vector3I b) => !a.Equals(b);
-    public static implicit operator Vector3(Vector3I v) => new(v.X, v.Y, v.Z);
-    public static explicit operator Vector3I(Vector3 v) => new((int)v.X, (int)v.Y, (int)v.Z);
-
-    public readonly bool Equals(Vector3I other) => X == other.X && Y == other.Y && Z == other.Z;
-    public override readonly bool Equals(object? obj) => obj is Vector3I v && Equals(v);
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z);
-    public override readonly string ToString() => $"({X}, {Y}, {Z})";
 }
 
 public struct Vector4 : IEquatable<Vector4>
