@@ -59,7 +59,8 @@ public static class Program
             }
             if (Loop.QuitRequested) break;
 
-            now = clock.Elapsed.TotalSeconds;
+            // The frame's delta is the one taken before its commands ran, as Godot takes it before the
+            // frame's input: time the commands spend falls into the next frame.
             Loop.Frame(now - last);
             last = now;
 

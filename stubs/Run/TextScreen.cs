@@ -178,7 +178,7 @@ sealed class TextScreen(SceneTree tree)
         Say(disabled is not null ? $"[{Caption(disabled)}] is disabled" : $"no button \"{text}\" on screen");
     }
 
-    /// <summary>A left click on a board square: its centre projected through the current camera, as Main's autotest does.
+    /// <summary>A left click on a board square: a visible point of it projected through the current camera, as Main's autotest does.
     /// While the four-player board is shown, its squares are named as FourGame.Name names them (files a–n, ranks 1–14: d1 … k14, a4 … n11).</summary>
     void ClickSquare(string name)
     {
@@ -195,12 +195,15 @@ sealed class TextScreen(SceneTree tree)
         }
         catch (Exception) { Say($"not a square: {name}"); return; }
         var centre = four is null ? BoardBuilder.SquarePos(sq) : FourPlayerBoard.Cell(FourGame.X(sq), FourGame.Y(sq));
-        // Aim at the square, or higher up at the piece standing on it, as a player's eye would.
+        // Aim at the square, or higher up at the piece standing on it, as a player's eye would; else at the
+        // part of the square a piece in front leaves visible: points across it, off its centre.
         Vector2 at = camera.UnprojectPosition(centre);
         bool onIt = false;
-        foreach (var lift in new[] { 0f, 0.35f, 0.7f, 1.0f })
+        var aims = new[] { 0f, 0.35f, 0.7f, 1.0f }.Select(lift => new Vector3(0, lift, 0))
+            .Concat(from dz in new[] { 0.4f, 0.25f, -0.25f, -0.4f } from dx in new[] { 0f, -0.4f, 0.4f } select new Vector3(dx, 0, dz));
+        foreach (var aim in aims)
         {
-            var p = camera.UnprojectPosition(centre + new Vector3(0, lift, 0));
+            var p = camera.UnprojectPosition(centre + aim);
             if ((four is null ? world?.PickSquare(p) : four.Pick(camera, p)) == sq) { at = p; onIt = true; break; }
         }
         foreach (var down in new[] { true, false })
