@@ -12,7 +12,8 @@ public sealed partial class RealmsHub
         var now = DateTimeOffset.UtcNow;
         lock (Store.Gate)
         {
-            if (Store.FourOf(Me) is { Game.IsOver: false }) throw Fail("Finish your current game first.");
+            // A player whose seat is out (resigned, or turned to stone) may queue again while the others play on.
+            if (Store.FourOf(Me) is { Game.IsOver: false } g && g.Game.Alive[Array.IndexOf(g.Seats, Me)]) throw Fail("Finish your current game first.");
             Store.FourWaiting[Me] = (mode, now);
             return Store.FourStatus(mode, now);
         }

@@ -16,14 +16,21 @@ public sealed partial class RealmsHub
         lock (Store.Gate)
         {
             if (Store.Playing.Contains(Me)) throw Fail("Finish your current game first.");
-            // The free plan's limit on rated games a day stays in force.
-            if (req.Rated && !PlanRules.IsPaid(Tier) && Store.Finished.Count(f => f.Rated
-                    && f.EndedAt.UtcDateTime.Date == DateTime.UtcNow.Date && Store.ScoreOf(f, Me) is not null) >= PlanRules.FreeRatedGamesPerDay)
-                throw Fail("Free accounts play 10 rated games a day — you've played them all today. Play a casual game, or become a Champion for unlimited rated games.");
+            CheckRatedLimit(Me, req.Rated);
             Store.Queue.Enqueue(new MatchTicket(Me, Store.Rating(Me, tc.Category).Rating, tc, req.Rated, DateTimeOffset.UtcNow));
             Store.QueueRealm[Me] = req.PreferredRealmId;
             return new QueueStatusDto(true, MatchmakingPool.WindowFor(TimeSpan.Zero), 0, Store.Queue.Count);
         }
+    }
+
+    /// <summary>The free plan's limit on rated games a day stays in force on every way a rated game starts.</summary>
+    private void CheckRatedLimit(string id, bool rated)
+    {
+        if (rated && !PlanRules.IsPaid(Store.Players[id].SubscriptionTier) && Store.Finished.Count(f => f.Rated
+                && f.EndedAt.UtcDateTime.Date == DateTime.UtcNow.Date && Store.ScoreOf(f, id) is not null) >= PlanRules.FreeRatedGamesPerDay)
+            throw Fail(id == Me
+                ? "Free accounts play 10 rated games a day — you've played them all today. Play a casual game, or become a Champion for unlimited rated games."
+                : $"{Store.Name(id)} has played all of today's rated games on the free plan. Make it a casual game.");
     }
 
     public void CancelQueue() { lock (Store.Gate) Store.Queue.Remove(Me); }
@@ -60,6 +67,7 @@ public sealed partial class RealmsHub
                 if (g.Clock.Flagged) g.Game.Timeout(side);
                 g.ClockAfter.Add((int)g.Clock.Remaining(side).TotalMilliseconds);
                 g.DrawOffer = null;
+                g.MovedAt = DateTimeOffset.UtcNow;
                 ok = true;
             }
             Store.Updated(g, o);
@@ -74,7 +82,7 @@ public sealed partial class RealmsHub
     public Task OfferDraw(Guid id) => Act(id, (g, c, o) =>
     {
         if (g.DrawOffer is { } by && by != Me) g.Game.AgreeDraw();
-        else { g.DrawOffer = Me; o.Add(new Push(null, g.Group, "DrawOffered", id, Me)); }
+        else { g.DrawOffer = Me; o.AddRange(new[] { g.WhiteId, g.BlackId }.Select(p => new Push(p, null, "DrawOffered", id, Me))); }
     });
 
     public Task SendEmote(Guid id, string emote) => Act(id, (g, c, o) =>
@@ -129,6 +137,7 @@ public sealed partial class RealmsHub
         lock (Store.Gate)
         {
             var tc = TimeControl.Parse(r.TimeControl);
+            CheckRatedLimit(Me, r.Rated);
             if (r.ToDisplayName is { } name)
             {
                 to = (Store.ByName(name) ?? throw Fail("Player not found.")).PlayerId;
@@ -156,6 +165,8 @@ public sealed partial class RealmsHub
             if (ch.FromId == Me) throw Fail("You can't accept your own challenge — share the code with a friend.");
             if (ch.ToName is not null && ch.ToName != MyName) throw Fail("This challenge was sent to someone else.");
             if (Store.Playing.Contains(Me) || Store.Playing.Contains(ch.FromId)) throw Fail("One of you is already playing a game.");
+            CheckRatedLimit(Me, ch.Rated);
+            CheckRatedLimit(ch.FromId, ch.Rated);
             Store.Challenges[code] = null;
             bool fromWhite = ch.Color == "white" || ch.Color != "black" && Random.Shared.Next(2) == 0;
             Store.StartGame(fromWhite ? ch.FromId : Me, fromWhite ? Me : ch.FromId, ch.TimeControl, ch.Rated, ch.RealmId);

@@ -29,6 +29,7 @@ public sealed class LiveGame(string whiteId, string blackId, string tc, bool rat
     public readonly List<int> ClockAfter = new();                              // mover's clock after each ply
     public readonly Dictionary<string, DateTimeOffset> Away = new();           // player → lost connection at
     public readonly DateTimeOffset Started = DateTimeOffset.UtcNow;
+    public DateTimeOffset MovedAt = DateTimeOffset.UtcNow;                     // start, or the last move
     public string? DrawOffer;
     public int Peak;
     public RatingPool Pool => Clock.Control.Category;
@@ -40,6 +41,7 @@ public sealed class LiveGame(string whiteId, string blackId, string tc, bool rat
 public sealed partial class Store
 {
     public const int AbandonSeconds = 30;
+    public const int FirstMoveSeconds = 20;                                    // each side's first move, else the game is aborted
     public readonly MatchmakingPool Queue = new();
     public readonly Dictionary<string, string?> QueueRealm = new();
     public readonly Dictionary<Guid, LiveGame> Live = new();
@@ -91,27 +93,30 @@ public sealed partial class Store
         g.Clock.Stop();
         Live.Remove(g.Id);
         var game = g.Game;
-        var result = game.Result switch { GameResult.WhiteWins => "1-0", GameResult.BlackWins => "0-1", _ => "1/2-1/2" };
+        var result = game.Termination == Termination.Aborted ? "*"
+            : game.Result switch { GameResult.WhiteWins => "1-0", GameResult.BlackWins => "0-1", _ => "1/2-1/2" };
+        var rated = g.Rated && result != "*";
         var (w, b) = (Rating(g.WhiteId, g.Pool), Rating(g.BlackId, g.Pool));
         var (wu, bu, nw, nb) = FideElo.ApplyGame(w, b, result == "1-0" ? 1 : result == "0-1" ? 0 : 0.5, DateTime.UtcNow.Year);
         StoredRatingChange Change(string id, RatingUpdate u, PlayerRating n) =>
-            new(id, g.Pool, u.OldRating, g.Rated ? u.NewRating : u.OldRating, g.Rated ? u.K : 0, u.Expected, u.Score, g.Rated && n.HasReached2400);
+            new(id, g.Pool, u.OldRating, rated ? u.NewRating : u.OldRating, rated ? u.K : 0, u.Expected, u.Score, rated && n.HasReached2400);
         var (wc, bc) = (Change(g.WhiteId, wu, nw), Change(g.BlackId, bu, nb));
         var pgn = game.ToPgn(Name(g.WhiteId), Name(g.BlackId));
         var moves = game.Moves.Select((m, i) => new StoredMove(i + 1, m.Move.ToUci(), m.San, m.FenAfter, g.ClockAfter[i], 0)).ToList();
-        Finish(new FinishedGame(g.Id, null, g.WhiteId, g.BlackId, g.Realm, g.Tc, g.Pool, g.Rated, result, game.Termination.ToString(), pgn,
+        Finish(new FinishedGame(g.Id, null, g.WhiteId, g.BlackId, g.Realm, g.Tc, g.Pool, rated, result, game.Termination.ToString(), pgn,
             moves, g.Peak, g.Started, DateTimeOffset.UtcNow, wc, bc, (int)Math.Abs(w.Rating - b.Rating), 0, 0));
         RatingChangeDto Dto(StoredRatingChange c) => new(c.PlayerId, (int)Math.Round(c.Before), (int)Math.Round(c.After), c.K);
         o.Add(new Push(null, g.Group, "GameEnded", new GameEndDto(g.Id, result, game.Termination.ToString(), pgn, Dto(wc), Dto(bc))));
     }
 
-    /// <summary>Ticker step: flag fall, abandonment, and once a second the queue (pairs start games; the rest get QueueStatus).</summary>
+    /// <summary>Ticker step: flag fall, abandonment, abort without a first move, and once a second the queue (pairs start games; the rest get QueueStatus).</summary>
     public void TickGames(DateTimeOffset now, bool second, List<Push> o)
     {
         foreach (var g in Live.Values.ToList())
         {
             if (g.Clock.CheckFlag() is { } flag) g.Game.Timeout(flag);
             foreach (var (id, at) in g.Away) if (now - at > TimeSpan.FromSeconds(AbandonSeconds)) g.Game.Abandon(g.ColorOf(id)!.Value);
+            if (g.Game.Moves.Count < 2 && now - g.MovedAt > TimeSpan.FromSeconds(FirstMoveSeconds)) g.Game.Abort();
             if (g.Game.IsOver) Updated(g, o);
         }
         if (!second) return;

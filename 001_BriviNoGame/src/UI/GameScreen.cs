@@ -484,8 +484,9 @@ public partial class GameScreen : Control
             {
                 var m = og.Chat[_chatSeen++];
                 // Senders who are neither the white nor the black player are tinted muted and
-                // tagged as spectators.
-                var who = m.PlayerId == og.Match?.WhiteId || m.PlayerId == og.Match?.BlackId;
+                // tagged as spectators. A spectator's session has no Match, so it knows the players by name.
+                var who = og.Match is { } mt ? m.PlayerId == mt.WhiteId || m.PlayerId == mt.BlackId
+                    : m.DisplayName == og.WhiteName || m.DisplayName == og.BlackName;
                 // The sender's name is a link — clicking it opens the player menu there and
                 // then, so a spectator's cheat report comes with the game's evidence attached.
                 _chat.AppendText($"[url={m.DisplayName.Replace("[", "").Replace("]", "")}]" +
