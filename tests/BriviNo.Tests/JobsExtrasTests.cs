@@ -136,14 +136,13 @@ public class JobsExtrasTests(ServerFixture server) : IClassFixture<ServerFixture
     public async Task FourPreviewWritesPngsAndMakeThumbsWritesJpegs()
     {
         var previews = Directory.CreateTempSubdirectory("brivino-four-").FullName;
-        // The thumbnails go to res://Assets/Living/Thumbs, beside the art. Without the art (this checkout) the folder
-        // is made for the run and removed after it; with the art there, the run would overwrite it, so it is left out.
+        // The thumbnails go to res://Assets/Living/Thumbs, the folder the game ships. Where the art's own thumbnails
+        // are there, the run would overwrite them, so it is left out; else the pictures it writes are removed after it.
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "BriviNo.sln"))) root = root.Parent!;
-        var living = Path.Combine(root.FullName, "001_BriviNoGame", "Assets", "Living");
-        var thumbs = Path.Combine(living, "Thumbs");
-        bool art = Directory.Exists(living);
-        if (!art) Directory.CreateDirectory(thumbs);
+        var thumbs = Path.Combine(root.FullName, "001_BriviNoGame", "Assets", "Living", "Thumbs");
+        var first = Path.Combine(thumbs, "board-goldleaf.jpg");
+        bool art = File.Exists(first);
         try
         {
             var runs = await Task.WhenAll(
@@ -152,14 +151,13 @@ public class JobsExtrasTests(ServerFixture server) : IClassFixture<ServerFixture
             Assert.Contains("FOUR goldleaf-start", runs[0]);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(previews, "goldleaf-start.png"))[..4]);
             if (art) return;
-            var first = Path.Combine(thumbs, "board-goldleaf.jpg");
             Assert.Contains("thumb: " + first, runs[1]);
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(first)[..2]);
         }
         finally
         {
             Directory.Delete(previews, true);
-            if (!art) Directory.Delete(living, true);
+            if (!art) foreach (var f in Directory.GetFiles(thumbs, "*.jpg")) File.Delete(f);
         }
     }
 }

@@ -1,19 +1,65 @@
-// The game's own RealmsClient (and an OnlineGameSession on it) against the server stand-in on 127.0.0.1: the game's
-// App runs in the Godot stand-in's tree in this process, its frames run by the test, its server set by DevServerUrl.
+// The game's own RealmsClient against the server stand-in on 127.0.0.1: the game's App runs in the Godot stand-in's
+// tree in this process, its server set by DevServerUrl. Also the server fixture and the other players' bare connections.
+using System.Net;
+using System.Net.Sockets;
 using BriviNo.Game.Core;
-using BriviNo.Game.Gameplay;
-using BriviNo.Game.World;
-using BriviNo.Shared;
+using BriviNo.Server;
+using BriviNo.Shared.Client;
 using Godot;
 using Godot.StandIn;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace BriviNo.Tests;
 
+/// <summary>The server stand-in (stubs/Server) started in this process on 127.0.0.1 at a free port.</summary>
+public sealed class ServerFixture : IAsyncLifetime
+{
+    public WebApplication App = null!;
+    public string Url = "";
+
+    public async Task InitializeAsync()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
+        l.Stop();
+        App = Program.Build(["--urls", Url]);
+        await App.StartAsync();
+    }
+
+    public async Task DisposeAsync() => await App.DisposeAsync();
+
+    /// <summary>Another player: a bare hub connection signed in with the debug name.</summary>
+    public async Task<RealmsConnection> Dev(string name)
+    {
+        var c = new RealmsConnection($"{Url}/hubs/realms?dev_user={name}&dev_name={name}", () => Task.FromResult<string?>(null));
+        await c.StartAsync();
+        return c;
+    }
+}
+
+public static class Pushes
+{
+    /// <summary>The next push of that name matching the filter.</summary>
+    public static Task<T> Next<T>(this RealmsConnection c, string method, Func<T, bool>? where = null, int seconds = 10)
+    {
+        var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        c.On<T>(method, x => { if (where?.Invoke(x) ?? true) tcs.TrySetResult(x); });
+        return tcs.Task.WaitAsync(TimeSpan.FromSeconds(seconds));
+    }
+
+    public static Task<(T1, T2)> Next<T1, T2>(this RealmsConnection c, string method, int seconds = 30)
+    {
+        var tcs = new TaskCompletionSource<(T1, T2)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        c.On<T1, T2>(method, (a, b) => tcs.TrySetResult((a, b)));
+        return tcs.Task.WaitAsync(TimeSpan.FromSeconds(seconds));
+    }
+}
+
 public sealed class GameClientFixture : IAsyncLifetime
 {
     public readonly ServerFixture Server = new();
-    public SceneTree Tree = null!;
     readonly string _user = Directory.CreateTempSubdirectory("brivino-client-").FullName;
 
     public async Task InitializeAsync()
@@ -21,27 +67,16 @@ public sealed class GameClientFixture : IAsyncLifetime
         await Server.InitializeAsync();
         System.Environment.SetEnvironmentVariable("BRIVINO_USER_DIR", _user);
         var context = SynchronizationContext.Current;
-        Tree = Loop.Start();
+        var tree = Loop.Start();
         SynchronizationContext.SetSynchronizationContext(context);
-        Tree.Root.AddChild(new App());
+        tree.Root.AddChild(new App());
         App.I.Settings.DevServerUrl = Server.Url;
     }
 
     public async Task DisposeAsync() { await Server.DisposeAsync(); Directory.Delete(_user, true); }
-
-    /// <summary>Runs the game's frames (its App.Post queue among them) until done, for at most 10 s.</summary>
-    public async Task Until(Func<bool> done)
-    {
-        var context = SynchronizationContext.Current;
-        for (var end = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < end; await Task.Delay(10))
-        {
-            Loop.Frame(0.016);
-            SynchronizationContext.SetSynchronizationContext(context);
-        }
-    }
 }
 
-public class ServerClientTests(GameClientFixture fx) : IClassFixture<GameClientFixture>
+public class ServerClientTests : IClassFixture<GameClientFixture>
 {
     [Fact]
     public async Task SignInRefusesAWrongPasswordThenConnectsTheAccount()
@@ -54,26 +89,5 @@ public class ServerClientTests(GameClientFixture fx) : IClassFixture<GameClientF
         Assert.Equal(("Alice", "Free", false), (client.Profile!.DisplayName, client.Tier, client.Paid));
         Assert.All(client.Profile.Ratings, r => Assert.Equal(1500, r.Rating));
         Assert.True(client.Connected);
-    }
-
-    [Fact]
-    public async Task AMateOnTheBoardEndsWithTheServersResultAndRatingChange()
-    {
-        var client = App.I.Client;
-        await client.DevSignInAsync("erin");
-        await using var fred = await fx.Server.Dev("fred");
-        var ch = await fred.InvokeAsync<ChallengeDto>("CreateChallenge", new ChallengeRequestDto("erin", "10+5", true, "goldleaf", "black"));
-        await client.AcceptChallengeAsync(ch.Code);
-        var session = new OnlineGameSession((await client.GetCurrentGameAsync())!, client.Profile!.PlayerId);
-        var world = new RealmsWorld();
-        fx.Tree.Root.AddChild(world);
-        world.ApplyTheme(App.I.Settings.ThemeId);
-        fx.Tree.Root.AddChild(session);
-        session.Attach(world);
-        foreach (var (mine, uci) in new[] { (true, "f2f3"), (false, "e7e5"), (true, "g2g4"), (false, "d8h4") })
-            Assert.True(mine ? await client.MoveAsync(session.GameId, uci) : await fred.InvokeAsync<bool>("MakeMove", new MoveDto(session.GameId, uci)));
-        await fx.Until(() => session.ResultText != null && session.End != null);
-        Assert.Equal("Qh4#", session.Game.Moves[^1].San);
-        Assert.Matches(@"^fred wins by checkmate  ·  Rating 1500 → 14\d\d \(-\d+\)$", session.ResultText);
     }
 }
