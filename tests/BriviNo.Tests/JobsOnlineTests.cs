@@ -110,7 +110,7 @@ public class JobsOnlineTests(ServerFixture server) : IClassFixture<ServerFixture
         }));
         var text = await Play("wes", "click Play Online\nwait 2\nclick Walnut Library\nwait 2\nclick Watch\nwait 3\nscreen\n"
             + "click Spectators\nfill 1 go uma\nenter 1\nwait 1\nscreen\n");
-        var watching = text[text.LastIndexOf("--- screen ---", StringComparison.Ordinal)..];
+        var watching = JobsPlayTests.Screens(text)[^1];
         Assert.Contains("1.  e4    e5", text);
         Assert.Contains("◉ 1 watching", watching);
         Assert.Contains("uma  thanks for watching", watching);
@@ -135,7 +135,7 @@ public class JobsOnlineTests(ServerFixture server) : IClassFixture<ServerFixture
         var shown = await text;
         Assert.Contains("Private games with an invite code", shown);
         Assert.Contains("xan (1500) challenges you", shown);
-        Assert.Contains("xan vs yara", shown[shown.LastIndexOf("--- screen ---", StringComparison.Ordinal)..]);
+        Assert.Contains("xan vs yara", JobsPlayTests.Screens(shown)[^1]);
     }
 
     [Fact]
@@ -147,7 +147,7 @@ public class JobsOnlineTests(ServerFixture server) : IClassFixture<ServerFixture
         Assert.Contains("[Blitz / 1520?", text);
         Assert.Contains("♔ vs abe", text);
         Assert.Contains("1520  (+20)", text);
-        Assert.Contains("zed vs abe", text[text.LastIndexOf("--- screen ---", StringComparison.Ordinal)..]);
+        Assert.Contains("zed vs abe", JobsPlayTests.Screens(text)[^1]);
     }
 
     [Fact]
@@ -162,7 +162,7 @@ public class JobsOnlineTests(ServerFixture server) : IClassFixture<ServerFixture
         Assert.Contains("Added to your friends.", text);
         Assert.Contains("Blocked: you won't see their messages or challenges.", text);
         Assert.Contains("Thank you. A moderator will look at it.", text);
-        var friends = text[text.LastIndexOf("--- screen ---", StringComparison.Ordinal)..];
+        var friends = JobsPlayTests.Screens(text)[^1];
         Assert.Contains("cid  (1500)", friends);
         Assert.Contains("[Unblock]", friends);
         lock (Store.Gate) Assert.Contains(Store.Reports, r => r.Report.Reason == "cheating" && r.Report.PlayerName == "cid");
@@ -188,7 +188,7 @@ public class JobsOnlineTests(ServerFixture server) : IClassFixture<ServerFixture
         Assert.Contains("FOUR REALMS · FREE-FOR-ALL", text);
         Assert.Contains("[R] ♟ g2–g4", text);
         Assert.Contains("Red resigns", text);
-        Assert.Contains("Searching… 1 waiting", text[text.LastIndexOf("--- screen ---", StringComparison.Ordinal)..]);
+        Assert.Contains("Searching… 1 waiting", JobsPlayTests.Screens(text)[^1]);
     }
 
     [Fact]
@@ -204,7 +204,7 @@ public class JobsOnlineTests(ServerFixture server) : IClassFixture<ServerFixture
         Assert.Equal(("*", "Aborted"), ((await ended).Result, (await ended).Termination));
         var shown = await text;
         Assert.Contains("Game aborted — a first move wasn't played in time. No rating change.", shown);
-        Assert.Contains("Searching 10+5", shown[shown.LastIndexOf("--- screen ---", StringComparison.Ordinal)..]);
+        Assert.Contains("Searching 10+5", JobsPlayTests.Screens(shown)[^1]);
         Assert.All((await gil.InvokeAsync<PlayerProfileDto>("GetProfile")).Ratings, r => Assert.Equal((1500, 0), (r.Rating, r.GamesPlayed)));
     }
 
@@ -221,7 +221,7 @@ public class JobsOnlineTests(ServerFixture server) : IClassFixture<ServerFixture
         var shown = await text;
         var limit = "Free accounts play 10 rated games a day — you've played them all today.";
         Assert.Contains(limit, shown[..shown.IndexOf("> clicked [Decline]", StringComparison.Ordinal)]);
-        Assert.Contains(limit, shown[shown.LastIndexOf("--- screen ---", StringComparison.Ordinal)..]);
+        Assert.Contains(limit, JobsPlayTests.Screens(shown)[^1]);
         lock (Store.Gate) Assert.DoesNotContain(Store.DevPlayer("ivo"), Store.Playing);
     }
 }

@@ -13,7 +13,7 @@ namespace BriviNo.Tests;
 public class JobsPlayTests
 {
     /// <summary>The `screen` dumps in the order they were printed.</summary>
-    static string[] Screens(string text) =>
+    internal static string[] Screens(string text) =>
         text.Split("--- screen ---").Skip(1).Select(s => s.Split("--- end ---")[0]).ToArray();
 
     static void NoErrors(string text) => Assert.DoesNotContain("Exception", text);
