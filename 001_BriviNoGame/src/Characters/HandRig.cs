@@ -459,7 +459,7 @@ public partial class HandRig : Node3D
             h.P = h.Pt = h.Rest; h.V = Vector3.Zero;
             h.Root.Position = h.Rest;
             h.OnLanded = null;
-            h.CurlTarget = 0f;
+            h.From = Pose.Mix(h.From, h.To, Math.Clamp(h.Curl, 0f, 1.05f)); h.To = Open; h.Curl = 0f; h.Cv = 0f; h.CurlTarget = 1f;
         }
     }
 
