@@ -144,6 +144,7 @@ public partial class App : Node
 
     private void KeepSmooth(double delta)
     {
+        if (!DisplayServer.WindowIsFocused() || Godot.Engine.MaxFps > 0) { _fpsClock = 0; _fpsFrames = 0; _calm = 0; return; }
         _fpsClock += delta; _fpsFrames++;
         // Frames are counted until at least a second has passed, so each decision uses an average
         // over roughly one second.
