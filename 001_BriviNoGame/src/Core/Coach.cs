@@ -61,7 +61,9 @@ public static class Coach
         // Best moves are ranked by evaluation gain from the reviewed side's view: for White,
         // before 0.5 and after 2.0 scores 1.5, and for Black the signs flip.
         if (best2 is not null)
-            lines.Add(Lang.F("Your best moment was move {0}, {1}.", (best2.Ply + 1) / 2, Speak(best2.San)));
+            lines.Add(you is null
+                ? Lang.F("{0}'s best moment was move {1}, {2}.", who, (best2.Ply + 1) / 2, Speak(best2.San))
+                : Lang.F("Your best moment was move {0}, {1}.", (best2.Ply + 1) / 2, Speak(best2.San)));
 
         var blunders = mine.Count(m => m.Class == MoveClass.Blunder);
         // The advice gets firmer with the count: zero gets praise, one gets a tip about captures,

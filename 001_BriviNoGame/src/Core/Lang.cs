@@ -815,6 +815,7 @@ public static class Lang
         ["The turning point was move {0}, {1}."] = ("Le moment décisif a été le coup {0}, {1}.", "El momento decisivo fue la jugada {0}, {1}."),
         ["{0} was stronger."] = ("{0} était plus fort.", "{0} era más fuerte."),
         ["Your best moment was move {0}, {1}."] = ("Votre meilleur moment a été le coup {0}, {1}.", "Tu mejor momento fue la jugada {0}, {1}."),
+        ["{0}'s best moment was move {1}, {2}."] = ("Le meilleur moment de {0} a été le coup {1}, {2}.", "El mejor momento de {0} fue la jugada {1}, {2}."),
         ["No blunders at all — well played."] = ("Aucune gaffe — bien joué.", "Ningún error grave — bien jugado."),
         ["Only one blunder. Check every capture your opponent can make before you move."] =
             ("Une seule gaffe. Vérifiez chaque prise possible de votre adversaire avant de jouer.",
