@@ -541,7 +541,7 @@ public static class Lang
         ["Mode"] = ("Mode", "Modo"), ["Free-for-all"] = ("Chacun pour soi", "Todos contra todos"), ["2 v 2 Teams"] = ("Équipes 2 c. 2", "Equipos 2 c. 2"),
         ["Players"] = ("Joueurs", "Jugadores"), ["You vs 3 computers"] = ("Vous contre 3 ordinateurs", "Tú contra 3 ordenadores"),
         ["2 at this PC"] = ("2 sur ce PC", "2 en este PC"), ["4 at this PC"] = ("4 sur ce PC", "4 en este PC"), ["Computer"] = ("Ordinateur", "Ordenador"),
-        ["Easy"] = ("Facile", "Fácil"), ["Hard"] = ("Difícil", "Difícil"), ["Collection"] = ("Collection", "Colección"), ["Start the game"] = ("Commencer la partie", "Empezar la partida"),
+        ["Easy"] = ("Facile", "Fácil"), ["Hard"] = ("Difficile", "Difícil"), ["Collection"] = ("Collection", "Colección"), ["Start the game"] = ("Commencer la partie", "Empezar la partida"),
         ["✦ Realm Clash"] = ("✦ Choc des royaumes", "✦ Choque de reinos"),
         ["Realm Clash: each player's side of the board in their own collection — Molten Forge, Deep Ocean, Gold Leaf and Digital Rain."] =
             ("Choc des royaumes : le côté de chaque joueur dans sa propre collection — Forge en fusion, Océan profond, Feuille d'or et Pluie numérique.",
