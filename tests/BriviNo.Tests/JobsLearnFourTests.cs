@@ -110,6 +110,8 @@ public class JobsLearnFourTests
             "--screen=foursetup");
         var (f, _) = await ffa;
         Assert.Contains("[You vs 3 computers] (on)", f);
+        // The setup opens alone: no game has started behind it.
+        Assert.DoesNotContain("FOUR REALMS", JobsPlayTests.Screens(f)[0]);
         Assert.Contains("FOUR REALMS · FREE-FOR-ALL", f);
         Assert.Contains("[R] ♟ g2–g4", f);
         Assert.Contains("[G] ", f);           // the three computers answered

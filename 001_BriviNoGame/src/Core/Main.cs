@@ -180,7 +180,7 @@ public partial class Main : Node
             // A name containing "teams" picks team mode, and "clash" turns on the clash flag.
             // "watch" marks no seat true, so all four are bots; otherwise only the first seat is
             // marked. Example: "--screen=four-teams-watch" gives teams with four bots.
-            if (arg.StartsWith("--screen=four"))
+            if (arg.StartsWith("--screen=four") && arg != "--screen=foursetup")
             {
                 var mode = arg.Contains("teams") ? FourMode.Teams : FourMode.FreeForAll;
                 var seats = arg.Contains("watch")
