@@ -182,7 +182,9 @@ public sealed class RealmsClient : IAsyncDisposable
         // new one.
         if (_conn is not null)
         {
-            await _conn.DisposeAsync();
+            var old = _conn;
+            _conn = null;
+            await old.DisposeAsync();
         }
         var url = Endpoints.Server.TrimEnd('/') + "/hubs/realms";
         // The dev query is added only when there is no token, and the same name serves as both
@@ -202,14 +204,24 @@ public sealed class RealmsClient : IAsyncDisposable
             if (s == "reconnected")
             {
                 Reconnected?.Invoke();
-                _ = RefreshProfileAsync();
+                _ = RefreshProfileAsync().ContinueWith(
+                    t => GD.PushWarning("Profile refresh: " + t.Exception?.GetBaseException().Message),
+                    TaskContinuationOptions.OnlyOnFaulted);
             }
         });
         // Handlers are registered before the connection starts, so pushes that arrive as soon as
         // it is up already have a handler.
         Wire(conn);
         SetStatus("connecting");
-        await conn.StartAsync();
+        try
+        {
+            await conn.StartAsync();
+        }
+        catch
+        {
+            await conn.DisposeAsync();
+            throw;
+        }
         _conn = conn;
         SetStatus("connected");
         // Profile is assigned on the continuation thread; only the ProfileChanged notification is
