@@ -117,8 +117,10 @@ public partial class SoundFx : Node
         // shared.
         if (!_override.ContainsKey(Sfx.GameEnd))
             if (_override.GetValueOrDefault(Sfx.Draw) is AudioStream draw) _override[Sfx.GameEnd] = draw;
-        _override[Sfx.Applause] = LoadAny("res://Assets/Audio/applause");
-        _override[Sfx.Defeat] = _override[Sfx.Lose] = LoadAny("res://Assets/Audio/defeat");
+        _override[Sfx.Applause] = LoadAny("res://Assets/Audio/applause") ?? _override.GetValueOrDefault(Sfx.Applause);
+        var defeat = LoadAny("res://Assets/Audio/defeat");
+        _override[Sfx.Defeat] = defeat ?? _override.GetValueOrDefault(Sfx.Defeat);
+        _override[Sfx.Lose] = defeat ?? _override.GetValueOrDefault(Sfx.Lose);
         // Ten players let up to ten effects overlap; the eleventh call reuses the oldest player
         // and cuts its sound off.
         for (int i = 0; i < 10; i++) { var p = new AudioStreamPlayer(); AddChild(p); _players.Add(p); }
