@@ -108,6 +108,8 @@ public class JobsLearnFourTests
         var teams = Run("wait 1.5\nclick 2 v 2 Teams\nclick Start the game\nwait 1.5\nsquare h2\nsquare h3\nwait 6\n"
             + "click Resign\nwait 0.3\nclick Resign\nwait 1.5\nscreen\nclick Play again\nwait 1\nscreen\nquit\n",
             "--screen=foursetup");
+        var two = Run("wait 1.5\nclick 2 at this PC\nclick Start the game\nwait 1.5\nsquare g2\nsquare g4\nwait 0.2\n"
+            + "click Resign\nwait 0.1\nclick Resign\nwait 3\nscreen\nquit\n", "--screen=foursetup");
         var (f, _) = await ffa;
         Assert.Contains("[You vs 3 computers] (on)", f);
         // The setup opens alone: no game has started behind it.
@@ -123,5 +125,9 @@ public class JobsLearnFourTests
         Assert.Contains("FOUR REALMS · 2 V 2 TEAMS", again);
         Assert.Contains("Your move", again);
         Assert.DoesNotContain("[R] ♟", again);   // a fresh game
+        // With two players at this PC, Resign on a computer's turn resigns no one, and the computer plays on.
+        var (w, _) = await two;
+        Assert.DoesNotContain("Blue resigns", w);
+        Assert.Contains("[B] ♟", w);
     }
 }

@@ -417,7 +417,7 @@ public partial class FourSession : Node
 		// With several players at one screen it's whoever is to play; otherwise the
 		// only seat you hold.
 		int seat = Seats == 1 ? Array.IndexOf(Setup.Human, true) : Game.Turn;
-		if (!Game.Alive[seat] || Game.IsOver) return;
+		if (!Game.Alive[seat] || Game.IsOver || (Seats > 1 && !Setup.Human[seat])) return;
 		bool wasYou = Game.Turn == seat;
 		Game.Resign(seat);
 		App.I.Sound.Play(Sfx.Defeat);
