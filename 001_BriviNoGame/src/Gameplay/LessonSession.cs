@@ -45,6 +45,7 @@ public partial class LessonSession : Node, IBoardDirector
     /// Kept unchanged so that Restart can return to it.
     /// </summary>
     private readonly Position _start;
+    private int _epoch;
 
     public Level Level { get; }
     public Course? Course { get; }
@@ -129,6 +130,7 @@ public partial class LessonSession : Node, IBoardDirector
     {
         Pos = _start;
         MovesUsed = 0;
+        _epoch++;
         Done = false;
         Busy = false;
         _selected = null;
@@ -232,13 +234,15 @@ public partial class LessonSession : Node, IBoardDirector
                 // within the remaining count.
                 Busy = true;
                 int left = _mateLeft;
+                int epoch = _epoch;
                 // `left` is a snapshot, so the worker thread never reads _mateLeft; App.Post
                 // brings the result back onto the main thread before any state changes.
                 _ = Task.Run(() => MateSolver.Forces(before, m, left)).ContinueWith(t =>
                     App.Post(() =>
                     {
+                        if (epoch != _epoch) return;
                         Busy = false;
-                        // A result that arrives after the lesson has ended is dropped.
+                        // A result that arrives after the lesson has ended or restarted is dropped.
                         if (Done) return;
                         if (!t.Result)
                         {
@@ -359,9 +363,11 @@ public partial class LessonSession : Node, IBoardDirector
         Busy = true;
         var p = Pos;
         int left = _mateLeft;
+        int epoch = _epoch;
         _ = Task.Run(() => MateSolver.BestDefence(p, left)).ContinueWith(t =>
             App.Post(() =>
             {
+                if (epoch != _epoch) return;
                 Busy = false;
                 // When the solver returns no defence, no reply is played and only Busy is cleared.
                 if (t.Result is { } d)
@@ -376,6 +382,7 @@ public partial class LessonSession : Node, IBoardDirector
     {
         Busy = true;
         var p = Pos;
+        int epoch = _epoch;
         // The search depth is at least 1, even when the level's N is 0.
         int depth = Math.Max(1, Level.N);
         _ = Task.Run(() =>
@@ -386,6 +393,7 @@ public partial class LessonSession : Node, IBoardDirector
         }).ContinueWith(t =>
             App.Post(() =>
             {
+                if (epoch != _epoch) return;
                 Busy = false;
                 if (Done) return;
                 Move m = t.Result;
@@ -470,6 +478,7 @@ public partial class LessonSession : Node, IBoardDirector
         // change.
         var stars = _stars.ToList();
         int left = _mateLeft;
+        int epoch = _epoch;
         Busy = true;
         _ = Task.Run<Move?>(() => lv.Kind switch
         {
@@ -480,6 +489,7 @@ public partial class LessonSession : Node, IBoardDirector
             _ => PawnWars.Choose(p, 4),
         }).ContinueWith(t => App.Post(() =>
         {
+            if (epoch != _epoch) return;
             Busy = false;
             if (t.Result is not { } m) { Say?.Invoke("Hmm, no hint from here — try Restart.", false); return; }
             _world!.Pulse(m.From);
