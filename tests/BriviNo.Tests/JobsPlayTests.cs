@@ -26,7 +26,7 @@ public class JobsPlayTests
             "wait 1.5\nclick Close\nclick Play the Computer\nwait 0.3\nclick Expert\nwait 0.3\nscreen\nclick Close\n" +
             "click Black\nclick Beginner\nclick 3+2\nclick Begin\n" +
             "wait 3\nscreen\nsquare e7\nsquare e5\nwait 3\nscreen\nclick Take back\nwait 1\nscreen\nclick Copy PGN\n" +
-            "click Resign\nwait 0.3\nscreen\nclick Resign\nwait 1\nscreen\nquit\n",
+            "click Take back\nwait 3\nscreen\nclick Resign\nwait 0.3\nscreen\nclick Resign\nwait 1\nscreen\nquit\n",
             "--screen=modes");
         var s = Screens(text);
         var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(user, "settings.json")))!;
@@ -45,9 +45,11 @@ public class JobsPlayTests
         Assert.DoesNotContain("e5", s[2]);
         Assert.Matches(@"1\.  \S+\n", s[2]);
         Assert.Contains("> clicked [Copy PGN]", text);
-        Assert.Contains("Resign this game?", s[3]);
-        Assert.Contains("Stockfish · Beginner (1350) wins by resignation", s[4]);
-        Assert.Contains("[Play again]", s[4]);
+        // Taking back the engine's lone opening move hands the move back to the engine, which plays again.
+        Assert.Matches(@"1\.  \S+\n", s[3]);
+        Assert.Contains("Resign this game?", s[4]);
+        Assert.Contains("Stockfish · Beginner (1350) wins by resignation", s[5]);
+        Assert.Contains("[Play again]", s[5]);
     }
 
     [Fact]

@@ -170,6 +170,7 @@ public partial class LocalGameSession : GameSession
                 if (Game.IsOver || !Notation.TryParseUci(Game.Position, uci, out var move)) return;
                 _clock.Press(Game.Position.SideToMove);
                 ApplyMove(move, MaybeEngineMove);
+                if (Game.IsOver) _clock.Stop();
             });
         });
     }
@@ -249,6 +250,7 @@ public partial class LocalGameSession : GameSession
         // Stats holds one entry per move, so entries past the kept moves are dropped.
         if (Stats.Count > keep.Count) Stats.RemoveRange(keep.Count, Stats.Count - keep.Count);
         RaiseChanged();
+        MaybeEngineMove();
     }
 
     public override void _ExitTree()
