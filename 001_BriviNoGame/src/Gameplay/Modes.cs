@@ -92,7 +92,7 @@ public static class Modes
         // 10. Ocean — the position starts with White missing its e-pawn.
         new(10, "ocean", "The Leviathan", "Deep Ocean",
             "The Leviathan is patient. It starts a pawn down — and doesn't care.",
-            "The boss is a pawn down, but stronger.", EngineDifficulty.Club, ExtraPawnBoss),
+            "The boss is a pawn down, but stronger.", EngineDifficulty.Club, ExtraPawnBoss, PlayerBlack: true),
 
         // 11. Forge — bullet chess: 1+1.
         new(11, "forge", "Ignis the Smith", "Molten Forge",
