@@ -190,6 +190,8 @@ public partial class OnlineGameSession : GameSession
         // single-move branch.
         bool outOfStep = s.SanHistory.Count < have
             || (have > 0 && s.SanHistory[have - 1] != Game.Moves[have - 1].San);
+        // A move played after an offer lets it lapse.
+        if (s.SanHistory.Count != have) DrawOfferFrom = null;
         if (outOfStep)
         {
             // Replays the whole server history into a fresh game and redraws the board position
@@ -224,8 +226,9 @@ public partial class OnlineGameSession : GameSession
         if (End != null) return;   // a reconnect or a repeated broadcast can carry it twice —
                                    // the dialog after a game must appear once, not stacked.
         End = e;
-        // The game is over, so any pending absence deadline is dropped.
+        // The game is over, so any pending absence deadline and draw offer are dropped.
         OpponentAwayUntil = null;
+        DrawOfferFrom = null;
 
         string ratingLine = "";
         // Only a player gets a rating line, taken from their own side's rating change, which may
@@ -314,6 +317,7 @@ public partial class OnlineGameSession : GameSession
         _syncedAt = Now;
 
         ApplyMove(move);   // optimistically — the board shows it at once
+        DrawOfferFrom = null;
         var uci = move.ToUci();
         // Sent off the main thread, with only the resync posted back. A false reply and any
         // exception both count as a refusal.

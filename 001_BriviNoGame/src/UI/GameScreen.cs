@@ -539,6 +539,8 @@ public partial class GameScreen : Control
                 _awayText.Text = Lang.F("{0} lost their connection. If they're not back in {1} s, you win the game.",
                     og.OpponentName, System.Math.Max(0, (int)System.Math.Ceiling(og.OpponentAwayUntil!.Value - Time.GetTicksMsec() / 1000.0)));
 
+            // An offer that lapsed with a move or the game's end takes its banner with it.
+            if (og.DrawOfferFrom is null) _drawBanner.Visible = false;
             // Offers from the local player and offers arriving after the game ended are ignored,
             // and the dismissed flag keeps the banner from returning.
             if (_s is OnlineGameSession og2 && og2.DrawOfferFrom is { } from
