@@ -63,6 +63,7 @@ public static class FourOnline
         // the popup is already gone.
         void Finish()
         {
+            searching = false;
             Core.App.I.Client.FourQueueStatus -= OnStatus;
             Core.App.I.Client.FourMatchFound -= OnFound;
             if (GodotObject.IsInstanceValid(popup)) { popup.Hide(); popup.QueueFree(); }
@@ -90,6 +91,7 @@ public static class FourOnline
             // Closing the dialog by any route while a search is running leaves the queue, so the
             // player is not left waiting in it.
             if (searching) Core.App.I.Client.FourLeaveQueueAsync();
+            Finish();
         };
         Ui.ShowFitted(parent, popup, col);
     }
