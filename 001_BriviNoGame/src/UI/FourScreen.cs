@@ -46,6 +46,7 @@ public partial class FourScreen : Control
     private PanelContainer _turnPill, _resultPanel, _announcePanel;
     private Label _result;
     private Button _takeBack;
+    private Tween _announceTween;
     /// <summary>
     /// Seconds gathered since the last clock-driven Refresh in _Process.
     /// </summary>
@@ -262,7 +263,9 @@ public partial class FourScreen : Control
     private void ShowAnnounce(string text)
     {
         _announce.Text = text;
+        _announceTween?.Kill();
         var t = CreateTween();
+        _announceTween = t;
         t.TweenProperty(_announcePanel, "modulate:a", 1f, 0.25);
         t.TweenInterval(2.2);
         t.TweenProperty(_announcePanel, "modulate:a", 0f, 0.5);
