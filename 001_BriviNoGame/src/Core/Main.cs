@@ -999,7 +999,7 @@ public partial class Main : Node
             // online session built from the table's data.
             if (t.GameId is { } id && t.White is not null && t.Black is not null)
                 StartSession(new OnlineGameSession(id, t.White.DisplayName, t.Black.DisplayName,
-                    t.White.Rating, t.Black.Rating, r.TimeControl));
+                    t.White.Rating, t.Black.Rating, r.TimeControl) { WhiteId = t.White.PlayerId });
         };
         var demo = new DemoDirector { Pause = 2.2 };
         SetScreen(screen, demo);

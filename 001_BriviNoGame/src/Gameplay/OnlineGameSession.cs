@@ -22,6 +22,8 @@ public partial class OnlineGameSession : GameSession
 {
     public Guid GameId { get; }
     public MatchFoundDto? Match { get; }
+    /// <summary>White's player id for a spectator, whose session has no Match.</summary>
+    public string WhiteId { get; init; } = "";
 
     /// <summary>
     /// Last known milliseconds for each side, set by the server or charged locally by

@@ -298,8 +298,10 @@ public partial class GameScreen : Control
         // The client event carries emotes for any game, so the game id must match this session's.
         if (_s is not OnlineGameSession og || e.GameId != og.GameId) return;
         // float from the sender's card
-        var fromMe = e.PlayerId == App.I.Client.Profile?.PlayerId;
-        // The local player's emotes rise from the bottom card; any other sender's rise from the
+        var fromMe = og.Match is { } mf
+            ? e.PlayerId == (Bottom == PieceColor.White ? mf.WhiteId : mf.BlackId)
+            : e.PlayerId == og.WhiteId;
+        // The bottom player's emotes rise from the bottom card; any other sender's rise from the
         // top card.
         var card = fromMe ? _bottomCard : _topCard;
         var lbl = Ui.Text(e.Emote, 56, Colors.White);
