@@ -61,7 +61,7 @@ public partial class LobbyScreen : Control
     private bool _near;
     /// <summary>
     /// Offset into the server's room list; it grows by 60 per appended page and is reset to 0 when
-    /// the search, pool or near filter changes.
+    /// the search, pool, sort or near filter changes, or when the server reports a room change.
     /// </summary>
     private int _skip;
     /// <summary>
@@ -211,8 +211,8 @@ public partial class LobbyScreen : Control
         foreach (var (name, key) in new[] { ("Busiest", "busy"), ("Most watched", "watched"), ("Newest", "new") })
         {
             Button? chip = null;
-            // Picking a sort only reorders the query; it leaves _skip as it is.
-            chip = Ui.Chip(name, key == _sort, () => { _sort = key; Ui.SelectOnly(_sortChips, chip!); Refresh(); });
+            // Picking a sort reorders the query and reloads from the first page.
+            chip = Ui.Chip(name, key == _sort, () => { _sort = key; Ui.SelectOnly(_sortChips, chip!); _skip = 0; Refresh(); });
             _sortChips.Add(chip);
             fr.AddChild(chip);
         }
@@ -235,7 +235,7 @@ public partial class LobbyScreen : Control
         {
             // Fires when the view comes within 40 pixels of the bottom. It asks for the next 60
             // rooms and appends them instead of clearing the grid.
-            if (v >= scroll.GetVScrollBar().MaxValue - scroll.Size.Y - 40 && !_loading) { _skip += 60; Refresh(append: true); }
+            if (v >= scroll.GetVScrollBar().MaxValue - scroll.Size.Y - 40 && !_loading && _grid.GetChildCount() >= _skip + 60) { _skip += 60; Refresh(append: true); }
         };
         center.AddChild(scroll);
         // One column per 330 pixels of width, never fewer than one. Example: 1000 wide gives 3
@@ -291,7 +291,7 @@ public partial class LobbyScreen : Control
         if (_searching) _ = _client.CancelQueueAsync();
     }
 
-    private void OnRoomsChanged() => Refresh();
+    private void OnRoomsChanged() { _skip = 0; Refresh(); }
 
     private void OnReconnected()
     {
@@ -410,7 +410,12 @@ public partial class LobbyScreen : Control
             // The previous room is left only when it differs, so clicking the joined room again
             // just reloads it.
             if (_room is not null && _room.Summary.RoomId != r.RoomId)
+            {
                 await _client.LeaveRoomAsync(_room.Summary.RoomId);
+                _room = null;
+                _chat.Clear();
+                foreach (var c in _tables.GetChildren()) c.QueueFree();
+            }
             _room = await _client.JoinRoomAsync(r.RoomId);
             _roomTitle.Text = r.Name;
             _chat.Clear();
@@ -424,9 +429,9 @@ public partial class LobbyScreen : Control
                 // throwing.
                 var row = Ui.Row(8, Ui.Text($"#{t.TableNumber}  {t.White?.DisplayName} ({t.White?.Rating})  –  {t.Black?.DisplayName} ({t.Black?.Rating})", 14),
                     Ui.Spacer(), Ui.Text($"◉ {t.Spectators}", 13, Ui.Gold));
-                // Passes the clicked summary while it still equals the joined room's summary;
-                // otherwise it passes the joined room's own summary.
-                row.AddChild(Ui.Button("Watch", () => WatchTable?.Invoke(t, r.Equals(_room.Summary) ? r : _room.Summary), false, 13));
+                // Passes the clicked summary while it still equals the joined room's summary or no
+                // room is joined; otherwise it passes the joined room's own summary.
+                row.AddChild(Ui.Button("Watch", () => WatchTable?.Invoke(t, _room is null || r.Equals(_room.Summary) ? r : _room.Summary), false, 13));
                 _tables.AddChild(row);
             }
         }
@@ -493,6 +498,7 @@ public partial class LobbyScreen : Control
             Ui.FairPlay(this, ToggleQueue);
             return;
         }
+        _playBtn.Disabled = true;
         try
         {
             var q = await _client.QueueAsync(new MatchRequestDto(_tc, _rated, App.I.Settings.ThemeId));
@@ -509,6 +515,7 @@ public partial class LobbyScreen : Control
             // The daily rated-game limit error also opens the upgrade prompt.
             if (ex.Message.Contains("rated games a day")) Ui.Upgrade(this, Lang.T("Unlimited rated games"));
         }
+        finally { _playBtn.Disabled = false; }
     }
 
     // The radar's sweep follows the search window, measured against FIDE's 400-point limit.
