@@ -135,6 +135,7 @@ public partial class LoginScreen : Control
 
     private async void SignIn()
     {
+        if (_signIn.Disabled) return;
         // Only the email is trimmed; the password is sent exactly as typed.
         string email = _email.Text.Trim();
         if (email.Length == 0 || _password.Text.Length == 0) { Error("Enter your email and password."); return; }
@@ -156,6 +157,7 @@ public partial class LoginScreen : Control
 
     private async void DevSignIn(string name)
     {
+        if (_signIn.Disabled) return;
         // Whitespace-only names are rejected here, and the accepted name is trimmed before it is
         // sent.
         if (string.IsNullOrWhiteSpace(name)) { Error("Type a player name."); return; }
