@@ -39,6 +39,8 @@ public partial class ProfileScreen : Control
     /// each batch's size.
     /// </summary>
     int _gamesLoaded;
+    bool _gamesLoading;
+    int _graphReq;
     /// <summary>
     /// The current "Show more" button, if any; it is removed before each new page so it always sits
     /// at the end of the list.
@@ -298,9 +300,10 @@ public partial class ProfileScreen : Control
     {
         // The title is set before the request so it names the pool while loading; on failure it is
         // replaced by the error message and the graph is emptied.
+        int req = ++_graphReq;
         _graphTitle.Text = Lang.F("Rating history · {0}", Lang.T(pool.ToString())).ToUpper();
-        try { _graph.Points = await _client.GetRatingHistoryAsync(pool, 200); }
-        catch (Exception e) { _graph.Points = new(); _graphTitle.Text = e.Message; }
+        try { var pts = await _client.GetRatingHistoryAsync(pool, 200); if (req != _graphReq) return; _graph.Points = pts; }
+        catch (Exception e) { if (req != _graphReq) return; _graph.Points = new(); _graphTitle.Text = e.Message; }
         // The redraw runs after both outcomes, so a failed load shows the empty-history message
         // instead of the previous pool's line.
         _graph.QueueRedraw();
@@ -325,6 +328,8 @@ public partial class ProfileScreen : Control
 
     async System.Threading.Tasks.Task LoadGames()
     {
+        if (_gamesLoading) return;
+        _gamesLoading = true;
         try
         {
             // Pages hold 25 games: a first batch of 25 sets the offset to 25 and adds "Show more",
@@ -345,6 +350,7 @@ public partial class ProfileScreen : Control
             }
         }
         catch (Exception e) { _games.AddChild(Ui.Text(e.Message, 15, Ui.Bad)); }
+        finally { _gamesLoading = false; }
     }
 
     Control GameRow(GameSummaryDto g)
@@ -460,7 +466,7 @@ public partial class ProfileScreen : Control
                 // The id is copied into a local so each Remove button keeps its own friend's id.
                 string fid = f.PlayerId;
                 // After removing, the whole friends and blocked list is fetched and rebuilt again.
-                row.AddChild(Ui.Button("Remove", async () => { await _client.RemoveFriendAsync(fid); await LoadFriends(); }, false, 14));
+                row.AddChild(Ui.Button("Remove", async () => { try { await _client.RemoveFriendAsync(fid); } catch (Exception ex) { Ui.Notice(this, "Friends", ex.Message); } await LoadFriends(); }, false, 14));
                 _friends.AddChild(row);
             }
             // Blocked players are fetched after the friends list, so if the friends request fails,
@@ -473,7 +479,7 @@ public partial class ProfileScreen : Control
             {
                 string id = f.PlayerId;
                 _blocked.AddChild(Ui.Row(10, Ui.Text(f.DisplayName, 16), Ui.Spacer(),
-                    Ui.Button("Unblock", async () => { await _client.UnblockAsync(id); await LoadFriends(); }, false, 14)));
+                    Ui.Button("Unblock", async () => { try { await _client.UnblockAsync(id); } catch (Exception ex) { Ui.Notice(this, "Friends", ex.Message); } await LoadFriends(); }, false, 14)));
             }
         }
         catch (Exception e) { _friends.AddChild(Ui.Text(e.Message, 15, Ui.Bad)); }
