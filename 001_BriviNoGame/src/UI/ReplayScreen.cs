@@ -38,6 +38,7 @@ public partial class ReplayScreen : Control
     /// Null means the coach is off, and StartGhost uses that as its on/off toggle.
     /// </summary>
     private ReviewResult? _review;
+    private bool _ghostCaption;
 
     private RichTextLabel _moves = null!;
     private Label _caption = null!;
@@ -136,6 +137,7 @@ public partial class ReplayScreen : Control
     {
         // Clearing first means every early return below leaves the board without a ghost.
         World.ClearGhost();
+        if (_ghostCaption) { _captionPanel.Visible = false; _ghostCaption = false; }
         if (_review == null || _r.Ply == 0) return;
         // A review entry matches when its Ply equals _r.Ply, which is the move that led to the
         // position now shown.
@@ -155,7 +157,9 @@ public partial class ReplayScreen : Control
             var best = Notation.ParseSan(before.Position, rm.BestSan);
             World.ShowGhost(before.Position, best);
             _caption.Text = Core.Lang.F("{0} {1} — better was {2}", rm.San, Core.Lang.T(rm.Verdict), rm.BestSan);
+            _captionPanel.Modulate = Colors.White;
             _captionPanel.Visible = true;
+            _ghostCaption = true;
         }
         catch { /* an unparseable line just doesn't show */ }
     }
@@ -323,6 +327,7 @@ public partial class ReplayScreen : Control
     {
         _caption.Text = text;
         _captionPanel.Visible = true;
+        _ghostCaption = false;
         // The caption starts transparent and fades in over 0.4 s.
         _captionPanel.Modulate = new Color(1, 1, 1, 0);
         var tw = CreateTween();
