@@ -210,8 +210,8 @@ public partial class SplashScreen : Control
             App.I.Sound.Play(Sfx.Reveal);
         }
 
-        _embers.Emitting = t > 0.8f;
-        _motes.Emitting = t > _revealAt;
+        _embers.Emitting = t > 0.8f && !_leaving;
+        _motes.Emitting = t > _revealAt && !_leaving;
 
         if (t > _revealAt + 2.6f && !_leaving)
         {
