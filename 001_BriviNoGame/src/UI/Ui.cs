@@ -4,7 +4,7 @@
  * chips, rows and avatars are built on top of those. The popups (upgrade, notice, fair play) all
  * hand their content column to ShowFitted. ShowFitted wraps it in a scroll and margin, sizes the
  * popup to fit the screen, and re-fits it over the next frames and whenever the content's minimum
- * size changes. Toasts share one static counter that spreads them over three vertical slots. Two
+ * size changes. Toasts share static counts that spread them over three vertical slots. Two
  * small formatters at the end turn clock times and piece letters into display text.
  */
 using BriviNo.Game.Core;
@@ -435,8 +435,9 @@ public static class Ui
     /// </summary>
     public static void Upgrade(Node parent, string feature)
     {
-        // Each call builds a new popup, and only Close frees it.
+        // Each call builds a new popup, freed whenever it is hidden, by Close or by clicking outside.
         var popup = new PopupPanel();
+        popup.PopupHide += popup.QueueFree;
         var col = Col(12);
         col.CustomMinimumSize = new Vector2(520, 0);
         col.AddChild(Caps("Champion", 14, Gold));
@@ -457,9 +458,10 @@ public static class Ui
                 {
                     // After the refresh, the Paid flag decides which message is shown.
                     await App.I.Client.RefreshProfileAsync();
+                    if (!GodotObject.IsInstanceValid(status)) return;
                     status.Text = App.I.Client.Paid ? "Welcome, Champion! Everything is unlocked." : "Your account is still on Free. It can take a minute after paying.";
                 }
-                catch (Exception e) { status.Text = e.Message; }
+                catch (Exception e) { if (GodotObject.IsInstanceValid(status)) status.Text = e.Message; }
             }, minWidth: 160),
             Button("Close", () => { popup.Hide(); popup.QueueFree(); }, minWidth: 110)));
         col.AddChild(status);
@@ -473,6 +475,7 @@ public static class Ui
     public static void Notice(Node parent, string title, string text)
     {
         var popup = new PopupPanel();
+        popup.PopupHide += popup.QueueFree;
         var col = Col(12);
         col.CustomMinimumSize = new Vector2(460, 0);
         col.AddChild(Title(title, 28));
@@ -594,10 +597,10 @@ public static class Ui
     }
 
     /// <summary>
-    /// Counts toasts shown and not yet finished, and is shared by every parent. It picks the slot
-    /// and is reduced, never below zero, when a toast frees itself.
+    /// Counts the toasts shown and not yet finished in each of the three slots, and is shared by
+    /// every parent. A slot's count is reduced, never below zero, when its toast frees itself.
     /// </summary>
-    static int _toasts;
+    static readonly int[] _toastSlots = new int[3];
 
     /// <summary>
     /// Short notice toast. Each toast fades in, holds, fades out, and finally frees itself —
@@ -614,7 +617,8 @@ public static class Ui
 
         // Up to three toasts at once: stagger them down the screen so a second/third arrival
         // does not land on top of the one already fading out.
-        int slot = _toasts++ % 3;
+        int slot = Array.IndexOf(_toastSlots, _toastSlots.Min());
+        _toastSlots[slot]++;
         // Slots are 62 px apart from 118 down: the first toast sits at 118, the second at 180, the
         // third at 242, and a fourth wraps back to 118.
         panel.OffsetTop = 118 + slot * 62;
@@ -637,7 +641,7 @@ public static class Ui
         {
             // The slot count drops before the panel is freed, so the next toast can reuse a lower
             // slot.
-            _toasts = Math.Max(0, _toasts - 1);
+            _toastSlots[slot] = Math.Max(0, _toastSlots[slot] - 1);
             panel.QueueFree();
         }));
     }
