@@ -102,6 +102,7 @@ public partial class FourPlayerBoard : Node3D
     {
         _th = th;
         foreach (Node c in GetChildren()) c.QueueFree();
+        _marks.Clear();
 
         // Cross-shaped quadrilateral board.
         var sets = new Dictionary<string, (Godot.Material, Godot.Material)>();
