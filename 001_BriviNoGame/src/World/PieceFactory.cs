@@ -360,6 +360,15 @@ public static class PieceFactory
         if (t == PieceType.Knight) KnightHead(b);
     });
 
+    /// <summary>
+    /// Classic body without ornaments, for styles whose accent mesh carries them.
+    /// </summary>
+    private static ArrayMesh ClassicPlain(PieceType t) => Cached("classicPlain" + t, b =>
+    {
+        b.Lathe(Profile[t], 56);
+        if (t == PieceType.Knight) KnightHead(b);
+    });
+
     // A gold ring is a torus around the piece's own silhouette at each
     // trim height, so the trim hugs the lathe body.
     private static ArrayMesh RingMesh(PieceType t, float tube = 0.016f) =>
@@ -711,7 +720,7 @@ public static class PieceFactory
         switch (th.Style)
         {
             case PieceStyle.Enamel:
-                Add(node, Classic(t), mA);
+                Add(node, ClassicPlain(t), mA);
                 Add(node, GoldTrim(t), mB);
                 break;
             case PieceStyle.BrassWood:
