@@ -461,7 +461,9 @@ public partial class RealmsWorld : Node3D
         Move m = pm.Move;
         if (!_bySquare.TryGetValue(m.From, out PieceNode mover))
         {
-            ShowPosition(after);
+            List<Piece> byWhite = CapturedTypes(PieceColor.White), byBlack = CapturedTypes(PieceColor.Black);
+            if (!pm.Captured.IsEmpty) (pm.Moved.Color == PieceColor.White ? byWhite : byBlack).Add(pm.Captured);
+            ShowPosition(after, byWhite, byBlack);
             done?.Invoke();
             return;
         }
