@@ -413,7 +413,7 @@ public static class Tex
         // Odd rows are shifted half a brick for a running bond.
         var fu2 = fu + (row % 2) * 0.5f;
         var col = (int)fu2;
-        id = Hash(col, row, 3);
+        id = Hash(Mod(col, cols), row, 3);
         // lu and lv give the position inside the brick; the mortar ramps span 4% of its width and
         // 8% of its height.
         var lu = fu2 - col; var lv = fv - row;
