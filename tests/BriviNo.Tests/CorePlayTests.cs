@@ -164,6 +164,6 @@ public class CorePlayTests
     {
         var tc = TimeControl.Parse(text);
         Assert.Equal((baseSeconds, inc, category), (tc.BaseSeconds, tc.IncrementSeconds, tc.Category));
-        if (baseSeconds % 60 == 0) Assert.Equal(tc, TimeControl.Parse(tc.ToString()));
+        Assert.Equal(tc, TimeControl.Parse(tc.ToString()));
     }
 }

@@ -34,7 +34,8 @@ public readonly record struct TimeControl(int BaseSeconds, int IncrementSeconds)
         _ => RatingCategory.Classical,
     };
 
-    public override string ToString() => $"{BaseSeconds / 60}+{IncrementSeconds}";
+    public override string ToString() =>
+        $"{(BaseSeconds / 60.0).ToString(CultureInfo.InvariantCulture)}+{IncrementSeconds}";
 
     public static TimeControl Parse(string s)
     {
