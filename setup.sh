@@ -5,5 +5,5 @@ cd "$(dirname "$0")"
 if [ ! -x /usr/games/stockfish ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq stockfish >/dev/null
 fi
-mkdir -p 001_BriviNoGame/Assets/Engines
-ln -sf /usr/games/stockfish 001_BriviNoGame/Assets/Engines/stockfish
+mkdir -p BriviNoGame/Assets/Engines
+ln -sf /usr/games/stockfish BriviNoGame/Assets/Engines/stockfish

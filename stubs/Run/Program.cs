@@ -1,4 +1,4 @@
-// Stand-in for the Godot engine's runtime start (what `godot --path 001_BriviNoGame -- ARGS` does): reads
+// Stand-in for the Godot engine's runtime start (what `godot --path BriviNoGame -- ARGS` does): reads
 // project.godot, puts the autoloads (App) and then Main under the root, passes the arguments after "--" as the
 // user arguments and runs frames in real time until the game quits. It also stands in for the display and the
 // mouse/keyboard: the text commands of ../shared/DESIGN.md, read from standard input (TextScreen.cs).

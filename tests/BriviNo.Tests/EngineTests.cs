@@ -1,4 +1,4 @@
-// UciEngine against the real engine: Debian's stockfish, which setup.sh links at 001_BriviNoGame/Assets/Engines/stockfish.
+// UciEngine against the real engine: Debian's stockfish, which setup.sh links at BriviNoGame/Assets/Engines/stockfish.
 using BriviNo.Core.Rules;
 using BriviNo.Engine;
 using Xunit;
@@ -11,7 +11,7 @@ public class EngineTests
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (dir != null && !File.Exists(Path.Combine(dir.FullName, "BriviNo.sln"))) dir = dir.Parent;
-        return Path.Combine(dir!.FullName, "001_BriviNoGame", "Assets", "Engines", "stockfish");
+        return Path.Combine(dir!.FullName, "BriviNoGame", "Assets", "Engines", "stockfish");
     }
 
     static async Task<UciEngine> Start(EngineDifficulty d)

@@ -140,7 +140,7 @@ public class JobsExtrasTests(ServerFixture server) : IClassFixture<ServerFixture
         // are there, the run would overwrite them, so it is left out; else the pictures it writes are removed after it.
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "BriviNo.sln"))) root = root.Parent!;
-        var thumbs = Path.Combine(root.FullName, "001_BriviNoGame", "Assets", "Living", "Thumbs");
+        var thumbs = Path.Combine(root.FullName, "BriviNoGame", "Assets", "Living", "Thumbs");
         var first = Path.Combine(thumbs, "board-goldleaf.jpg");
         bool art = File.Exists(first);
         try

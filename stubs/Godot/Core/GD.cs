@@ -1,5 +1,5 @@
 // Stand-in for the Godot engine: GD (printing, random numbers, resource loading) and ResourceLoader.
-// Loading goes to the files under res:// (the folder 001_BriviNoGame/); a missing file gives null, as in the engine.
+// Loading goes to the files under res:// (the folder BriviNoGame/); a missing file gives null, as in the engine.
 namespace Godot;
 
 public static class GD

@@ -13,8 +13,8 @@ public static class Host
     static string? _gameDir;
 
     /// <summary>
-    /// The game folder (res://), 001_BriviNoGame/. Found by walking up from the current directory, then from
-    /// the program's folder, to the folder that contains 001_BriviNoGame/project.godot; stubs/Run may set it.
+    /// The game folder (res://), BriviNoGame/. Found by walking up from the current directory, then from
+    /// the program's folder, to the folder that contains BriviNoGame/project.godot; stubs/Run may set it.
     /// </summary>
     public static string GameDir
     {
@@ -28,10 +28,10 @@ public static class Host
             foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
                 for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
                 {
-                    var game = Path.Combine(d.FullName, "001_BriviNoGame");
+                    var game = Path.Combine(d.FullName, "BriviNoGame");
                     if (File.Exists(Path.Combine(game, marker))) return game;
-                    if (d.Name == "001_BriviNoGame" && File.Exists(Path.Combine(d.FullName, marker))) return d.FullName;
+                    if (d.Name == "BriviNoGame" && File.Exists(Path.Combine(d.FullName, marker))) return d.FullName;
                 }
-        return Path.Combine(Directory.GetCurrentDirectory(), "001_BriviNoGame");
+        return Path.Combine(Directory.GetCurrentDirectory(), "BriviNoGame");
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Godot engine: ProjectSettings, read from 001_BriviNoGame/project.godot; maps res:// and user://
+// Stand-in for the Godot engine: ProjectSettings, read from BriviNoGame/project.godot; maps res:// and user://
 // to folders (res:// = the game folder, user:// = $BRIVINO_USER_DIR, else ~/.local/share/brivino).
 using System.Globalization;
 using System.Text;

@@ -6,4 +6,4 @@ global using System.IO;
 global using System.Linq;
 global using System.Threading.Tasks;
 global using FileAccess = Godot.FileAccess;                     // not System.IO's
-global using RatingPool = BriviNo.Core.Rating.RatingCategory;   // as in 004_BriviNoShared/src/RatingPool.cs
+global using RatingPool = BriviNo.Core.Rating.RatingCategory;   // as in BriviNoShared/src/RatingPool.cs
