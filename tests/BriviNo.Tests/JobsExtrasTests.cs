@@ -1,4 +1,4 @@
-// Issue 10, the extras that need no server: quests and shop, settings, room/board/piece-set choices, tour, credits,
+// The extras that need no server: quests and shop, settings, room/board/piece-set choices, tour, credits,
 // music player, fullscreen, and the developer runs. Each test starts stubs/Run as a user would (RunTests.RunGame / RunGameIn),
 // types on its text screen and reads what the game printed and wrote to user://settings.json.
 using System.Text.Json.Nodes;

@@ -1,4 +1,4 @@
-// Issue 10, the learning and four-player jobs that need no server: the Hall of Legends, Chess University (a
+// The learning and four-player jobs that need no server: the Hall of Legends, Chess University (a
 // course level, the daily puzzle), Puzzle Rush, and local Four Realms. Each test starts stubs/Run as a user
 // would (RunTests.RunGame), with the game's own --screen= argument, types on its text screen and reads what the
 // game printed and wrote to user://settings.json.

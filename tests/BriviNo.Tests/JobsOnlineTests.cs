@@ -1,4 +1,4 @@
-// Issue 13, the online jobs: stubs/Run started as users start it (RunTests.RunGameIn), signed in with the debug
+// The online jobs: stubs/Run started as users start it (RunTests.RunGameIn), signed in with the debug
 // box, against the server stand-in in this process. The other players are bare hub connections (ServerFixture.Dev),
 // and games played before the test are recorded through the server's Store.
 using BriviNo.Server;

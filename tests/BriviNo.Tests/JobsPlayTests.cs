@@ -1,4 +1,4 @@
-// Issue 10, playing chess locally with no server: the computer (setup, moves, take back, draw, resign, new game,
+// Playing chess locally with no server: the computer (setup, moves, take back, draw, resign, new game,
 // copy PGN, result panel, VictoryScreen on a win), Training with its hint, Pass & Play, the three variants, the story
 // campaign and the Legends Duel. Each test starts stubs/Run as a user would (RunTests.RunGame), clicks on its text
 // screen and reads the screens the game printed, in order.

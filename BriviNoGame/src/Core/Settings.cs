@@ -77,7 +77,7 @@ public sealed class Settings {
     // Since 1.1.0 the NUMBERS live on the server, keyed to the account — a machine this
     // account never signed in on has nothing to lose. The values below stay to trace an
     // anonymous or offline session on this machine; on sign-in the server's numbers
-    // overwrite them and signing out clears them (issue #6).
+    // overwrite them and signing out clears them.
 
     /// <summary>Stars earned per opening scene — 1, 2, 3, or 0 for not yet finished.</summary>
     public Dictionary<string, int> LevelStars { get; set; } = [];
