@@ -66,7 +66,7 @@ public static class TheatreHall
         var back = new StandardMaterial3D { AlbedoColor = new Color(0.03f, 0.018f, 0.03f), Roughness = 0.9f };
         // Shared by the stage-lip glow strip and the sconce blades and bulbs, not by the curtains.
         // The colour is multiplied by 2.4, which pushes its channels past 1 so it reads as a glow.
-        var curtainMat = new StandardMaterial3D { ShadingMode = StandardMaterial3D.ShadingModeEnum.Unshaded,
+        var glowMat = new StandardMaterial3D { ShadingMode = StandardMaterial3D.ShadingModeEnum.Unshaded,
             AlbedoColor = new Color(1f, 0.78f, 0.45f) * 2.4f };   // unshaded, over-bright glow
 
         var room = new Node3D { Name = "TheatreHall" };
@@ -74,10 +74,10 @@ public static class TheatreHall
         root.AddChild(room);
 
         // ---- floor & stage ----------------------------------------------------
-        float stageMidZ = 122f;   // stage depth (StageFront − StageBack)
+        float stageDepth = StageFront - StageBack;
         // The box is centred at half its height, so its top lies at f + 24. Its z centre is −231
         // and its depth is 122, so it spans exactly StageBack to StageFront.
-        Box(room, new Vector3(360, StageTop, stageMidZ), new Vector3(0, f + StageTop * 0.5f, (StageFront + StageBack) / 2f), wood);
+        Box(room, new Vector3(360, StageTop, stageDepth), new Vector3(0, f + StageTop * 0.5f, (StageFront + StageBack) / 2f), wood);
         // apron lip, base ribbon and the row of small front pillars
         Box(room, new Vector3(362, 3, 3), new Vector3(0, f + StageTop - 1.5f, StageFront - 1f), gold);
         Box(room, new Vector3(362, 2, 3), new Vector3(0, f + 3, StageFront - 1f), gold);
@@ -86,12 +86,12 @@ public static class TheatreHall
         for (int jp = -6; jp <= 6; jp++) Box(room, new Vector3(1.2f, 18, 2), new Vector3(jp * 27, f + 12f, StageFront + 0.2f), goldDim);
 
         // ---- glow strip along the stage lip
-        Box(room, new Vector3(WallR, 2.2f, 2.2f), new Vector3(0, f + StageTop + 1.1f, StageFront + 2f), curtainMat);
+        Box(room, new Vector3(WallR, 2.2f, 2.2f), new Vector3(0, f + StageTop + 1.1f, StageFront + 2f), glowMat);
 
         // stepped marble blocks on both sides in front of the stage
-        foreach (int eP in new[] { -1, 1 })
+        foreach (int side in new[] { -1, 1 })
             for (int rP = 0; rP < 4; rP++)
-                Box(room, new Vector3(34, 6 * (rP + 1), 9), new Vector3(eP * 160f, f + 3 * (rP + 1), StageFront + 36f - rP * 9), blackMarble);
+                Box(room, new Vector3(34, 6 * (rP + 1), 9), new Vector3(side * 160f, f + 3 * (rP + 1), StageFront + 36f - rP * 9), blackMarble);
 
         // Centred 112.5 above the stage top with a height of 225, so it stands on the stage (f +
         // 24 to f + 249) at z = −288, just inside the back edge.
@@ -99,31 +99,31 @@ public static class TheatreHall
 
         // ---- flanking pylons: marble shaft with gold ribs, a sill, a plinth
         // at the arch height and a stepped cap on top.
-        float nZO = StageFront - 6f;
-        foreach (int eP in new[] { -1, 1 }) {
+        float pylonZ = StageFront - 6f;
+        foreach (int side in new[] { -1, 1 }) {
             // At x = ±166 a 32-wide shaft spans |x| 150 to 182, so its inner face lines up with
             // OpenHalf.
-            float dx = eP * 166f;
-            Box(room, new Vector3(32, WallH, 26), new Vector3(dx, f + WallH * 0.5f, nZO), blackMarble);           // shaft
+            float dx = side * 166f;
+            Box(room, new Vector3(32, WallH, 26), new Vector3(dx, f + WallH * 0.5f, pylonZ), blackMarble);           // shaft
             for (int ux = -1; ux <= 1; ux++)
-                Box(room, new Vector3(2.2f, 232, 2), new Vector3(dx + ux * 8f, f + WallH * 0.5f, nZO + 13.5f), gold);
-            Box(room, new Vector3(38, 10, 30), new Vector3(dx, f + 5, nZO), gold);                               // sill
+                Box(room, new Vector3(2.2f, 232, 2), new Vector3(dx + ux * 8f, f + WallH * 0.5f, pylonZ + 13.5f), gold);
+            Box(room, new Vector3(38, 10, 30), new Vector3(dx, f + 5, pylonZ), gold);                               // sill
             // Sits at f + 24 + 205 + 4 = f + 233, the arch height above the stage.
-            Box(room, new Vector3(40, 8, 32), new Vector3(dx, f + StageTop + ArchH + 4, nZO), gold);             // plinth
+            Box(room, new Vector3(40, 8, 32), new Vector3(dx, f + StageTop + ArchH + 4, pylonZ), gold);             // plinth
             for (int dp = 0; dp < 4; dp++)
-                Box(room, new Vector3(30 - dp * 7, 6, 22 - dp * 4), new Vector3(dx, f + WallH + 3f + dp * 6, nZO), dp % 2 == 0 ? gold : blackMarble);
+                Box(room, new Vector3(30 - dp * 7, 6, 22 - dp * 4), new Vector3(dx, f + WallH + 3f + dp * 6, pylonZ), dp % 2 == 0 ? gold : blackMarble);
         }
 
         // ---- CURTAIN HEADER + sunburst + curtains ----------------------------
         float headerY = f + StageTop + ArchH + 22f;
         // headerY is f + 251, so the 36-tall header spans f + 233 to f + 269; the two gold bands
         // sit on its lower and upper edges.
-        Box(room, new Vector3(364, 36, 22), new Vector3(0, headerY, nZO), blackMarble);
-        Box(room, new Vector3(364, 3, StageTop), new Vector3(0, headerY - 18, nZO), gold);
-        Box(room, new Vector3(364, 3, StageTop), new Vector3(0, headerY + 18, nZO), gold);
+        Box(room, new Vector3(364, 36, 22), new Vector3(0, headerY, pylonZ), blackMarble);
+        Box(room, new Vector3(364, 3, StageTop), new Vector3(0, headerY - 18, pylonZ), gold);
+        Box(room, new Vector3(364, 3, StageTop), new Vector3(0, headerY + 18, pylonZ), gold);
         // gold sunburst on top of the header: alternating long/short rays,
         // a central disc and an outer ring
-        var sun = new Node3D { Position = new Vector3(0, headerY + 18f, nZO + 4f), Name = "Sunburst" };
+        var sun = new Node3D { Position = new Vector3(0, headerY + 18f, pylonZ + 4f), Name = "Sunburst" };
         room.AddChild(sun);
         // ray runs 0…16 inclusive, giving 17 rays at angles 0 to π, so the fan is a half circle
         // that ends on both sides level with the header.
@@ -144,15 +144,15 @@ public static class TheatreHall
         sun.AddChild(new MeshInstance3D { Mesh = new TorusMesh { InnerRadius = 84f, OuterRadius = 87f, Rings = 64, RingSegments = 6 },
             MaterialOverride = gold, RotationDegrees = new Vector3(90, 0, 0), Scale = Vector3.One });
         // two hung cloth panels meeting at centre, both on the one curtain shader
-        var ringSh = GD.Load<Shader>("res://Shaders/Rooms/hall_curtain.gdshader");
+        var curtainShader = GD.Load<Shader>("res://Shaders/Rooms/hall_curtain.gdshader");
         // curtainH is 205 + 24 − 20 = 209. Centred at f + 24 + 104.5, a panel spans from the stage
         // top up to f + 233.
         float curtainH = ArchH + StageTop - 20f;   // just shy of the plinths
-        foreach (int cP in new[] { -1, 1 })
+        foreach (int side in new[] { -1, 1 })
         {
-            var cloth = new ShaderMaterial { Shader = ringSh };
+            var cloth = new ShaderMaterial { Shader = curtainShader };
             // The opposite seeds (±1.7) keep the two panels from moving in step.
-            cloth.SetShaderParameter("seed", cP * 1.7f);
+            cloth.SetShaderParameter("seed", side * 1.7f);
             cloth.SetShaderParameter("gather", 1f);
             cloth.SetShaderParameter("height", curtainH);
             cloth.SetShaderParameter("width", 122f);
@@ -162,11 +162,11 @@ public static class TheatreHall
                 Orientation = PlaneMesh.OrientationEnum.Z };
             var curt = new MeshInstance3D { Mesh = gMesh, MaterialOverride = cloth,
                 CastShadow = GeometryInstance3D.ShadowCastingSetting.Off, ExtraCullMargin = 10f,
-                Name = cP < 0 ? "CurtainL" : "CurtainR", Position = new Vector3(cP * 98f, f + StageTop + curtainH * 0.5f, StageFront - 22f), Scale = new Vector3(cP, 1, 1) };
+                Name = side < 0 ? "CurtainL" : "CurtainR", Position = new Vector3(side * 98f, f + StageTop + curtainH * 0.5f, StageFront - 22f), Scale = new Vector3(side, 1, 1) };
             room.AddChild(curt);
         }
         // the pelmet VALANCE: same curtain shader, shallow folds
-        var valance = new ShaderMaterial { Shader = ringSh };
+        var valance = new ShaderMaterial { Shader = curtainShader };
         valance.SetShaderParameter("depth", 3.0f);
         valance.SetShaderParameter("height", 34f);
         valance.SetShaderParameter("folds", 0.3f);
@@ -184,9 +184,9 @@ public static class TheatreHall
 
         // ---- WALL: 48 marble panels on the ring (gap at the stage), each
         // with two thin gold fillets
-        float panelW = 6.2831855f * WallR / 48f + 1f;
+        float panelW = Mathf.Tau * WallR / 48f + 1f;
         for (int wp = 0; wp < 48; wp++) {
-            float aW = 6.2831855f * (wp + 0.5f) / 48f;
+            float aW = Mathf.Tau * (wp + 0.5f) / 48f;
             // With sector width ≈ 0.131 rad, panels 20 to 27 fall within 0.5 rad of π, so eight
             // panels are left out to open the stage side.
             if (Mathf.Abs(Mathf.AngleDifference(aW, Mathf.Pi)) < 0.5f) continue;  // stage gap
@@ -207,7 +207,7 @@ public static class TheatreHall
         // Pilasters sit every 15°. Indices 10 to 14 fall inside 0.6 rad of π and are skipped,
         // leaving 19.
         for (int pp = 0; pp < 24; pp++) {
-            float aS = 6.2831855f * pp / 24f;
+            float aS = Mathf.Tau * pp / 24f;
             if (Mathf.Abs(Mathf.AngleDifference(aS, Mathf.Pi)) < 0.6f) continue;  // stage gap
             // At radius 294 and 12 deep, the shaft spans 288 to 300, against the inner face of the
             // wall.
@@ -226,12 +226,12 @@ public static class TheatreHall
                 // an upward fan of radius 8, alternating glow and gold.
                 float fa = Mathf.Pi * (0.15f + 0.7f * fv / 6f);
                 sconce.AddChild(new MeshInstance3D { Mesh = new BoxMesh { Size = new Vector3(1.6f, 16f, 1.2f) },
-                    MaterialOverride = fv % 2 == 0 ? curtainMat : gold,
+                    MaterialOverride = fv % 2 == 0 ? glowMat : gold,
                     Position = new Vector3(Mathf.Cos(fa) * 8f, Mathf.Sin(fa) * 8f, 0),
                     Rotation = new Vector3(0, 0, fa - Mathf.Pi / 2f),
                     CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
             }
-            sconce.AddChild(new MeshInstance3D { Mesh = new SphereMesh { Radius = 2.6f, Height = 5.2f }, MaterialOverride = curtainMat,
+            sconce.AddChild(new MeshInstance3D { Mesh = new SphereMesh { Radius = 2.6f, Height = 5.2f }, MaterialOverride = glowMat,
                 CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
             // The light goes only on even indices that survive the gap (0–8 and 16–22), which
             // gives nine lights. The counter keeps the total at no more than 10.
@@ -247,7 +247,7 @@ public static class TheatreHall
         for (int cc = 0; cc < 48; cc++) {
             // The cornice has no stage-gap test, so the band runs all the way round. It is 6 tall
             // from f + 262, on top of the wall.
-            float aC = 6.2831855f * (cc + 0.5f) / 48f;
+            float aC = Mathf.Tau * (cc + 0.5f) / 48f;
             var cor = OnRing(aC, 296f);
             Box(room, new Vector3(panelW + 1f, 6, 14), new Vector3(cor.X, f + WallH + 3f, cor.Z), gold, aC);
         }
@@ -257,26 +257,26 @@ public static class TheatreHall
         // and a gold stud on every other bay.
         foreach (var (radius, depth) in new[] { (95f, 46f), (172f, 40f) })
         {
-            float okO = WallR - depth;  // front face radius
+            float frontRadius = WallR - depth;
             // Each bay gets a 1/72 share of the circumference at the slab's mid-radius, plus 0.6
             // of overlap. For depth 46: 2π·277/72 + 0.6 ≈ 24.8.
-            float tL_ = 6.2831855f * (WallR - depth / 2f) / 72f + 0.6f;            // slab width
-            float tSpanO = 6.2831855f * (WallR - depth) / 72f + 0.6f;             // front width
+            float slabWidth = Mathf.Tau * (WallR - depth / 2f) / 72f + 0.6f;
+            float frontWidth = Mathf.Tau * (WallR - depth) / 72f + 0.6f;
             for (int cp = 0; cp < 72; cp++) {
-                float aP = 6.2831855f * (cp + 0.5f) / 72f;
+                float aP = Mathf.Tau * (cp + 0.5f) / 72f;
                 // Sectors are ≈ 0.087 rad wide, so bays 28 to 43 (16 bays) fall within 0.72 rad of
                 // π and are skipped.
                 if (Mathf.Abs(Mathf.AngleDifference(aP, Mathf.Pi)) < 0.72f) continue;  // stage gap
-                var limb = OnRing(aP, WallR - depth / 2f);
-                Box(room, new Vector3(tL_, 6f, depth), new Vector3(limb.X, f + radius, limb.Z), blackMarble, aP);
-                var lead = OnRing(aP, okO);
+                var slabPos = OnRing(aP, WallR - depth / 2f);
+                Box(room, new Vector3(slabWidth, 6f, depth), new Vector3(slabPos.X, f + radius, slabPos.Z), blackMarble, aP);
+                var frontPos = OnRing(aP, frontRadius);
                 // The front panel spans f + radius − 1 to f + radius + 19, between the top rail at
                 // +20 and the bottom rail at +2.
-                Box(room, new Vector3(tSpanO, 20, 3f), new Vector3(lead.X, f + radius + 9f, lead.Z), wallMarble, aP);
-                Box(room, new Vector3(tSpanO, 2.2f, 4f), new Vector3(lead.X, f + radius + 20f, lead.Z), gold, aP);
-                Box(room, new Vector3(tSpanO, 1.4f, 3.4f), new Vector3(lead.X, f + radius + 2f, lead.Z), gold, aP);
+                Box(room, new Vector3(frontWidth, 20, 3f), new Vector3(frontPos.X, f + radius + 9f, frontPos.Z), wallMarble, aP);
+                Box(room, new Vector3(frontWidth, 2.2f, 4f), new Vector3(frontPos.X, f + radius + 20f, frontPos.Z), gold, aP);
+                Box(room, new Vector3(frontWidth, 1.4f, 3.4f), new Vector3(frontPos.X, f + radius + 2f, frontPos.Z), gold, aP);
                 if (cp % 2 == 0)
-                    Box(room, new Vector3(1.2f, 14, 1), OnRing(aP, okO - 1.8f) + new Vector3(0, f + radius + 9f, 0), gold, aP);
+                    Box(room, new Vector3(1.2f, 14, 1), OnRing(aP, frontRadius - 1.8f) + new Vector3(0, f + radius + 9f, 0), gold, aP);
             }
         }
 
@@ -284,10 +284,10 @@ public static class TheatreHall
         // MultiMesh layers (velvet body, gold trim) sharing the transforms
         var (seatBody, seatTrim) = SeatMeshes();
         var xforms = new List<Transform3D>();
-        const float bayG = 22f;
+        const float rowStep = 22f;
         // Candidate rows are at z = −125, −103, … 271 (19 rows). Columns are at x = −272, −259, …
         // 261 (42 per row).
-        for (float gz = -125f; gz < 275f; gz += bayG)
+        for (float gz = -125f; gz < 275f; gz += rowStep)
             for (float x = -272f; x <= 272f; x += 13f)
             {
                 float rr = Mathf.Sqrt(x*x + gz*gz);
@@ -379,18 +379,18 @@ public static class TheatreHall
     }
 
     // ---- MultiMesh seat halves --------------------------------------------------
-    static (Mesh matte, Mesh velvet) SeatMeshes()
+    static (Mesh body, Mesh trim) SeatMeshes()
     {
         // body: plinth + tilted back rest + two arm rests
-        var matteMesh = MergeBoxes((new Vector3(10.5f, 3.2f, 10f), new Vector3(0, 8.5f, -1), 0f),
+        var bodyMesh = MergeBoxes((new Vector3(10.5f, 3.2f, 10f), new Vector3(0, 8.5f, -1), 0f),
             (new Vector3(10.5f, 17f, 3.2f), new Vector3(0, 17f, 4.6f), -0.18f),    // back rest, tilted
             (new Vector3(1.6f, 3f, 10f), new Vector3(-6.2f, 12.5f, 0), 0f),
             (new Vector3(1.6f, 3f, 10f), new Vector3(6.2f, 12.5f, 0), 0f));
         // trim: rail on top of the back rest + four legs
-        var velvetMesh = MergeBoxes((new Vector3(11f, 1.2f, 3.4f), new Vector3(0, 25.6f, 6.1f), -0.18f),
+        var trimMesh = MergeBoxes((new Vector3(11f, 1.2f, 3.4f), new Vector3(0, 25.6f, 6.1f), -0.18f),
             (new Vector3(1.2f, 8, 1.2f), new Vector3(-6.2f, 4, 3), 0f), (new Vector3(1.2f, 8, 1.2f), new Vector3(6.2f, 4, 3), 0f),
             (new Vector3(1.2f, 8, 1.2f), new Vector3(-6.2f, 4, -4), 0f), (new Vector3(1.2f, 8, 1.2f), new Vector3(6.2f, 4, -4), 0f));
-        return (matteMesh, velvetMesh);
+        return (bodyMesh, trimMesh);
     }
 
     /// <summary>
