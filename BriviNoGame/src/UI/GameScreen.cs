@@ -545,7 +545,7 @@ public partial class GameScreen : Control
             if (og.DrawOfferFrom is null) _drawBanner.Visible = false;
             // Offers from the local player and offers arriving after the game ended are ignored,
             // and the dismissed flag keeps the banner from returning.
-            if (_s is OnlineGameSession og2 && og2.DrawOfferFrom is { } from
+            if (og.DrawOfferFrom is { } from
                 && from != App.I.Client.Profile?.PlayerId && !_s.Game.IsOver && !_drawBanner.Visible && !_drawDismissed)
             {
                 // a draw offer is worth a decision — say it once; if it's declined the

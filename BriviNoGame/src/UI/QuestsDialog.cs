@@ -19,7 +19,7 @@ public static class QuestsDialog
     public static void Show(Node parent)
     {
         var popup = new PopupPanel();
-        var box = Ui.Col(10).Also(b => ((Control)b).CustomMinimumSize = new Vector2(840, 0));
+        var box = Ui.Col(10).Also(b => b.CustomMinimumSize = new Vector2(840, 0));
 
         // Created empty; Rebuild sets its text each time it runs.
         var coins = Ui.Title("", 30, true);
@@ -49,9 +49,9 @@ public static class QuestsDialog
             {
                 body.AddChild(Ui.Caps(label, 13));
                 var slotFlow = new HFlowContainer();
-                ((Control)slotFlow).AddThemeConstantOverride("h_separation", 10);
-                ((Control)slotFlow).AddThemeConstantOverride("v_separation", 10);
-                ((Control)slotFlow).CustomMinimumSize = new Vector2(840, 0);
+                slotFlow.AddThemeConstantOverride("h_separation", 10);
+                slotFlow.AddThemeConstantOverride("v_separation", 10);
+                slotFlow.CustomMinimumSize = new Vector2(840, 0);
                 // A slot with nothing equipped shows its default chip as selected; clicking that
                 // chip passes a null item to clear the slot.
                 bool off = Rewards.Equipped(slot) == null;

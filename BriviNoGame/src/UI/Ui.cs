@@ -531,7 +531,7 @@ public static class Ui
         {
             // Sizes are measured against the visible part of the root viewport, so a popup never
             // grows taller than the window.
-            var screen = ((Viewport)popup.GetTree().Root).GetVisibleRect().Size;
+            var screen = popup.GetTree().Root.GetVisibleRect().Size;
             Vector2 need = content.GetCombinedMinimumSize();
 
             // The scroll area is at most 90% of the screen height minus 40; on an 800 px window

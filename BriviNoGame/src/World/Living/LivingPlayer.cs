@@ -66,14 +66,14 @@ public partial class LivingPlayer : Node
 		// Average of instance k's Y translation over every frame of its "inst"
 		// track; without one, the multimesh's own transform is used.
 		foreach (var (n, t, _) in _tracks)
-			if (n == (Node3D)mmi && t.K == "inst")
+			if (n == mmi && t.K == "inst")
 			{
 				// Each frame holds 16 floats per instance, so for N=3 and 480 floats there are 10
 				// frames, and instance k's value sits at f*48 + k*16 + 13; Max keeps an empty
 				// track from dividing by zero.
-				int st = t.N * 16; double s = 0; int n2 = t.D.Length / st;
-				for (int f = 0; f < n2; f++) s += t.D[f * st + k * 16 + 13];
-				return (float)(s / Math.Max(1, n2));
+				int st = t.N * 16; double s = 0; int frames = t.D.Length / st;
+				for (int f = 0; f < frames; f++) s += t.D[f * st + k * 16 + 13];
+				return (float)(s / Math.Max(1, frames));
 			}
 		return mmi.Multimesh.GetInstanceTransform(k).Origin.Y;
 	}

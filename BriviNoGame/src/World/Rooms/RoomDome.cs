@@ -106,8 +106,8 @@ namespace BriviNo.Game.World.Rooms
             // default dome shader.
             _dome = new ShaderMaterial { Shader = walls ? WallShader : (world != null ? GD.Load<Shader>("res://Shaders/Rooms/room_world.gdshader")
                 : room.Procedural is string p ? GD.Load<Shader>("res://Shaders/Rooms/room_" + p + ".gdshader") : DomeShader) };
-            bool hiQ = App.I.Settings.Quality == "Performance";
-            if (world != null) { world.ApplySky(_dome); _dome.SetShaderParameter("quality", hiQ ? 3 : 6); }
+            bool performance = App.I.Settings.Quality == "Performance";
+            if (world != null) { world.ApplySky(_dome); _dome.SetShaderParameter("quality", performance ? 3 : 6); }
             _dome.SetShaderParameter("map", picture); _dome.SetShaderParameter("sky", room.Sky); _dome.SetShaderParameter("water", room.Water);
             _dome.SetShaderParameter("haze", room.Haze); _dome.SetShaderParameter("fog_col", ToVec(col) * 0.18f * room.Fog);
             _dome.SetShaderParameter("haze_col", col.Lerp(new Color("#e6e8ee"), 0.62f));
@@ -141,16 +141,15 @@ namespace BriviNo.Game.World.Rooms
             // floor tuned by the world definition, or a named style. Rooms with none of these get
             // no floor plane.
             if (walls) BuildWallFloor(room, exposure);
-            else if (world != null) { var wf = world; BuildFloor("world", picture); wf.ApplyFloor(_floorMat); _floorMat.SetShaderParameter("refl_quality", hiQ ? 2 : 3); }
+            else if (world != null) { BuildFloor("world", picture); world.ApplyFloor(_floorMat); _floorMat.SetShaderParameter("refl_quality", performance ? 2 : 3); }
             else if (room.Floor is string style) BuildFloor(style, picture);
             if (room.Hall == "theatre") TheatreHall.Build(this, Floor);
             if (room.Hall == "void") VoidHall.Build(this, Floor);
             if (world != null)
             {
-                WorldDef w = world;
                 // The seed comes from the room id: its length times 31 plus the code of its first
                 // character, so "ab" gives 2*31+97 = 159.
-                LivingWorld.Build(this, Floor, w, room.Id.Length * 31 + room.Id[0]);
+                LivingWorld.Build(this, Floor, world, room.Id.Length * 31 + room.Id[0]);
             }
             if (walls && room.World is WorldDef cave)
             {
@@ -530,9 +529,8 @@ namespace BriviNo.Game.World.Rooms
             var random = new Random(room.Id.Length * 7 + 3);
             float NextF() => (float)random.NextDouble();
             var quad = new QuadMesh { Size = Vector2.One };
-            // Despite its name, this adds a camera-facing unit quad with a per-instance seed, not
-            // a sphere mesh.
-            MeshInstance3D Sphere(Material m, float seed)
+            // Adds a camera-facing unit quad with a per-instance seed.
+            MeshInstance3D Billboard(Material m, float seed)
             {
                 var s = new MeshInstance3D { Mesh = quad, MaterialOverride = m, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off };
                 s.SetInstanceShaderParameter("seed", seed); AddChild(s); return s;
@@ -558,7 +556,7 @@ namespace BriviNo.Game.World.Rooms
                 AddChild(new MeshInstance3D { Mesh = new CylinderMesh { TopRadius = 2.0f * h / 3, BottomRadius = 2.0f * h / 3, Height = 0.3f, RadialSegments = 14 }, MaterialOverride = ring, Position = new Vector3(x, Floor + 0.3f, z) });
                 var lt = new OmniLight3D { LightColor = new Color("#ff6a2a"), LightEnergy = 0.5f, OmniRange = 60, OmniAttenuation = 1.5f, Position = new Vector3(x, Floor + 4.0f, z), ShadowEnabled = false };
                 AddChild(lt);
-                fires.Add((Sphere(flame, 40 + i * 1.9f), Sphere(glow, 0), lt, new Vector3(x, Floor + 0.4f, z), NextF() * 6.0f, h, 0.5f));
+                fires.Add((Billboard(flame, 40 + i * 1.9f), Billboard(glow, 0), lt, new Vector3(x, Floor + 0.4f, z), NextF() * 6.0f, h, 0.5f));
                 // Each brazier adds a direction toward a point 9 below its position, turned a
                 // quarter turn about Y, for the dome shader.
                 sun.Add(new Vector3(x, -9, z).Normalized().Rotated(Vector3.Up, -Mathf.Pi / 2));
@@ -581,7 +579,7 @@ namespace BriviNo.Game.World.Rooms
                 AddChild(new MeshInstance3D { Mesh = new CylinderMesh { TopRadius = 0.95f, BottomRadius = 0.8f, Height = 0.25f, RadialSegments = 16 }, MaterialOverride = ring, Position = new Vector3(x, Floor + 5.95f, z) });
                 var lt = new OmniLight3D { LightColor = new Color("#ff5a22"), LightEnergy = 1.0f, OmniRange = 30, OmniAttenuation = 1.4f, Position = new Vector3(x, Floor + 7.5f, z), ShadowEnabled = false };
                 AddChild(lt);
-                fires.Add((Sphere(flame, 70 + i * 3.7f), Sphere(torchGlow, 0), lt, new Vector3(x, Floor + 5.9f, z), NextF() * 6.0f, 0.55f, 1.0f));
+                fires.Add((Billboard(flame, 70 + i * 3.7f), Billboard(torchGlow, 0), lt, new Vector3(x, Floor + 5.9f, z), NextF() * 6.0f, 0.55f, 1.0f));
             }
             // Distant fires are placed at random angles 55 to 85 out, have no light and are
             // skipped in halls.
@@ -591,7 +589,7 @@ namespace BriviNo.Game.World.Rooms
                 float r = 55.0f + NextF() * 30.0f;
                 float x = Mathf.Cos(a) * r, z = Mathf.Sin(a) * r;
                 float h = 1.0f + NextF() * 1.2f;
-                fires.Add((Sphere(flame, 20 + i * 2.3f), Sphere(farGlow, 0), null, new Vector3(x, Floor + 0.1f, z), NextF() * 6.0f, h, 0.0f));
+                fires.Add((Billboard(flame, 20 + i * 2.3f), Billboard(farGlow, 0), null, new Vector3(x, Floor + 0.1f, z), NextF() * 6.0f, h, 0.0f));
             }
             // Additive, billboarded sprite with a radial fade, shared by every brazier's sparks.
             var burner = new StandardMaterial3D { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, Transparency = BaseMaterial3D.TransparencyEnum.Alpha, BlendMode = BaseMaterial3D.BlendModeEnum.Add, BillboardMode = BaseMaterial3D.BillboardModeEnum.Particles, AlbedoColor = new Color("#ff5a1a") * 1.6f, DisableFog = true, DepthDrawMode = BaseMaterial3D.DepthDrawModeEnum.Disabled, AlbedoTexture = new GradientTexture2D { Width = 32, Height = 32, Fill = GradientTexture2D.FillEnum.Radial, FillFrom = new Vector2(0.5f, 0.5f), FillTo = new Vector2(1, 0.5f), Gradient = new Gradient { Offsets = new[] { 0.0f, 1.0f }, Colors = new[] { Colors.White, new Color(1, 1, 1, 0) } } } };
@@ -606,7 +604,7 @@ namespace BriviNo.Game.World.Rooms
                 sp.DrawPass1 = new QuadMesh { Size = new Vector2(0.18f, 0.18f), Material = burner }; sp.VisibilityAabb = new Aabb(new Vector3(-6, -2, -6), new Vector3(12, 18, 12));
                 AddChild(sp);
                 var puffs = new List<MeshInstance3D>();                // 烟：给 CPU
-                for (int i = 0; i < 6; i++) { var m = Sphere(smoke, k * 5.1f + i * 1.3f); puffs.Add(m); }
+                for (int i = 0; i < 6; i++) { var m = Billboard(smoke, k * 5.1f + i * 1.3f); puffs.Add(m); }
                 // Values are copied into locals so each closure keeps its own brazier's position,
                 // size and phase.
                 var p = s.Pos; float h0 = s.H, ph0 = s.Seed;
