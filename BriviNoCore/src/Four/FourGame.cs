@@ -179,13 +179,13 @@ public sealed partial class FourGame
         {
             // Promoted is cleared before pricing, so here a queen made from a pawn counts 9, not
             // the 1 that Value gives it.
-            var vq = q.Type == PieceType.King ? 50 : q with { Promoted = false } is var c ? Value(c) : 0;
-            if (best == null || vq < best) best = vq;
+            var price = q.Type == PieceType.King ? 50 : Value(q with { Promoted = false });
+            if (best == null || price < best) best = price;
             // True makes the caller return at once: always under stopAtFirst, otherwise only for a
             // pawn, since nothing costs less than 1. Under stopAtFirst the result is the first
             // attacker found in the order pawns, knights, orthogonal rays, diagonal rays, not
             // necessarily the cheapest.
-            return stopAtFirst || vq == 1;
+            return stopAtFirst || price == 1;
         }
 
         for (int p = 0; p < 4; p++)
@@ -253,7 +253,7 @@ public sealed partial class FourGame
     }
 
     // --- move generation ---
-    private void Pseudo(int from, List<FourMove> out_)
+    private void Pseudo(int from, List<FourMove> moves)
     {
         // Generates moves by movement pattern only; LegalMoves later drops those that leave the
         // mover in check.
@@ -272,7 +272,7 @@ public sealed partial class FourGame
             capture = true;
             return t.Value.Dead || !Friendly(me, t.Value.Player);
         }
-        void Add(int tx, int ty) => out_.Add(new FourMove(from, Sq(tx, ty),
+        void Add(int tx, int ty) => moves.Add(new FourMove(from, Sq(tx, ty),
             pc.Type == PieceType.Pawn && Promotes(me, tx, ty)));
         void Slide((int, int)[] dirs, bool once)
         {
@@ -297,7 +297,7 @@ public sealed partial class FourGame
             case PieceType.Knight: Slide(Kn, true); break;
             case PieceType.King:
                 Slide(Rook, true); Slide(Bish, true);
-                Castles(from, pc, out_);
+                Castles(from, pc, moves);
                 break;
             case PieceType.Pawn:
                 var (fx, fy) = Fwd[me];
@@ -325,7 +325,7 @@ public sealed partial class FourGame
     /// <summary>Castling: the unmoved king moves two squares along its own wall toward an
     /// unmoved own rook when at least two empty squares lie between them and neither the
     /// king's square nor the two squares it crosses are attacked.</summary>
-    private void Castles(int from, FourPiece king, List<FourMove> out_)
+    private void Castles(int from, FourPiece king, List<FourMove> moves)
     {
         // Only the Moved flags of king and rook stand for castling rights; a king that is
         // currently attacked can't castle.
@@ -354,7 +354,7 @@ public sealed partial class FourGame
                     if (p.Type == PieceType.Rook && p.Player == king.Player && !p.Moved && !p.Dead
                         && gap >= 2 && !Attacked(from + fdx, king.Player)
                         && !Attacked(from + 2 * fdx, king.Player))
-                        out_.Add(new FourMove(from, from + 2 * fdx, false, land, from + fdx));
+                        moves.Add(new FourMove(from, from + 2 * fdx, false, land, from + fdx));
                     // The first piece met ends this direction whether or not a castle was added.
                     break;
                 }

@@ -40,7 +40,7 @@ public sealed class ChessGame {
 
     public ChessGame(string? fen = null, ChessVariant variant = ChessVariant.Standard) {
         Variant = variant;
-        StartFen = fen ?? (variant == ChessVariant.Chess960 ? Chess960.RandomFen() : "rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1");
+        StartFen = fen ?? (variant == ChessVariant.Chess960 ? Chess960.RandomFen() : Position.StartFen);
         Position = Position.FromFen(StartFen);
         // The start position counts as its first occurrence, so returning to it twice more makes a
         // threefold repetition.
@@ -196,7 +196,7 @@ public sealed class ChessGame {
           .AppendLine($"[Result \"{resultToken}\"]");
         // Non-standard starts get SetUp and FEN tags so the movetext can be replayed from the
         // right position.
-        if (StartFen != "rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1") sb.AppendLine("[SetUp \"1\"]").AppendLine($"[FEN \"{StartFen}\"]");
+        if (StartFen != Position.StartFen) sb.AppendLine("[SetUp \"1\"]").AppendLine($"[FEN \"{StartFen}\"]");
         sb.AppendLine();
 
         var baseline = Position.FromFen(StartFen);
@@ -204,14 +204,14 @@ public sealed class ChessGame {
         int moveNo = baseline.FullmoveNumber;
         bool blackFirst = baseline.SideToMove == PieceColor.Black;
         for (int i = 0; i < _moves.Count; i++) {
-            // Despite its name, whiteMove is true for Black's moves. With White first, i=0 gives
-            // false, which prints "1. ". With Black first, i=0 gives true, which prints "N... ".
+            // With White first, i=0 gives false, which prints "1. ". With Black first, i=0 gives
+            // true, which prints "N... ".
             // Each Black move advances the number.
-            bool whiteMove = (i % 2 == 1) ^ blackFirst;
-            if (!whiteMove) sb.Append(moveNo).Append(". ");
+            bool blackMove = (i % 2 == 1) ^ blackFirst;
+            if (!blackMove) sb.Append(moveNo).Append(". ");
             else if (i == 0) sb.Append(moveNo).Append("... ");
             sb.Append(_moves[i].San).Append(' ');
-            if (whiteMove) moveNo++;
+            if (blackMove) moveNo++;
         }
         sb.Append(resultToken);
         return sb.ToString();

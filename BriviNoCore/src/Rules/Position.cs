@@ -135,16 +135,16 @@ public sealed class Position
 
                 // The side comes from where the rook stands relative to the king, not from the
                 // letter.
-                bool king_side = rf > kf;
+                bool kingSide = rf > kf;
                 CastlingRights right = white
-                    ? (king_side ? CastlingRights.WhiteKing : CastlingRights.WhiteQueen)
-                    : (king_side ? CastlingRights.BlackKing : CastlingRights.BlackQueen);
+                    ? (kingSide ? CastlingRights.WhiteKing : CastlingRights.WhiteQueen)
+                    : (kingSide ? CastlingRights.BlackKing : CastlingRights.BlackQueen);
                 pos.Castling |= right;
                 pos._rookFile[RightIndex(right)] = rf;
                 pos._kingFile[white ? 0 : 1] = kf;
                 // A king off the e-file or a rook off its corner turns on Chess960 mode, which
                 // makes CastlingFen write file letters; e.g. king b1 with rook f1 under K.
-                if (kf != 4 || rf != (king_side ? 7 : 0)) pos.IsChess960 = true;
+                if (kf != 4 || rf != (kingSide ? 7 : 0)) pos.IsChess960 = true;
             }
         }
 
