@@ -55,15 +55,15 @@ public static class Coach
         }
 
         // The brightest move in the game, if there was one.
-        var best2 = mine.Where(m => m.Class == MoveClass.Best)
+        var brightest = mine.Where(m => m.Class == MoveClass.Best)
                         .OrderByDescending(m => m.EvalBefore * (side == PieceColor.White ? -1 : 1)
                                              + m.EvalAfter * (side == PieceColor.White ? 1 : -1)).FirstOrDefault();
         // Best moves are ranked by evaluation gain from the reviewed side's view: for White,
         // before 0.5 and after 2.0 scores 1.5, and for Black the signs flip.
-        if (best2 is not null)
+        if (brightest is not null)
             lines.Add(you is null
-                ? Lang.F("{0}'s best moment was move {1}, {2}.", who, (best2.Ply + 1) / 2, Speak(best2.San))
-                : Lang.F("Your best moment was move {0}, {1}.", (best2.Ply + 1) / 2, Speak(best2.San)));
+                ? Lang.F("{0}'s best moment was move {1}, {2}.", who, (brightest.Ply + 1) / 2, Speak(brightest.San))
+                : Lang.F("Your best moment was move {0}, {1}.", (brightest.Ply + 1) / 2, Speak(brightest.San)));
 
         var blunders = mine.Count(m => m.Class == MoveClass.Blunder);
         // The advice gets firmer with the count: zero gets praise, one gets a tip about captures,

@@ -168,10 +168,10 @@ public static class ReviewDialog
                     // ---- the coach reads the game back -----------------------------
                     string said = Coach.Summary(result, you, whiteName, blackName);
 
-                    var said_ = Ui.Text("🎙 " + said, 15, Ui.Gold);
-                    said_.AutowrapMode = TextServer.AutowrapMode.WordSmart;
-                    said_.CustomMinimumSize = new Vector2(640, 0);
-                    summary.AddChild(said_);
+                    var coachLabel = Ui.Text("🎙 " + said, 15, Ui.Gold);
+                    coachLabel.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+                    coachLabel.CustomMinimumSize = new Vector2(640, 0);
+                    summary.AddChild(coachLabel);
 
                     // The written summary is always shown, but the replay button and automatic
                     // speech appear only when speech is available.
