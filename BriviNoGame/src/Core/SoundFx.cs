@@ -75,10 +75,10 @@ public partial class SoundFx : Node
         _streams[Sfx.OpponentCapture] = Make(0.32f, t => Tock(t, 150, .9f) + Tock(t - .08f, 118, .85f) + Whoosh(t, .25f, .12f));
         _streams[Sfx.Castle]        = Make(0.34f, t => Tock(t, 220, .9f) + Tock(t - .14f, 200, .8f));
         _streams[Sfx.Check]         = Make(0.9f,  t => Bell(t, 880) * .5f + Bell(t, 1320) * .2f + Bell(t - .09f, 1174.7f) * .25f);
-        _streams[Sfx.Pickup]        = Make(0.22f, t => Whoosh(t, .2f, .18f) + Mathf.Sin(t * 6.2831855f * (500 + t * 1800)) * Mathf.Exp(-t * 25) * .06f);
-        _streams[Sfx.Select]        = Make(0.09f, t => Mathf.Sin(t * 6.2831855f * 1250) * Mathf.Exp(-t * 55) * .22f + Mathf.Sin(t * 6.2831855f * 1875) * Mathf.Exp(-t * 70) * .1f);
+        _streams[Sfx.Pickup]        = Make(0.22f, t => Whoosh(t, .2f, .18f) + Mathf.Sin(t * Mathf.Tau * (500 + t * 1800)) * Mathf.Exp(-t * 25) * .06f);
+        _streams[Sfx.Select]        = Make(0.09f, t => Mathf.Sin(t * Mathf.Tau * 1250) * Mathf.Exp(-t * 55) * .22f + Mathf.Sin(t * Mathf.Tau * 1875) * Mathf.Exp(-t * 70) * .1f);
         _streams[Sfx.Promote]       = Make(1.2f,  t => Arp(t, new[] { 1046.5f, 1318.5f, 1568f, 2093f }, .07f) * .4f + Shimmer(t) * .12f);
-        _streams[Sfx.Illegal]       = Make(0.25f, t => (Mathf.Sin(t * 6.2831855f * 140) + .5f * Mathf.Sin(t * 6.2831855f * 147)) * Mathf.Exp(-t * 14) * .28f);
+        _streams[Sfx.Illegal]       = Make(0.25f, t => (Mathf.Sin(t * Mathf.Tau * 140) + .5f * Mathf.Sin(t * Mathf.Tau * 147)) * Mathf.Exp(-t * 14) * .28f);
         _streams[Sfx.GameStart]     = Make(1.5f,  t => Arp(t, new[] { 392f, 523.25f, 659.25f, 783.99f }, .12f) * .35f + Bell(t - .5f, 1046.5f) * .2f);
         _streams[Sfx.Win]           = Make(2.4f,  t => Arp(t, new[] { 523.25f, 659.25f, 783.99f, 1046.5f, 1318.5f }, .13f) * .35f + Pad(t - .6f, new[] { 523.25f, 659.25f, 783.99f }, 1.6f) * .25f + Shimmer(t - .6f) * .08f);
         _streams[Sfx.Lose]          = Make(2.2f,  t => Arp(t, new[] { 659.25f, 587.33f, 523.25f, 440f }, .2f) * .30f + Pad(t - .8f, new[] { 220f, 261.63f, 329.63f }, 1.3f) * .22f);
@@ -86,16 +86,16 @@ public partial class SoundFx : Node
         // GameEnd shares the same stream object as Draw rather than a copy.
         _streams[Sfx.GameEnd]       = _streams[Sfx.Draw];
         _streams[Sfx.MatchFound]    = Make(1.3f,  t => Arp(t, new[] { 783.99f, 1046.5f, 1567.98f }, .09f) * .38f + Shimmer(t) * .10f);
-        _streams[Sfx.LowTime]       = Make(0.08f, t => Mathf.Sin(t * 6.2831855f * 1500) * Mathf.Exp(-t * 60) * .5f);
-        _streams[Sfx.Chat]          = Make(0.14f, t => Mathf.Sin(t * 6.2831855f * (700 + t * 2500)) * Mathf.Exp(-t * 30) * .3f);
+        _streams[Sfx.LowTime]       = Make(0.08f, t => Mathf.Sin(t * Mathf.Tau * 1500) * Mathf.Exp(-t * 60) * .5f);
+        _streams[Sfx.Chat]          = Make(0.14f, t => Mathf.Sin(t * Mathf.Tau * (700 + t * 2500)) * Mathf.Exp(-t * 30) * .3f);
         _streams[Sfx.Notify]        = Make(0.5f,  t => Bell(t, 988) * .3f + Bell(t - .12f, 1318.5f) * .3f);
-        _streams[Sfx.Hover]         = Make(0.04f, t => Mathf.Sin(t * 6.2831855f * 2400) * Mathf.Exp(-t * 140) * .08f);
-        _streams[Sfx.Click]         = Make(0.06f, t => Mathf.Sin(t * 6.2831855f * 900) * Mathf.Exp(-t * 90) * .32f + Mathf.Sin(t * 6.2831855f * 1800) * Mathf.Exp(-t * 120) * .1f);
+        _streams[Sfx.Hover]         = Make(0.04f, t => Mathf.Sin(t * Mathf.Tau * 2400) * Mathf.Exp(-t * 140) * .08f);
+        _streams[Sfx.Click]         = Make(0.06f, t => Mathf.Sin(t * Mathf.Tau * 900) * Mathf.Exp(-t * 90) * .32f + Mathf.Sin(t * Mathf.Tau * 1800) * Mathf.Exp(-t * 120) * .1f);
         _streams[Sfx.ThemeSwitch]   = Make(0.9f,  t => Whoosh(t, .8f, .35f) + Shimmer(t - .2f) * .1f);
         _streams[Sfx.Star]          = Make(0.7f,  t => Arp(t, new[] { 1318.5f, 1760f, 2637f }, .05f) * .32f + Shimmer(t) * .10f);
-        _streams[Sfx.Caught]        = Make(0.6f,  t => Mathf.Sin(t * 6.2831855f * (320 - t * 380)) * Mathf.Exp(-t * 6) * .35f);
+        _streams[Sfx.Caught]        = Make(0.6f,  t => Mathf.Sin(t * Mathf.Tau * (320 - t * 380)) * Mathf.Exp(-t * 6) * .35f);
         _streams[Sfx.Solved]        = Make(1.8f,  t => Arp(t, new[] { 783.99f, 987.77f, 1174.66f, 1567.98f }, .09f) * .35f + Shimmer(t - .3f) * .12f + Bell(t - .4f, 1567.98f) * .15f);
-        _streams[Sfx.Wrong]         = Make(0.4f,  t => (Mathf.Sin(t * 6.2831855f * 330) * (t < .15f ? 1 : 0) + Mathf.Sin(t * 6.2831855f * 247) * (t >= .15f ? 1 : 0)) * Mathf.Exp(-t * 6) * .25f);
+        _streams[Sfx.Wrong]         = Make(0.4f,  t => (Mathf.Sin(t * Mathf.Tau * 330) * (t < .15f ? 1 : 0) + Mathf.Sin(t * Mathf.Tau * 247) * (t >= .15f ? 1 : 0)) * Mathf.Exp(-t * 6) * .25f);
         _streams[Sfx.Page]          = Make(0.30f, t => Whoosh(t, .25f, .12f));
         _streams[Sfx.Ding]          = Make(0.8f,  t => Bell(t, 1046.5f) * .35f + Bell(t, 2093f) * .1f);
         _streams[Sfx.Swell]         = Make(4.2f,  t => Pad(t, new[] { 73.42f, 110f, 146.83f, 220f, 293.66f }, 4f) * .32f * Mathf.Min(1, (t / 3.2f)) + Whoosh(t, 4f, .06f) * Mathf.Min(1, (t / 3.5f)) + Shimmer(t - 2.4f) * .08f);
@@ -234,8 +234,8 @@ public partial class SoundFx : Node
     float Tock(float t, float f, float a)
     {
         if (t < 0) return 0;
-        float tone = Mathf.Sin(t * 6.2831855f * f) * Mathf.Exp(-t * 38f)
-                   + Mathf.Sin(t * 6.2831855f * f * 2.7f) * 0.35f * Mathf.Exp(-t * 70f);
+        float tone = Mathf.Sin(t * Mathf.Tau * f) * Mathf.Exp(-t * 38f)
+                   + Mathf.Sin(t * Mathf.Tau * f * 2.7f) * 0.35f * Mathf.Exp(-t * 70f);
         float snap = Noise() * Mathf.Exp(-t * 400f) * 0.6f;
         return (tone + snap) * a * 0.6f;
     }
@@ -252,7 +252,7 @@ public partial class SoundFx : Node
         if (t < 0) return 0;
         // The Min(1, t * 400) term ramps the attack in over 2.5 ms, which avoids a click at the
         // start.
-        return (Mathf.Sin(t * 6.2831855f * f) + 0.3f * Mathf.Sin(t * 6.2831855f * f * 2.01f))
+        return (Mathf.Sin(t * Mathf.Tau * f) + 0.3f * Mathf.Sin(t * Mathf.Tau * f * 2.01f))
             * Mathf.Exp(-t * 4.5f) * Mathf.Min(1f, t * 400f);
     }
     static float Arp(float t, float[] notes, float step)
@@ -270,14 +270,14 @@ public partial class SoundFx : Node
         // by the note count, so more notes do not mean more volume.
         float env = Mathf.Min(1f, t * 6f) * Mathf.Min(1f, (len - t) * 2.5f);
         float s = 0;
-        foreach (var f in notes) s += Mathf.Sin(t * 6.2831855f * f) + 0.25f * Mathf.Sin(t * 6.2831855f * f * 2f);
+        foreach (var f in notes) s += Mathf.Sin(t * Mathf.Tau * f) + 0.25f * Mathf.Sin(t * Mathf.Tau * f * 2f);
         return s / notes.Length * env;
     }
     float Shimmer(float t)
     {
         if (t < 0) return 0;
         // The final factor swings the amplitude between 0 and 1 at 40 rad/s, giving a flutter.
-        return (Mathf.Sin(t * 6.2831855f * 3520f) * 0.5f + Mathf.Sin(t * 6.2831855f * 4186f) * 0.5f)
+        return (Mathf.Sin(t * Mathf.Tau * 3520f) * 0.5f + Mathf.Sin(t * Mathf.Tau * 4186f) * 0.5f)
             * Mathf.Exp(-t * 3f) * (0.5f + 0.5f * Mathf.Sin(t * 40f));
     }
 
@@ -359,10 +359,10 @@ public partial class SoundFx : Node
                 float f = vowel > 0 ? (2200f + 900f * Mathf.Sin(t / dur * Mathf.Pi)) : (baseF * (1 + 0.45f * Mathf.Sin(t / dur * Mathf.Pi * 0.9f)));
                 // The phase is accumulated sample by sample, so the changing pitch stays smooth.
                 ph += f / Rate;
-                float ringout = vowel > 0 ? Mathf.Sin(ph * 6.2831855f)
-                    : Mathf.Sin(ph * 6.2831855f) + 0.5f * Mathf.Sin(ph * 6.2831855f * 2) + 0.3f * Mathf.Sin(ph * 6.2831855f * 3) + 0.15f * (float)(rnd.NextDouble() * 2 - 1);
+                float ringout = vowel > 0 ? Mathf.Sin(ph * Mathf.Tau)
+                    : Mathf.Sin(ph * Mathf.Tau) + 0.5f * Mathf.Sin(ph * Mathf.Tau * 2) + 0.3f * Mathf.Sin(ph * Mathf.Tau * 3) + 0.15f * (float)(rnd.NextDouble() * 2 - 1);
                 // A 5.5 Hz wobble of ±15% makes the voices waver.
-                buf[i] += ringout * env * (1f + 0.15f * Mathf.Sin(i / (float)Rate * 6.2831855f * 5.5f));
+                buf[i] += ringout * env * (1f + 0.15f * Mathf.Sin(i / (float)Rate * Mathf.Tau * 5.5f));
             }
         }
 
@@ -402,7 +402,7 @@ public partial class SoundFx : Node
             if (note < 0) return 0f;
             float tt = t - at[note];
             // vibrato with soft onset + late pitch sag for the long final note
-            float vib = note == 3 ? Mathf.Sin(tt * 6.2831855f * 5.5f) * 0.03f * Mathf.Min(1f, tt * 2f) : 0f;
+            float vib = note == 3 ? Mathf.Sin(tt * Mathf.Tau * 5.5f) * 0.03f * Mathf.Min(1f, tt * 2f) : 0f;
             float trem = note == 3 ? -0.04f * Mathf.Min(1f, tt / 1.2f) : 0f;
             // The last factor starts each note 1.5% flat and brings it up to pitch within 1/12 s;
             // on the last note, vibrato up to ±3% fades in while the pitch sags up to 4%.
@@ -413,7 +413,7 @@ public partial class SoundFx : Node
             float s = 0f;
             // Harmonic h has amplitude 1/h; harmonics above the second are scaled by `bright`,
             // which rises from 0.5 to 1 over the first 0.2 s.
-            for (int h = 1; h <= 8; h++) s += Mathf.Sin(ph * 6.2831855f * h) / h * (h <= 2 ? 1f : bright);
+            for (int h = 1; h <= 8; h++) s += Mathf.Sin(ph * Mathf.Tau * h) / h * (h <= 2 ? 1f : bright);
             // A 40 ms fade-in and a 125 ms fade-out before each note's end.
             float env = Mathf.Min(1f, tt * 25f) * Mathf.Min(1f, (dur[note] - tt) * 8f);
             return s * env * 0.32f;

@@ -75,7 +75,7 @@ public static class GameReview
 
         // The standard start is sent under the UCI keyword "startpos"; any other FEN is passed as
         // given.
-        var startForSearch = startFen == "rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1" ? "startpos" : startFen;
+        var startForSearch = startFen == BriviNo.Core.Rules.Position.StartFen ? "startpos" : startFen;
         var cp = new double[positions.Count];     // best-line eval per position
         var best = new string?[positions.Count];  // engine best move, SAN
         for (var i = 0; i < positions.Count; i++)

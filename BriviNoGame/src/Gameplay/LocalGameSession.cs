@@ -154,7 +154,7 @@ public partial class LocalGameSession : GameSession
             {
                 // The standard initial position is sent as the UCI keyword "startpos"; any other
                 // start is sent as a FEN.
-                var result = await _engine.SearchAsync(fen == "rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1" ? "startpos" : fen, moves, moveTimeMs: _difficulty.MoveTimeMs);
+                var result = await _engine.SearchAsync(fen == Position.StartFen ? "startpos" : fen, moves, moveTimeMs: _difficulty.MoveTimeMs);
                 uci = result.BestMove;
             }
             else
@@ -221,7 +221,7 @@ public partial class LocalGameSession : GameSession
         {
             // A hint is a 900 ms Stockfish search, or a depth-3 fallback search, from the same
             // snapshot used for engine moves.
-            string uci = _engine != null ? (await _engine.SearchAsync(fen == "rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1" ? "startpos" : fen, moves, moveTimeMs: 900)).BestMove : FallbackEngine.BestMove(pos, 3).ToUci();
+            string uci = _engine != null ? (await _engine.SearchAsync(fen == Position.StartFen ? "startpos" : fen, moves, moveTimeMs: 900)).BestMove : FallbackEngine.BestMove(pos, 3).ToUci();
             App.Post(() =>
             {
                 // The suggestion is shown only if it still parses as a move in the current

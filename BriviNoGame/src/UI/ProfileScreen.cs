@@ -389,7 +389,7 @@ public partial class ProfileScreen : Control
             if (rec is null) return;
             // The gameplay server stores SAN (that's what the viewers consume); the analysis
             // board wants UCI, so transcode on the way in by replaying the SAN on the real rules.
-            ReviewDialog.Show(this, "rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1", Ucis(rec.SanMoves), rec.Summary.WhiteName, rec.Summary.BlackName,
+            ReviewDialog.Show(this, BriviNo.Core.Rules.Position.StartFen, Ucis(rec.SanMoves), rec.Summary.WhiteName, rec.Summary.BlackName,
                 rec.Summary.YouWereWhite ? PieceColor.White : PieceColor.Black);
         }, false, 14, 90));
         return row;

@@ -99,7 +99,7 @@ public partial class ReplayScreen : Control
             try
             {
                 var review = await GameReview.AnalyzeAsync(engine,
-                    "rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1", uci);
+                    BriviNo.Core.Rules.Position.StartFen, uci);
                 Core.App.Post(() =>
                 {
                     // The screen may have been freed while the engine ran, so a stale callback
