@@ -144,6 +144,8 @@ public partial class App : Node
 
     private void KeepSmooth(double delta)
     {
+        // Only measured while the window is focused and not throttled; a frame outside that
+        // restarts the sample.
         if (!DisplayServer.WindowIsFocused() || Godot.Engine.MaxFps > 0) { _fpsClock = 0; _fpsFrames = 0; _calm = 0; return; }
         _fpsClock += delta; _fpsFrames++;
         // Frames are counted until at least a second has passed, so each decision uses an average
@@ -151,9 +153,6 @@ public partial class App : Node
         if (_fpsClock < 1.0) return;
         double fps = _fpsFrames / _fpsClock;
         _fpsClock = 0; _fpsFrames = 0;
-
-        // Only measured while the window is focused and not throttled.
-        if (!DisplayServer.WindowIsFocused() || Godot.Engine.MaxFps > 0) { _calm = 0; return; }
 
         double refresh = DisplayServer.ScreenGetRefreshRate();
         // The target is capped at 60: a 144 Hz screen gives 60 × 0.92 = 55.2 fps, a 50 Hz screen
