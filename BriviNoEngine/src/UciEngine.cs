@@ -56,8 +56,13 @@ public sealed class UciEngine : IAsyncDisposable
         };
         var p = new Process { StartInfo = psi, EnableRaisingEvents = true };
         var e = new UciEngine(p);
-        // Null Data arrives when the stream closes and is not queued.
-        p.OutputDataReceived += (_, a) => { if (a.Data is not null) e._lines.Writer.TryWrite(a.Data); };
+        // Null Data arrives when the stream closes and is not queued: it completes the channel with
+        // an error, so a read still waiting for a reply throws instead of waiting forever.
+        p.OutputDataReceived += (_, a) =>
+        {
+            if (a.Data is not null) e._lines.Writer.TryWrite(a.Data);
+            else e._lines.Writer.TryComplete(new EndOfStreamException("The UCI engine closed its output."));
+        };
         p.Start();
         // Stderr is read asynchronously with no handler, so its pipe is drained rather than left
         // to fill.

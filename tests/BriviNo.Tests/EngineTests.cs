@@ -59,4 +59,15 @@ public class EngineTests
         var r = await e.SearchAsync("startpos", moves, 300);
         Assert.True(Legal("startpos", moves, r.BestMove), r.BestMove);
     }
+
+    [Fact]
+    public async Task EngineThatExitsMidSearchFailsTheSearch()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"exits-on-go-{Guid.NewGuid():N}.sh");
+        File.WriteAllText(path, "#!/bin/sh\nwhile read l; do case $l in uci) echo uciok;; isready) echo readyok;; go*) exit;; esac; done\n");
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        await using var e = await UciEngine.StartAsync(path);
+        await Assert.ThrowsAsync<EndOfStreamException>(() => e.SearchAsync("startpos", [], 300).WaitAsync(TimeSpan.FromSeconds(10)));
+        File.Delete(path);
+    }
 }
