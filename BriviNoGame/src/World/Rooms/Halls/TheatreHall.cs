@@ -407,10 +407,11 @@ public static class TheatreHall
             // pitch is a rotation about X in radians, applied before the offset; −0.18 is about
             // 10.3°.
             var t = new Transform3D(Basis.FromEuler(new Vector3(pitch, 0, 0)), pos);
-            // A BoxMesh has one surface, index 0, which is copied in with transform t.
+            // A BoxMesh has one surface, index 0, which is copied in with transform t; its flat face
+            // normals come along, turned by t, so none are generated (that would average them at
+            // the corners).
             st.AppendFrom(bm, 0, t);
         }
-        st.GenerateNormals();
         // Commit returns a new mesh built from everything appended since Begin.
         return st.Commit();
     }
