@@ -153,7 +153,7 @@ public sealed class UciEngine : IAsyncDisposable
                     return new EngineResult(parts[1], ponder, score, lastDepth, pv);
                 }
             }
-            // Reached only if the read loop ends without a bestmove line.
+            // Not reached: the channel is only completed with an error, which the read loop throws.
             throw new OperationCanceledException(ct);
         }
         finally { _gate.Release(); }
